@@ -144,7 +144,7 @@ public sealed class BodyClip
         // Index 0 is always the player's hips, even when the rig's root bone is named differently.
         game[0] = hips;
         bool local = BodyConvert.IsLocal(agent);
-        IkPause ik = options.PauseIk ? IkPause.Of(agent) : IkPause.None;
+        IkPause ik = options.PauseIk ? IkPause.Of(agent, null) : IkPause.None;
         OwnBodyOptions view = new() { HeadAndArms = false, KeepHead = !options.FirstPersonHead, Skip = options.FirstPersonSkip };
         return new BodyClip(agent, rig, local, game, ik, view);
     }

@@ -68,7 +68,7 @@ public static class CameraShake
     /// <summary>
     /// At most 16 shakes are tracked at once.
     /// </summary>
-    static readonly ShakeStack Running = new ShakeStack(max: 16);
+    static readonly ShakeStack Running = new ShakeStack(capacity: 16);
 
     /// <summary>Whether a shake of this spec would reach the local player's camera where
     /// <paramref name="at"/> is — checked before the work the shake would accompany.</summary>

@@ -1,3 +1,4 @@
+using System;
 using System.Numerics;
 
 namespace ForgeVisual;
@@ -163,6 +164,7 @@ public static class ClipRig
        /// joints begin.
        /// </summary>
        public const int Count = 50;
+       public const int Joints = Count;
        public const int BodyCount = 20;
        /// <summary>
        /// Same as the hip's rest offset in Offset[0]. Evaluate subtracts it and FromTurns adds it

@@ -432,7 +432,7 @@ public static class Fx
         GameEffect g = fx.Game!;
         try
         {
-            if (g.Source == GameSource.Game)
+            if (g.Source == GameSource.PreloadedPool)
             {
                 fx.Pool = FX_EffectSystem.FX_Manager.GetPreloadedEffectPool(g.Native);
                 // When no preloaded pool exists, a pool is made from the effect's asset if it has

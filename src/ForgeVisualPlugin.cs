@@ -348,6 +348,41 @@ namespace ForgeVisual
         private static nint _softCamera;
 
         /// <summary>
+        /// Reads the eye from the local player's camera once a frame; with no player or camera
+        /// HasEye is false and the last eye is kept. A new camera gets the soft-depth global set
+        /// for it.
+        /// </summary>
+        private static void ReadEye()
+        {
+            if (_eyeFrame == Time.frameCount)
+            {
+                return;
+            }
+
+            _eyeFrame = Time.frameCount;
+            var agent = Players.Local;
+            FPSCamera view = agent == null || agent.WasCollected ? null : agent.FPSCamera;
+            Camera camera = view == null || view.WasCollected ? null : view.GetComponent<Camera>();
+            _hasEye = camera != null && !camera.WasCollected;
+            if (!_hasEye)
+            {
+                _eyeTransform = null;
+                return;
+            }
+
+            _eyeTransform = camera.transform;
+            _eye = _eyeTransform.position;
+            _forward = _eyeTransform.forward;
+            _tanHalfFov = Mathf.Tan(camera.fieldOfView * 0.5f * Mathf.Deg2Rad);
+            _tanCone = CullMath.TanCone(_tanHalfFov, camera.aspect);
+            if (camera.Pointer != _softCamera)
+            {
+                _softCamera = camera.Pointer;
+                SoftDepth(camera);
+            }
+        }
+
+        /// <summary>
         /// This runs at level end and on checkpoint reload. Players of arms, joints and poses stop,
         /// and held-off renderers are forgotten, before the pools and effects are emptied.
         /// </summary>

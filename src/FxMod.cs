@@ -2,9 +2,7 @@ using System;
 using HarmonyLib;
 using UnityEngine;
 using ForgeCore;
-using ForgeCore.Fx;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.Runtime;
 
 namespace ForgeVisual
 {

@@ -61,21 +61,21 @@ internal static class GameCatalog
     private static string Item(string native) => native.Replace(' ', '_');
 
     private static GameEffect Pooled(string prefab, string? path = null) => new(
-        Item(prefab), GameSource.Bundle, prefab, path, false);
+        Item(prefab), GameSource.PreloadedPool, prefab, path, false);
 
     /// <summary>
     /// A muzzle flash's native name and asset path are the same full prefab path, e.g. Muzzle +
     /// "Pistol_MuzzleFlash_3RD" + ".prefab".
     /// </summary>
     private static GameEffect Flash(string stem) => new(
-        Item(stem), GameSource.Muzzle, $"{Muzzle}{stem}.prefab", $"{Muzzle}{stem}.prefab", false);
+        Item(stem), GameSource.MuzzleFlash, $"{Muzzle}{stem}.prefab", $"{Muzzle}{stem}.prefab", false);
 
     /// <summary>
     /// Resource entries have no asset path; the game loads them by the resource name kept in
     /// Native.
     /// </summary>
     private static GameEffect Resource(string path) => new(
-        Item(path), GameSource.Resource, path, null, false);
+        Item(path), GameSource.ResourcePrefab, path, null, false);
 
     /// <summary>
     /// Checks every entry once, when the type first loads, so a bad or repeated name fails at

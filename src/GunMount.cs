@@ -105,7 +105,7 @@ public sealed partial class GunMount
     /// uses it at line 668.
     /// </summary>
     private const float SameViewMetres = 3f;
-    private readonly List<(Transform Part, Transform Node, GunFrame NodeRest, GunFrame Rest)> _followers = new();
+    private readonly List<(Transform Part, Transform Node, GunFrame NodeRest, GunFrame PartRest)> _followers = new();
     private readonly List<Renderer> _hidden = new();
     private readonly List<(Animator Animator, AnimatorCullingMode Mode)> _animators = new();
     private int _viewLayer = -1;
@@ -457,6 +457,62 @@ public sealed partial class GunMount
     }
 
     /// <summary>
+    /// Before the first person holder moves the arms: the held item's mount goes into hand (the last
+    /// one out of it), binds for first person, follows the hand nodes and reads the hand reach, so the
+    /// arms reach for the proxies where they are this frame.
+    /// </summary>
+    private static void BeforeHolderLateUpdate(FirstPersonItemHolder holder)
+    {
+        ItemEquippable? item = holder.WieldedItem;
+        IntPtr pointer = item != null ? item.Pointer : IntPtr.Zero;
+        // The held item is looked up only when it changes; Create and Release clear it to look again.
+        if (pointer != _heldItem)
+        {
+            Drop();
+            _heldItem = pointer;
+            _held = item != null ? Of(item.GearPartHolder) : null;
+            if (_held != null)
+            {
+                _held._inHand = true;
+                _held.Say($"inHand right={Local(_held._holderTransform, _held._rightProxy)} left={Local(_held._holderTransform, _held._leftProxy)}");
+            }
+        }
+
+        GunMount? held = _held;
+        if (held == null || !held.Alive)
+        {
+            return;
+        }
+
+        try
+        {
+            // Until the first person bind holds, Refresh tries it again each frame.
+            if (!held._boundFirstPerson)
+            {
+                held.Refresh();
+            }
+
+            // Without both hand nodes there is nothing to follow, as in TickAll.
+            if (held._donorGrip != null && held._donorLeft != null)
+            {
+                held.Follow();
+                held.ReadReach(holder);
+            }
+        }
+        catch (Exception failure)
+        {
+            // A failing item is told once, not every frame it is held.
+            if (held._missItem != pointer)
+            {
+                held._missItem = pointer;
+                held.Say($"inHand failed: {failure.Message}");
+                Plugin.Logger.ErrorOnce("visual-gun-in-hand-failed",
+                    $"could not hold the gun model {held._options.Name} in first person: {failure}");
+            }
+        }
+    }
+
+    /// <summary>
     /// Re-reads the holder's nodes, follows them when they changed and rebinds when the game
     /// no longer points at the model.
     /// </summary>
@@ -660,6 +716,19 @@ public sealed partial class GunMount
         weapon.SetItemFPSSettingsForGear(copy);
         // The weapon is settled again so the new offsets and FOVs take effect.
         Resettle(weapon);
+    }
+
+    /// <summary>
+    /// Hands the weapon again to its owner's first person holder while that holder has it, so the holder
+    /// takes the weapon's settings block as it is now. A weapon out of hand takes it when next wielded.
+    /// </summary>
+    private static void Resettle(ItemEquippable weapon)
+    {
+        FirstPersonItemHolder? holder = weapon.Owner != null ? weapon.Owner.FPItemHolder : null;
+        if (holder != null && holder.WieldedItem == weapon)
+        {
+            holder.SetWieldedItem(weapon);
+        }
     }
 
     /// <summary>
@@ -972,6 +1041,44 @@ public sealed partial class GunMount
             throw new AggregateException(
                 $"The gun model binding failed and its rollback was incomplete.", failures);
         }
+    }
+
+    /// <summary>
+    /// Points the holder's, the weapon's and the left arm IK's fields at the model's stand-ins, gives the
+    /// weapon its hold and tells the listener. A socket the model lacks leaves the game's node.
+    /// </summary>
+    private void BindChecked(Bindings snapshot)
+    {
+        // Marked before the first write, so a failure from here on restores the snapshot.
+        snapshot.WritesAttempted = true;
+        Gear.GearPartHolder holder = _holder;
+        holder.m_aRightHand = _rightProxy;
+        holder.m_aLeftHand = _leftProxy;
+        holder.m_aMuzzle = _muzzle != null ? _muzzle : holder.m_aMuzzle;
+        holder.m_aSightLook = _sight != null ? _sight : holder.m_aSightLook;
+        holder.m_aShellEject = _shell != null ? _shell : holder.m_aShellEject;
+        holder.m_aFlashlight = _flashlight != null ? _flashlight : holder.m_aFlashlight;
+        if (snapshot.SyncIK != null)
+        {
+            // The proxy is noted before the target is written, so a restore knows the target as
+            // this mount's.
+            snapshot.SyncProxy = _leftProxy;
+            snapshot.SyncIK.SetLeftArmTarget(_leftProxy);
+        }
+
+        ItemEquippable? weapon = snapshot.Weapon;
+        if (weapon != null)
+        {
+            weapon.m_rightHandGripAlign = _rightProxy;
+            weapon.m_leftHandGripAlign = _leftProxy;
+            weapon.MuzzleAlign = _muzzle != null ? _muzzle : weapon.MuzzleAlign;
+            weapon.SightLookAlign = _sight != null ? _sight : weapon.SightLookAlign;
+            ApplyHold(weapon);
+            _options.Bound?.Invoke(weapon);
+        }
+
+        // Refresh binds again once the gun comes into first person.
+        _boundFirstPerson = FirstPerson;
     }
 
 

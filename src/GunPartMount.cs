@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx.Unity.IL2CPP.UnityEngine;
 using Gear;
 using Player;
 using RootMotion.FinalIK;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Unity.IL2CPP.UnityEngine;
 using UnityEngine;
 
 namespace ForgeVisual;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Unity.IL2CPP.UnityEngine;
 using Player;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using ForgeCore.Once;
 using UnityEngine;
 
 namespace ForgeVisual;

@@ -8,7 +8,6 @@ using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
 
 namespace ForgeVisual
 {
@@ -214,9 +213,9 @@ namespace ForgeVisual
         return;
       // Set before patching, so the hooks are never installed twice.
       _patched = true;
-      Patches.Lazy( "EvtaNix.ForgeVisual", harmony =>
+      ForgeCore.Patches.Lazy( "EvtaNix.ForgeVisual", harmony =>
       {
-        harmony.PatchAll( typeof( OutlineOverFramePatch ) );
+        harmony.CreateClassProcessor( typeof( OutlineOverFramePatch ) ).Patch();
       } ).Ensure();
       // Both kinds of enemy limb report their destruction here.
       ForgeCore.GameHooks.EnemyLimbDestroyed.After( ( Dam_EnemyDamageLimb limb, bool killed ) => OutlineLimbPatch.Destroyed( limb ) );
@@ -278,6 +277,8 @@ namespace ForgeVisual
     static Camera _camera;
     static Transform _cameraTransform;
     static Body[] _tracked = new Body[ 64 ];
+    static readonly System.Collections.Generic.List<EnemyAgent> _enemies = new System.Collections.Generic.List<EnemyAgent>();
+    static int _walked;
     static int _version = -1;
 
     internal static OutlineHandle Claim( GameObject target, OutlineColor color, int priority, float seconds, bool xRay )
@@ -337,6 +338,130 @@ namespace ForgeVisual
       Claims.Clear();
       Array.Clear( _claimed, 0, _claimed.Length );
       Stop();
+    }
+
+    /// <summary>
+    /// Once a frame, after the game has animated: ends claims and counts the limb settle down even
+    /// while hidden; while outlines show, follows the camera, the screen height, the claims and the
+    /// enemies the current enemy outline tracks, asking for a rebuild when what is drawn changed.
+    /// </summary>
+    internal static void Tick()
+    {
+      WarmUp();
+      ExpireClaims();
+      if ( _settleFrames > 0 && --_settleFrames == 0 )
+      {
+        SettleEnded();
+        _dirty = true;
+      }
+      // Hidden, or with no camera to draw on: the picture is cleared and nothing else is followed.
+      if ( Off() || !EnsureCamera() )
+      {
+        if ( _shown )
+          Stop();
+        return;
+      }
+      var height = EngineReads.ScreenHeight();
+      if ( height != _screenHeight )
+      {
+        _screenHeight = height;
+        _dirty = true;      // the line width follows the screen height
+      }
+      var now = Time.time;
+      RescanClaims( now );
+      var style = Scopes.Current?.Style;
+      if ( style != null )
+        Follow( style, now );
+      WatchCulling();
+    }
+
+    // Reapplies at most RefreshPerFrame enemies a frame, walking the level's enemies slot by slot (read
+    // again each time the walk has gone round them), then picks the ones the style draws.
+    static void Follow( EnemyOutlineStyle style, float now )
+    {
+      if ( _walked >= _enemies.Count )
+      {
+        _walked = 0;
+        _enemies.Clear();
+        _enemies.AddRange( UnityEngine.Object.FindObjectsOfType<EnemyAgent>() );
+        // _tracked holds every slot the tracker hands out; slots past the enemies are let go.
+        if ( _tracked.Length < _enemies.Count )
+          Array.Resize( ref _tracked, System.Math.Max( _enemies.Count, _tracked.Length * 2 ) );
+        for ( var slot = _enemies.Count; slot < Tracker.Capacity; slot++ )
+          if ( Tracker.Used( slot ) )
+            Drop( slot );
+      }
+      for ( var step = System.Math.Min( OutlineRules.RefreshPerFrame, _enemies.Count ); step > 0; step--, _walked++ )
+      {
+        var slot = Tracker.NextSlot( _enemies.Count );
+        var agent = _enemies[ slot ];
+        if ( NativeObjects.Gone( agent ) )
+        {
+          if ( Tracker.Used( slot ) )
+            Drop( slot );
+          continue;
+        }
+        ref var body = ref _tracked[ slot ];
+        var alert = Alert( agent );
+        var generation = Tracker.Generation( slot );
+        // A newcomer in the slot, or a sleeper that woke, is gathered again on the wake cadence while
+        // it climbs out; a new generation tells the selection it is another enemy.
+        if ( body.Agent != agent )
+        {
+          body = new Body { Pointer = agent.Pointer, Root = agent.gameObject, Agent = agent, Transform = agent.transform, WakeUntil = now + OutlineRules.WakeSeconds };
+          generation++;
+        }
+        else if ( alert != EnemyAlert.Sleeping && Tracker.State( slot ) == EnemyAlert.Sleeping )
+          body.WakeUntil = now + OutlineRules.WakeSeconds;
+        if ( body.Renderers != null && OutlineRules.WakeScanDue( now, body.WakeUntil, body.NextScan ) )
+        {
+          body.NextScan = now + OutlineRules.WakeScanSeconds;
+          body.Renderers = null;      // gathered again on the next rebuild
+          _dirty |= Tracker.IsSelected( slot );
+        }
+        var at = BodyPosition( ref body );
+        Tracker.Set( slot, generation, at.x, at.y, at.z, alert );
+      }
+      var eye = EngineReads.Position( _cameraTransform );
+      var forward = EngineReads.Rotation( _cameraTransform ) * Vector3.forward;
+      if ( Tracker.Select( style, eye.x, eye.y, eye.z, forward.x, forward.y, forward.z ) )
+        _dirty = true;
+    }
+
+    // How alert the enemy is, read from its AI mode: a hibernating one sleeps, an aggressive one
+    // hunts, a patrolling or scouting one is awake; one whose AI is off is not tracked.
+    static EnemyAlert Alert( EnemyAgent agent ) => agent.AI.Mode switch
+    {
+      AgentMode.Hibernate => EnemyAlert.Sleeping,
+      AgentMode.Agressive => EnemyAlert.Hunting,
+      AgentMode.Off => EnemyAlert.Idle,
+      _ => EnemyAlert.Awake
+    };
+
+    /// <summary>Lays the mask over the frame of the HUD camera it was built for, under that HUD.</summary>
+    internal static void LayOver( IntPtr hud, RenderTexture frame )
+    {
+      if ( hud == _hud && _shown && !NativeObjects.Gone( _mask ) )
+        Graphics.Blit( _mask, frame, _material, PassComposite );
+    }
+
+    /// <summary>
+    /// Marks the enemy's claimed and tracked bodies as hit and starts the settle count, after which
+    /// they are gathered again with their new cuts.
+    /// </summary>
+    internal static void LimbDestroyed( EnemyAgent? agent )
+    {
+      if ( NativeObjects.Gone( agent ) )
+        return;
+      var hit = false;
+      for ( var slot = 0; slot < Tracker.Capacity; slot++ )
+        if ( Tracker.Used( slot ) && _tracked[ slot ].Pointer == agent.Pointer )
+          hit = _tracked[ slot ].LimbHit = true;
+      for ( var slot = 0; slot < Claims.Capacity; slot++ )
+        if ( Claims.Live( slot ) && _claimed[ slot ].Pointer == agent.Pointer )
+          hit = _claimed[ slot ].LimbHit = true;
+      if ( hit )
+        _settleFrames = OutlineRules.LimbSettleFrames;
     }
 
     // Bodies whose limbs were hit are gathered again.

@@ -292,6 +292,12 @@ namespace ForgeVisual
             float hold = 1f - fade / life;
             return hold < 0f ? 0f : hold;
         }
+
+        /// <summary>
+        /// How long after it is laid a mark is clear: its life, held to at least 0.01 s as
+        /// SpritePool.Start holds every sprite's life.
+        /// </summary>
+        internal static float Clears(float life) => Math.Max(0.01f, life);
     }
 
     /// <summary>Which slot a newly lit light takes once every light the mod can have lit is lit.</summary>

@@ -588,7 +588,7 @@ public sealed class DecalRing
         {
             var e = new ShownEffect(ShownKind.Sprite, s.Sheet.Seen, 0, s.Position, s.Normal,
                 s.Size0, s.Colour0, true, s.Life, DecalMath.Clears(s.Life) * (1 - s.Hold), null);
-            Recording.Effect(in e);
+            Recording.Effect(ref e);
         }
         // No failure check: this slot source always returns a slot.
         var slot = _slots.Take();

@@ -130,8 +130,8 @@ public sealed class SpriteSheet
     /// </summary>
     internal Material Material(FxBlend blend) =>
         blend == FxBlend.Additive
-            ? _additive ??= Shaders.Sprite(Shaders.SpriteMaterial, Texture)
-            : _alpha ??= Shaders.Sprite(Shaders.SpriteMaterialAlpha, Texture);
+            ? _additive ??= Shaders.Make(Texture, blend, Name + " additive")
+            : _alpha ??= Shaders.Make(Texture, blend, Name + " alpha");
 
     internal Texture2D Texture
     {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using ForgeCore;
-using ForgeCore.Internal;
 using UnityEngine;
 
 namespace ForgeVisual;
@@ -275,6 +274,9 @@ public enum ZoneShape { Box, Sphere, Cylinder, Capsule }
 
 public enum ZoneStyle { Outline, Solid, Sensor }
 
+/// <summary>How a zone is drawn: its colour, opacity (0 to 1), centre glow and style.</summary>
+public readonly record struct ZoneLook(float Red, float Green, float Blue, float Opacity, float Glow, ZoneStyle Style);
+
 public enum GunReach { Ok, Near, Out }
 
 public enum FxResult { Played, Unavailable, Unsupported }
@@ -303,12 +305,6 @@ public enum BodyBone
     /// editing.
     /// </summary>
     LeftToes = 19, RightToes = 20, UpperChest = 54,
-}
-
-public enum BodyPart
-{
-    LeftHand, RightHand, LeftFingers, RightFingers, LeftForearm, RightForearm,
-    LeftArm, RightArm, HeadNeck, Torso, Pelvis, LeftLeg, RightLeg,
 }
 
 public enum FxBlend { Alpha, Additive }
