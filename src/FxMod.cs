@@ -181,7 +181,7 @@ namespace ForgeVisual
             // zero; pure red, for example, has a luma of 0.299 and becomes about 3.34 in red.
             float luma = Mathf.Max(colour.r * 0.299f + colour.g * 0.587f + colour.b * 0.114f, 0.05f);
             var normalised = new Color(colour.r / luma, colour.g / luma, colour.b / luma, 1f);
-            return new PointLightSpec(spec.Color * normalised, spec.Range * reach, spec.Intensity, spec.Life, spec.Flicker);
+            return new PointLightSpec(spec.Color * normalised, spec.Range * reach, spec.Intensity, spec.Life, spec.Flicker, spec.Blink);
         }
 
         /// <summary>

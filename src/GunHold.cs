@@ -91,7 +91,7 @@ public static class GunHold
         else up = input.NativeRight.Y - rightWrist.Y - modelGrip.Y;
         // Z has no muzzle or sight fallback, so the right hand's frame always lands on
         // NativeRight.Z.
-        var origin = new Vector3(front, up, input.NativeRight.Z - modelGrip.Z);
+        var origin = new Vector3(front, up, input.NativeRight.Z - rightWrist.Z - modelGrip.Z);
         var right = new GunFrame(origin + modelGrip + rightWrist, rightHand);
         // The left frame goes where the model's left grip falls; nothing here pulls it onto the
         // native left hand.

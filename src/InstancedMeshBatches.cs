@@ -128,7 +128,7 @@ namespace ForgeVisual
                         // The owning item, if any, is looked up among the anchor's parents.
                         item = group.Item = group.Anchor.GetComponentInParent<ItemEquippable>();
                         group.OnFirstPersonItem = item != null && item.IsFirstPerson;
-                        if (item != null) ReportView(group, layer);
+                        if (item != null) ReportView(group, group.OnFirstPersonItem && group.Layer == null ? 12 : layer);
                     }
                     else if (item != null)
                     {

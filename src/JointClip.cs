@@ -245,8 +245,9 @@ public sealed class JointClip
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
 
-        // TryGetSingle fails on a value that is not a number, and !(rate > 0) also rejects NaN.
-        if (!root.TryGetProperty("rate", out var jsonRate) || !jsonRate.TryGetSingle(out float rate) || !(rate > 0))
+        // TryGetSingle throws on a value that is not a number, so the kind is checked first; !(rate > 0)
+        // also rejects NaN.
+        if (!root.TryGetProperty("rate", out var jsonRate) || jsonRate.ValueKind != JsonValueKind.Number || !jsonRate.TryGetSingle(out float rate) || !(rate > 0))
             throw new FormatException("the clip has no positive rate");
         if (!root.TryGetProperty("frames", out var jsonFrames) || jsonFrames.ValueKind != JsonValueKind.Array || jsonFrames.GetArrayLength() < 2)
             throw new FormatException("the clip has fewer than two frames");

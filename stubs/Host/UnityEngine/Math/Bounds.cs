@@ -16,24 +16,9 @@ namespace UnityEngine
             m_Extents = size * 0.5f;
         }
 
-        public Vector3 center
-        {
-            get => m_Center;
-            set => m_Center = value;
-        }
-
-        public Vector3 extents
-        {
-            get => m_Extents;
-            set => m_Extents = value;
-        }
-
-        public Vector3 size
-        {
-            get => m_Extents * 2f;
-            set => m_Extents = value * 0.5f;
-        }
-
+        public Vector3 center => m_Center;
+        public Vector3 extents => m_Extents;
+        public Vector3 size => m_Extents * 2f;
         public Vector3 min => m_Center - m_Extents;
         public Vector3 max => m_Center + m_Extents;
 
@@ -43,8 +28,6 @@ namespace UnityEngine
             m_Extents = (hi - lo) * 0.5f;
             m_Center = lo + m_Extents;
         }
-
-        public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
     }
 
     public struct Plane

@@ -1,10 +1,11 @@
 // Stand-in for the Unity engine's Matrix4x4 (not the engine): column-major 4x4 float matrix
 // with real TRS, inverse and point/vector transforms.
 using System;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    public struct Matrix4x4
     {
         public float m00, m10, m20, m30;
         public float m01, m11, m21, m31;
@@ -25,37 +26,11 @@ namespace UnityEngine
             set => this[row + col * 4] = value;
         }
 
+        // The fields are laid out column by column, as Unity's index (row + column * 4) counts.
         public float this[int i]
         {
-            get => i switch
-            {
-                0 => m00, 1 => m10, 2 => m20, 3 => m30,
-                4 => m01, 5 => m11, 6 => m21, 7 => m31,
-                8 => m02, 9 => m12, 10 => m22, 11 => m32,
-                12 => m03, 13 => m13, 14 => m23, _ => m33,
-            };
-            set
-            {
-                switch (i)
-                {
-                    case 0: m00 = value; break;
-                    case 1: m10 = value; break;
-                    case 2: m20 = value; break;
-                    case 3: m30 = value; break;
-                    case 4: m01 = value; break;
-                    case 5: m11 = value; break;
-                    case 6: m21 = value; break;
-                    case 7: m31 = value; break;
-                    case 8: m02 = value; break;
-                    case 9: m12 = value; break;
-                    case 10: m22 = value; break;
-                    case 11: m32 = value; break;
-                    case 12: m03 = value; break;
-                    case 13: m13 = value; break;
-                    case 14: m23 = value; break;
-                    default: m33 = value; break;
-                }
-            }
+            get => Unsafe.Add(ref m00, i);
+            set => Unsafe.Add(ref m00, i) = value;
         }
 
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
@@ -139,19 +114,5 @@ namespace UnityEngine
                     r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
             return r;
         }
-
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
-
-        public bool Equals(Matrix4x4 o)
-        {
-            for (int i = 0; i < 16; i++)
-                if (this[i] != o[i])
-                    return false;
-            return true;
-        }
-
-        public override bool Equals(object o) => o is Matrix4x4 m && Equals(m);
-        public override int GetHashCode() => HashCode.Combine(GetColumn(0), GetColumn(1), GetColumn(2), GetColumn(3));
     }
 }
