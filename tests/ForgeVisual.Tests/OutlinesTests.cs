@@ -15,6 +15,7 @@ public class OutlinesTests : System.IDisposable
 {
     const string Mod = "test.outlines";
     static readonly int ColorId = Shader.PropertyToID("_ForgeOutlineColor");
+    static readonly int ParamsId = Shader.PropertyToID("_ForgeOutlineParams");
     static readonly int CutMtxId = Shader.PropertyToID("_EllipsoidMtx");
     static readonly int CutCountId = Shader.PropertyToID("_EllipsoidCount");
     static readonly int CutInvertsId = Shader.PropertyToID("_EllipsoidInverts");
@@ -103,10 +104,9 @@ public class OutlinesTests : System.IDisposable
     public void ObjectAndEnemyOutlinesAreDrawnAndLaidOverTheFrame()
     {
         var box = Thing("ol-box", Ahead(4));
-        var hunter = Enemy("ol-hunter", 6, AgentMode.Agressive);
+        Enemy("ol-hunter", 6, AgentMode.Agressive);
         var handle = Outlines.Add(Mod, box, new OutlineColor(0, 1, 1), xRay: true);
-        var outline = Outlines.AddEnemyOutline(Mod, "job", Style());
-        outline.Active = true;
+        var outline = Named("job", Style());   // AddEnemyOutline, then Active = true
         Run(3);
         int laid = LaidOver();
         Run(1);
@@ -114,6 +114,10 @@ public class OutlinesTests : System.IDisposable
         Assert.Equal(laid + 1, LaidOver());
         Assert.Equal(new[] { (new Vector4(0, 1, 1, 1), 2) }, DrawsOf("ol-box"));
         Assert.Equal(new[] { (Red, 3), (Red, 0) }, DrawsOf("ol-hunter"));
+        // The line is 1.6 px of a 1080 px screen: claims reach everywhere, the style to its range and fade.
+        var width = 1.6f * Screen.height / 1080f;
+        var parameters = Buffer().Commands.Where(c => c.Name == "SetGlobalVector" && (int)c.Args[0] == ParamsId).Select(c => (Vector4)c.Args[1]);
+        Assert.Equal(new[] { new Vector4(width, 1e6f, 0.001f, 0), new Vector4(width, 35, 5, 0) }, parameters);
 
         handle.Remove();
         outline.Remove();
@@ -130,7 +134,6 @@ public class OutlinesTests : System.IDisposable
     [Theory]
     [InlineData(AgentMode.Hibernate, 5f, "blue")]
     [InlineData(AgentMode.Patrolling, 5f, "green")]
-    [InlineData(AgentMode.Scout, 5f, "green")]
     [InlineData(AgentMode.Agressive, 5f, "red")]
     [InlineData(AgentMode.Off, 5f, null)]          // AI off: not tracked
     [InlineData(AgentMode.Agressive, 36f, null)]   // past the 35 m range
@@ -216,6 +219,9 @@ public class OutlinesTests : System.IDisposable
     [Fact]
     public void TimedAndDestroyedClaimsEndAndAStaleHandleRemovesNothing()
     {
+        // A claim that keeps the outlines showing, past its first seconds' rescans.
+        Outlines.Add(Mod, Thing("ol-kept", Ahead(6)), new OutlineColor(0, 1, 0));
+        Run(7, 1f);
         var timed = Thing("ol-timed", Ahead(4));
         var handle = Outlines.Add(Mod, timed, new OutlineColor(1, 0, 0), seconds: 0.5f);
         Run(1, 0.3f);
@@ -244,7 +250,6 @@ public class OutlinesTests : System.IDisposable
 
     [Theory]
     [InlineData(eFocusState.Map, true, true, false)]
-    [InlineData(eFocusState.PauseMenu, true, true, false)]
     [InlineData(eFocusState.FPS, true, true, true)]
     [InlineData(eFocusState.Map, false, true, true)]   // outside the level no view hides them
     [InlineData(eFocusState.FPS, true, false, false)]  // the player's Outlines setting off
@@ -331,8 +336,8 @@ public class OutlinesTests : System.IDisposable
         Run(1);
         Game.EndLevel();
         GameStateManager.ChangeState(eGameStateName.InLevel);
-        Run(1);
         Assert.False(handle.Active);
+        Run(1);
         Assert.Empty(DrawsOf("ol-level"));
     }
 

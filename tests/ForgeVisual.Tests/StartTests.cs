@@ -1,4 +1,4 @@
-using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace ForgeVisual.Tests;
@@ -13,5 +13,18 @@ public class StartTests
         for (int i = 0; i < 30; i++) game.Frame();
         Assert.True(Scene.HasEye);
         Assert.DoesNotContain(Started.Errors(), line => line.Contains("failed"));
+    }
+
+    [Fact]
+    public void LevelEndClearsWhatWasShown()
+    {
+        var game = Started.Game;
+        var sprite = SpritePool.Emit(SpriteSpawn.Of(SpriteSheet.SoftDot, SpriteFace.Camera, Vector3.one, 5f, 0.2f, 0.2f, Color.white, Color.white));
+        var beam = Beams.Create(Color.white, null);
+        beam.Show(Vector3.zero, Vector3.one);
+        game.EndLevel();
+        Assert.False(sprite.Alive || beam.Alive);
+        GameStateManager.ChangeState(eGameStateName.InLevel);
+        game.Frame();
     }
 }
