@@ -48,7 +48,16 @@ public sealed class Game
             }
             var plugin = (BasePlugin)Activator.CreateInstance(type, nonPublic: true)!;
             Console.WriteLine($"[Info   :BepInEx] Loading [{info.Name} {info.Version}]");
-            plugin.Load();
+            try
+            {
+                plugin.Load();
+            }
+            catch (Exception error)
+            {
+                // As the loader does: a plug-in whose Load throws is reported and left out.
+                Console.WriteLine($"[Error  :BepInEx] Error loading [{info.Name}]: {error}");
+                return;
+            }
             game.Plugins.Add(plugin);
             loaded.Add(guid);
         }
