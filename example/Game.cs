@@ -72,7 +72,6 @@ public sealed class Game
     private void MakePlayer()
     {
         var agent = new GameObject("LocalPlayer").AddComponent<LocalPlayerAgent>();
-        agent.transform.position = new Vector3(0f, 0f, 0f);
         agent.Owner = new SNet_Player { Lookup = 1 };
         agent.IsLocallyOwned = true;
         agent.Inventory = agent.gameObject.AddComponent<PlayerInventoryBase>();
@@ -83,8 +82,8 @@ public sealed class Game
         agent.FPSCamera = eye.AddComponent<FPSCamera>();
         Camera = eye.AddComponent<Camera>();
         _hud = eye.AddComponent<UI_Apply>();
-        eye.AddComponent<ClusteredRendering>().m_camera = Camera;
-        ClusteredRendering.Current = eye.GetComponent<ClusteredRendering>();
+        ClusteredRendering.Current = eye.AddComponent<ClusteredRendering>();
+        ClusteredRendering.Current.m_camera = Camera;
         var holder = new GameObject("FPItemHolder");
         holder.transform.SetParent(eye.transform, false);
         agent.FPItemHolder = holder.AddComponent<FirstPersonItemHolder>();
