@@ -1,5 +1,6 @@
 // The start: what the mod loader (BepInEx) and the game do for ForgeVisual, and no more. It loads
-// the plug-ins in dependency order, makes the local player, enters a level and runs its frames.
+// the plug-ins in dependency order, makes the local player, enters a level with its effects and
+// runs its frames.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -7,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
+using FX_EffectSystem;
 using Player;
 using UnityEngine;
 
@@ -17,6 +19,8 @@ public sealed class Game
     public readonly List<BasePlugin> Plugins = new();
     public PlayerAgent Player { get; private set; }
     public Camera Camera { get; private set; }
+    public Humanoid ThirdPersonBody { get; private set; }
+    public Humanoid FirstPersonBody { get; private set; }
     private UI_Apply _hud;
     private readonly RenderTexture _frame = new(1920, 1080, 24);
 
@@ -64,11 +68,50 @@ public sealed class Game
         foreach (var guid in found.Keys) Load(guid, new HashSet<string>());
         game.MakePlayer();
         GameStateManager.ChangeState(eGameStateName.InLevel);
+        LoadEffects();
         return game;
     }
 
+    // The level's effects, as the game loads them, each a blank placeholder prefab: a preloaded pool
+    // for each pooled effect (under the prefab's own name), the tracer's and tripmines' assets, the
+    // muzzle flashes with their sprite flash, and the effects loaded by resource name.
+    static readonly string[] Pooled = { "FX_BulletImpact_Concrete", "FX_BulletImpact_Metal", "FX_BulletImpact_SheetMetal",
+        "FX_BulletImpact_Glass", "FX_BulletImpact_Wood", "FX_BulletImpact_Plastic", "FX_BulletImpact_Mud", "FX_BulletImpact_Gravel",
+        "FX_3D Blood Impact", "FXC_MeshBloodBomb", "FX_TorchCutting", "FX_ElevatorSparks", "FX_LockMelter", "FX_InfectionSpit" };
+    static readonly string[] Assets = { "FX_Tracer", "FX_Tripmine", "FX_TripmineGlue" };
+    static readonly string[] Flashes = { "AssaultRifle", "Pistol", "Shotgun", "SubMachine", "Sentrygun" };
+    static readonly string[] Loaded = { "fxc_flyerdeath", "fxc_flyerbigdeath", "fx_flyer_teleport", "fx_flyer_big_teleport",
+        "fxc_fleshbulb_pop", "fxc_fleshbulb_pop_boss" };
+
+    private static void LoadEffects()
+    {
+        static GameObject Prefab(string name)
+        {
+            var prefab = new GameObject(name);
+            prefab.SetActive(false);
+            return prefab;
+        }
+        foreach (var name in Pooled)
+        {
+            var pool = new GameObject("FX_Pool." + name).AddComponent<FX_Pool>();
+            pool.m_prefab = Prefab(name);
+            FX_Manager.PreloadedPools[name] = pool;
+        }
+        foreach (var name in Assets)
+            AssetShardManager.Loaded[$"Assets/AssetPrefabs/FX_Effects/{name}.prefab"] = Prefab(name);
+        foreach (var gun in Flashes)
+        {
+            var flash = Prefab(gun + "_MuzzleFlash_3RD");
+            flash.AddComponent<EX_SpriteMuzzleFlash>();
+            AssetShardManager.Loaded[$"Assets/AssetPrefabs/Effects/Weapon/MuzzleFlash/{flash.name}.prefab"] = flash;
+        }
+        foreach (var name in Loaded) Resources.Register(name, Prefab(name));
+    }
+
     // The game's part: the local player with its first-person camera (the world camera, with the
-    // HUD's image effect), its first-person body and inventory.
+    // HUD's image effect), its inventory and its two bodies: the first-person one under the item
+    // holder, head at the eye, with hand IKs from the shoulders; the third-person one with its sync
+    // model's arm and head parts, the item align in the right hand and a LimbIK on the left arm.
     private void MakePlayer()
     {
         var agent = new GameObject("LocalPlayer").AddComponent<LocalPlayerAgent>();
@@ -88,7 +131,19 @@ public sealed class Game
         holder.transform.SetParent(eye.transform, false);
         agent.FPItemHolder = holder.AddComponent<FirstPersonItemHolder>();
         agent.FPItemHolder.m_ItemLayerCamera = Camera;
-        agent.FPItemHolder.FPSArms = holder.AddComponent<PlayerFPSBody>();
+        var fps = agent.FPItemHolder.FPSArms = holder.AddComponent<PlayerFPSBody>();
+        var first = FirstPersonBody = new Humanoid("FirstPersonBody", holder.transform);
+        first.Root.transform.localPosition = -Humanoid.Rest(19);
+        (fps.m_modelRoot, fps.m_anim, fps.m_leftHandIK, fps.m_rightHandIK) = (first.Root, first.Animator, first.Limb(11), first.Limb(15));
+        (fps.m_gfxTorso, fps.m_gfxHead, fps.m_gfxArms) = (new[] { first.Torso.gameObject }, new[] { first.Head.gameObject }, new[] { first.Arms.gameObject });
+        first.Arms.gameObject.layer = 11;
+        var third = ThirdPersonBody = new Humanoid("ThirdPersonBody", agent.transform);
+        agent.AnimatorBody = third.Animator;
+        var sync = agent.PlayerSyncModel = third.Root.AddComponent<PlayerSyncModelData>();
+        (sync.m_gfxArms, sync.m_gfxHead) = (new[] { third.Arms.gameObject }, new[] { third.Head.gameObject });
+        sync.ItemAlign = new GameObject("ItemAlign").transform;
+        sync.ItemAlign.SetParent(third[17], false);
+        third.Limb(11);
         var ambient = new GameObject("AmbientLight");
         ambient.transform.SetParent(agent.transform, false);
         agent.m_ambientLight = ambient.AddComponent<EffectLight>();

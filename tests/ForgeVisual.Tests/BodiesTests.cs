@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Enemies;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using Example;
 using Player;
 using RootMotion.FinalIK;
 using UnityEngine;
@@ -11,120 +11,17 @@ using O = UnityEngine.Object;
 
 namespace ForgeVisual.Tests;
 
-// A humanoid body as the game imports one: bones named after the clip rig's joints at its rest points
-// (game axes) under an Animator whose Avatar maps the human bones; skinned meshes ("Torso" over every
-// bone, "Arms", "Head"), one vertex a bone, bind poses at rest.
-internal sealed class TestBody
-{
-    public readonly GameObject Root;
-    public readonly Animator Animator;
-    public readonly Transform[] Bones = new Transform[ClipRig.Count];
-    public readonly SkinnedMeshRenderer Torso, Arms, Head;
-
-    static readonly string[] Human = ("Hips LeftUpperLeg LeftLowerLeg LeftFoot RightUpperLeg RightLowerLeg RightFoot Spine Chest UpperChest "
-        + "LeftShoulder LeftUpperArm LeftLowerArm LeftHand RightShoulder RightUpperArm RightLowerArm RightHand Neck Head").Split(' ');
-
-    public static Vector3 Rest(int joint) { var p = ClipRig.RestPoint(joint); return new Vector3(p.X, p.Y, p.Z); }
-
-    // tweak moves bones before the bind poses are taken.
-    public TestBody(string name, Transform parent, Action<Transform[]> tweak = null)
-    {
-        Root = new GameObject(name);
-        Root.transform.SetParent(parent, false);
-        Animator = Root.AddComponent<Animator>();
-        Animator.avatar = new Avatar { name = name + ".avatar" };
-        for (int j = 0; j < ClipRig.BodyCount; j++)
-        {
-            int up = ClipRig.Parent[j];
-            var bone = Bones[j] = new GameObject(ClipRig.Names[j]).transform;
-            bone.SetParent(up < 0 ? Root.transform : Bones[up], false);
-            bone.localPosition = Rest(j) - (up < 0 ? Vector3.zero : Rest(up));
-            Animator.avatar.human[Enum.Parse<HumanBodyBones>(Human[j])] = ClipRig.Names[j];
-        }
-        tweak?.Invoke(Bones);
-        Torso = Skin(Root.transform, "Torso", Bones.Take(20).ToArray());
-        Arms = Skin(Root.transform, "Arms", Bones.Skip(10).Take(8).ToArray());
-        Head = Skin(Root.transform, "Head", new[] { Bones[18], Bones[19] });
-    }
-
-    public Transform this[int joint] => Bones[joint];
-
-    public static SkinnedMeshRenderer Skin(Transform under, string name, Transform[] bones)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(under, false);
-        var skin = go.AddComponent<SkinnedMeshRenderer>();
-        var mesh = new Mesh { name = name + ".mesh" };
-        mesh.vertices = bones.Select(b => go.transform.InverseTransformPoint(b.position)).ToArray();
-        mesh.boneWeights = bones.Select((_, i) => new BoneWeight { boneIndex0 = i, weight0 = 1f }).ToArray();
-        mesh.triangles = Enumerable.Range(0, bones.Length / 3 * 3).ToArray();
-        mesh.bindposes = bones.Select(b => b.worldToLocalMatrix * go.transform.localToWorldMatrix).ToArray();
-        skin.sharedMesh = mesh;
-        skin.bones = bones;
-        return skin;
-    }
-
-    public static LimbIK Limb(GameObject on, Transform upper, Transform lower, Transform hand)
-    {
-        var ik = on.AddComponent<LimbIK>();
-        ik.solver = new IKSolverLimb();
-        (ik.solver.bone1.transform, ik.solver.bone2.transform, ik.solver.bone3.transform) = (upper, lower, hand);
-        return ik;
-    }
-}
-
-// The local player given its bodies for one test: the third-person one (AnimatorBody, PlayerSyncModel
-// with arm and head parts, a LimbIK on the left arm) and the first-person one (FPItemHolder.FPSArms:
-// gfx arrays, humanoid animator, hand LimbIKs). Dispose puts the player's fields back.
-internal sealed class PlayerBody : IDisposable
-{
-    public readonly PlayerAgent Agent = Started.Game.Player;
-    public readonly TestBody Third, First;
-    public readonly LimbIK LeftArmIk;
-    public readonly PlayerSyncModelData Sync;
-    readonly Animator _animator;
-    readonly PlayerSyncModelData _sync;
-    readonly (Il2CppReferenceArray<GameObject>, Il2CppReferenceArray<GameObject>, Il2CppReferenceArray<GameObject>, Il2CppReferenceArray<GameObject>, GameObject, Animator, LimbIK, LimbIK) _fps;
-
-    public PlayerBody()
-    {
-        var fps = Agent.FPItemHolder.FPSArms;
-        (_animator, _sync) = (Agent.AnimatorBody, Agent.PlayerSyncModel);
-        _fps = (fps.m_gfxTorso, fps.m_gfxLegs, fps.m_gfxHead, fps.m_gfxArms, fps.m_modelRoot, fps.m_anim, fps.m_leftHandIK, fps.m_rightHandIK);
-        Third = new TestBody("ThirdPersonBody", Agent.transform);
-        Agent.AnimatorBody = Third.Animator;
-        Sync = Agent.PlayerSyncModel = Third.Root.AddComponent<PlayerSyncModelData>();
-        Sync.m_gfxArms = new[] { Third.Arms.gameObject };
-        Sync.m_gfxHead = new[] { Third.Head.gameObject };
-        LeftArmIk = TestBody.Limb(Third.Root, Third[11], Third[12], Third[13]);
-
-        First = new TestBody("FirstPersonBody", fps.transform);
-        fps.m_modelRoot = First.Root;
-        fps.m_anim = First.Animator;
-        fps.m_gfxTorso = new[] { First.Torso.gameObject };
-        fps.m_gfxHead = new[] { First.Head.gameObject };
-        fps.m_gfxArms = new[] { First.Arms.gameObject };
-        fps.m_gfxLegs = null;
-        fps.m_leftHandIK = TestBody.Limb(First.Root, First[11], First[12], First[13]);
-        fps.m_rightHandIK = TestBody.Limb(First.Root, First[15], First[16], First[17]);
-        First.Arms.gameObject.layer = 11;
-    }
-
-    public void Dispose()
-    {
-        var fps = Agent.FPItemHolder.FPSArms;
-        (Agent.AnimatorBody, Agent.PlayerSyncModel) = (_animator, _sync);
-        (fps.m_gfxTorso, fps.m_gfxLegs, fps.m_gfxHead, fps.m_gfxArms, fps.m_modelRoot, fps.m_anim, fps.m_leftHandIK, fps.m_rightHandIK) = _fps;
-        O.Destroy(Third.Root);
-        O.Destroy(First.Root);
-    }
-}
-
 // Joint clips on bodies (job 29): the test is the caller mod and drives the local player's body,
 // an enemy's, an animator's and a transform tree's.
 public class BodiesTests
 {
     static Example.Game Game => Started.Game;
+
+    // The local player's bodies, as the example makes them.
+    internal static PlayerAgent Agent => Game.Player;
+    internal static Humanoid Third => Game.ThirdPersonBody;
+    internal static Humanoid First => Game.FirstPersonBody;
+    internal static LimbIK LeftArmIk => Third.Root.GetComponent<LimbIK>();
 
     // A clip in the caller's JSON (clip axes): joint j in frame f turned by turn(f, j) off its rest
     // turn, the hip at hip(f), standing by default.
@@ -149,7 +46,7 @@ public class BodiesTests
 
     internal static void Same(Quaternion expected, Quaternion actual) => Assert.InRange(Quaternion.Angle(expected, actual), 0f, 0.5f);
 
-    internal static void Near(Vector3 expected, Vector3 actual) => Assert.InRange((expected - actual).magnitude, 0f, 1e-3f);
+    internal static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"{expected} != {actual}");
 
     // The game's turn for a clip turn: mirrored across the body's YZ plane.
     internal static Quaternion Game_(N.Quaternion clip) => new(clip.X, -clip.Y, -clip.Z, clip.W);
@@ -160,29 +57,28 @@ public class BodiesTests
     [Fact]
     public void AParsedClipPlaysOnThePlayersBodyAndStopPutsItBack()
     {
-        using var body = new PlayerBody();
         var clip = JointClip.Parse(ClipJson(0.5f, 2, (_, j) => j == 0 ? Yaw(90) : N.Quaternion.Identity, _ => Standing + N.Vector3.UnitY * 0.1f), "Caller.Turn");
         Assert.Same(clip, JointClip.Find("Caller.Turn"));
-        var joints = Models.BindJoints(body.Agent);
+        var joints = Models.BindJoints(Agent);
         Assert.Equal(20, joints.Matched);
-        var hip = body.Third[0];
-        var (restHip, restHead) = (hip.position, body.Third[19].rotation);
+        var hip = Third[0];
+        var (restHip, restHead) = (hip.position, Third[19].rotation);
 
         var track = joints.Play(clip, new JointPlayback(0f, loop: true));
         Game.Frame();
         Assert.True(track.Playing && joints.Playing);
         var turn = Game_(Yaw(90));
         Same(turn, hip.rotation);
-        Same(turn, body.Third[19].rotation);
+        Same(turn, Third[19].rotation);
         Near(restHip + new Vector3(0, 0.1f, 0), hip.position);
-        Assert.False(body.LeftArmIk.enabled || body.Agent.SyncIK.enabled);
+        Assert.False(LeftArmIk.enabled || Agent.SyncIK.enabled);
 
         track.Stop();
         Assert.False(track.Playing || joints.Playing);
         Same(Quaternion.identity, hip.rotation);
-        Same(restHead, body.Third[19].rotation);
+        Same(restHead, Third[19].rotation);
         Near(restHip, hip.position);
-        Assert.True(body.LeftArmIk.enabled && body.Agent.SyncIK.enabled);
+        Assert.True(LeftArmIk.enabled && Agent.SyncIK.enabled);
     }
 
     static string Good => ClipJson(0.5f, 2, (_, _) => N.Quaternion.Identity);
@@ -248,7 +144,7 @@ public class BodiesTests
     [Fact]
     public void AClipThatDoesNotLoopPlaysFromItsStartAndEndsAfterItsDuration()
     {
-        var body = new TestBody("EndingBody", null);
+        var body = new Humanoid("EndingBody", null);
         var joints = Models.BindJoints(body.Animator, "Caller.Ending", out _);
         var clip = Turning(0, f => 90 * f, rate: 1f);
         for (int i = 0; i < 4; i++) Game.Frame(0.5f);
@@ -273,7 +169,7 @@ public class BodiesTests
     [InlineData(1f, 0f, 0.5f, 45f)]
     public void WeightAndFadesBlendTheTrack(float weight, float fadeIn, float fadeOut, float degrees)
     {
-        var body = new TestBody("BlendBody", null);
+        var body = new Humanoid("BlendBody", null);
         var joints = Models.BindJoints(body.Animator, "Caller.Blend", out _);
         var track = joints.Play(Turning(0, _ => 90), new JointPlayback(0f, true, null, weight, fadeIn));
         if (fadeOut > 0) track.Stop(fadeOut);
@@ -291,7 +187,7 @@ public class BodiesTests
     [Fact]
     public void FourTracksLayerInStartOrderAndCrossFadeMakesRoom()
     {
-        var body = new TestBody("LayerBody", null);
+        var body = new Humanoid("LayerBody", null);
         var joints = Models.BindJoints(body.Animator, "Caller.Layers", out _);
         var full = joints.Play(Turning(0, _ => 90), new JointPlayback(0f, true));
         var hipOnly = new JointMask().AddJoints(new[] { 0 }, 1f);
@@ -327,7 +223,7 @@ public class BodiesTests
         JointMask.UpperBody.Add(BodyPart.LeftHand, 0.2f).Resolve(weights, (_, _, _) => false);
         Assert.Equal(new[] { 0f, 0f, 0.5f, 0.8f, 1f, 1f, 1f, 1f }, new[] { 0, 3, 7, 8, 9, 13, 19, 25 }.Select(j => weights[j]));
 
-        var body = new TestBody("MaskBody", null);
+        var body = new Humanoid("MaskBody", null);
         var joints = Models.BindJoints(body.Animator, "Caller.Masks", out _);
         var clip = JointClip.Parse(ClipJson(0.5f, 2, (_, j) => j == 7 || j == 11 ? Yaw(60) : N.Quaternion.Identity));
         var turns = new N.Quaternion[ClipRig.Count];
@@ -355,21 +251,20 @@ public class BodiesTests
     [Fact]
     public void TheGamesIkIsPausedOverTheCoveredJointsOnly()
     {
-        using var body = new PlayerBody();
-        var sync = body.Agent.SyncIK;
-        var joints = Models.BindJoints(body.Agent);
+        var sync = Agent.SyncIK;
+        var joints = Models.BindJoints(Agent);
         var clip = Turning(0, _ => 0);
         var right = joints.Play(clip, new JointPlayback(0f, true, new JointMask().Add(BodyPart.RightArm)));
-        Assert.True(body.LeftArmIk.enabled && sync.enabled);
+        Assert.True(LeftArmIk.enabled && sync.enabled);
         Assert.Equal((1f, 0f, 1f), (sync.m_leftArmWeightTarget, sync.m_rightArmSolver.IKPositionWeight, sync.m_aimWeightTarget));
         var left = joints.Play(clip, new JointPlayback(0f, true, new JointMask().Add(BodyPart.LeftArm).Add(BodyPart.HeadNeck)));
-        Assert.False(body.LeftArmIk.enabled);
+        Assert.False(LeftArmIk.enabled);
         Assert.True(sync.enabled);
         Assert.Equal((0f, 0f, 0f, 0f), (sync.m_leftArmWeightTarget, sync.m_rightArmSolver.IKPositionWeight, sync.m_aimWeightTarget, sync.m_lookWeightTarget));
         right.Stop();
         Assert.Equal((0f, 1f), (sync.m_leftArmWeightTarget, sync.m_rightArmSolver.IKPositionWeight));
         left.Stop();
-        Assert.True(body.LeftArmIk.enabled);
+        Assert.True(LeftArmIk.enabled);
         Assert.Equal((1f, 1f, 1f, 1f), (sync.m_leftArmWeightTarget, sync.m_rightArmSolver.IKPositionWeight, sync.m_aimWeightTarget, sync.m_lookWeightTarget));
     }
 
@@ -384,7 +279,7 @@ public class BodiesTests
     public void ABodyTheRigDoesNotFitIsRefused(string shape, string refusal)
     {
         void Flip(Transform t) => t.localPosition = new Vector3(-t.localPosition.x, t.localPosition.y, -t.localPosition.z);
-        var body = new TestBody("Refused." + shape, null, tweak: bones =>
+        var body = new Humanoid("Refused." + shape, null, tweak: bones =>
         {
             if (shape == "hanging-spine") bones[7].localPosition = new Vector3(0, -0.11f, 0);
             if (shape == "swapped-legs") { Flip(bones[1]); Flip(bones[4]); }
@@ -410,7 +305,7 @@ public class BodiesTests
     [Fact]
     public void ATransformTreeBindsThroughItsRigMap()
     {
-        var body = new TestBody("Mapped", null);
+        var body = new Humanoid("Mapped", null);
         var map = new RigMap();
         for (int j = 0; j < 20; j++)
         {
@@ -430,7 +325,7 @@ public class BodiesTests
         O.Destroy(body.Root);
     }
 
-    static string Path(TestBody body, int joint)
+    static string Path(Humanoid body, int joint)
     {
         var path = body[joint].name;
         for (var t = body[joint].parent; t != body.Root.transform; t = t.parent) path = t.name + "/" + path;
@@ -443,7 +338,7 @@ public class BodiesTests
     {
         var enemy = new GameObject("Caller.Enemy").AddComponent<EnemyAgent>();
         enemy.GlobalID = 41;
-        var body = new TestBody("EnemyBody", enemy.transform);
+        var body = new Humanoid("EnemyBody", enemy.transform);
         enemy.Anim = body.Animator;
         var was = ForgeCore.Recording.Watched;
         ForgeCore.Recording.Watched = true;
@@ -475,7 +370,7 @@ public class BodiesTests
     static AnimationClip GameClip(string name, bool human)
     {
         var clip = new AnimationClip { name = name, humanMotion = human };
-        var hip = TestBody.Rest(0);
+        var hip = Humanoid.Rest(0);
         clip.AddKeys("hip", new[] { 0f, 1f }, new[] { Quaternion.identity, Quaternion.Euler(0, 90, 0) }, new[] { hip, hip + new Vector3(0, 0.1f, 0) });
         return clip;
     }
@@ -486,7 +381,7 @@ public class BodiesTests
     [Fact]
     public void AGameClipIsCapturedFromTheBodysController()
     {
-        var body = new TestBody("CaptureBody", null);
+        var body = new Humanoid("CaptureBody", null);
         var animator = body.Animator;
         animator.runtimeAnimatorController = new RuntimeAnimatorController { name = "Caller.Controller", animationClips = new[] { GameClip("Caller.Wave", true), GameClip("Caller.Stiff", false) } };
         var joints = Models.BindJoints(animator, "Caller.Capture", out _);

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Player;
+using Example;
 using UnityEngine;
 using Xunit;
 using static ForgeVisual.Tests.BodiesTests;
@@ -21,13 +22,12 @@ public class BodiesWornTests
     [Fact]
     public void FirstPersonArmsShowAClipUnderTheCamera()
     {
-        using var body = new PlayerBody();
-        var eye = body.Agent.FPSCamera.transform;
+        var eye = Agent.FPSCamera.transform;
         var held = new GameObject("Caller.Held").AddComponent<MeshRenderer>();
-        held.transform.SetParent(body.Agent.FPItemHolder.transform, false);
-        var camera = body.Agent.FPItemHolder.m_ItemLayerCamera;
+        held.transform.SetParent(Agent.FPItemHolder.transform, false);
+        var camera = Agent.FPItemHolder.m_ItemLayerCamera;
         var fov = camera.fieldOfView;
-        var arms = Models.BindFirstPersonArms(body.Agent);
+        var arms = Models.BindFirstPersonArms(Agent);
         var copy = arms.Player.Root;
         try
         {
@@ -63,12 +63,19 @@ public class BodiesWornTests
     [Fact]
     public void FirstPersonArmsNeedTheThirdPersonArmMeshes()
     {
-        using var body = new PlayerBody();
-        body.Sync.m_gfxArms = new[] { body.Third[0].gameObject };
-        Assert.False(Models.FirstPersonArmsReady(body.Agent));
-        Assert.Null(Models.BindFirstPersonArms(body.Agent));
-        body.Agent.PlayerSyncModel = null;
-        Assert.Null(Models.BindFirstPersonArms(body.Agent));
+        var sync = Agent.PlayerSyncModel;
+        try
+        {
+            sync.m_gfxArms = new[] { Third[0].gameObject };
+            Assert.False(Models.FirstPersonArmsReady(Agent));
+            Assert.Null(Models.BindFirstPersonArms(Agent));
+            Agent.PlayerSyncModel = null;
+            Assert.Null(Models.BindFirstPersonArms(Agent));
+        }
+        finally
+        {
+            (Agent.PlayerSyncModel, sync.m_gfxArms) = (sync, new[] { Third.Arms.gameObject });
+        }
     }
 
     // The caller's look in its own pack: a skinned figure whose mesh has a triangle on the left arm,
@@ -79,7 +86,7 @@ public class BodiesWornTests
         var pack = Bundles.RegisterBytes("Test.Bodies", "BodiesPack", "bodies", System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
             new { assets = new[] { new { name = "assets/Vest.prefab", type = "GameObject", @object = new { name = "Vest" } } } }));
         Assert.True(pack.TryModel("Vest", out var look));
-        var figure = new TestBody("VestFigure", look.Prefab.transform);
+        var figure = new Humanoid("VestFigure", look.Prefab.transform);
         figure.Torso.sharedMesh.triangles = new[] { 11, 12, 13, 0, 11, 15, 0, 1, 2 };
         figure.Torso.sharedMaterial = new Material(new Shader("Caller/Vest", "_Glow"));
         return look;
@@ -101,33 +108,32 @@ public class BodiesWornTests
     [Fact]
     public void AWornLookRidesTheFirstPersonBody()
     {
-        using var body = new PlayerBody();
-        var wear = Models.WearFirstPerson(body.Agent, Vest.Value, new FirstPersonWearOptions { Bones = VestBones, FollowParent = new[] { "leftHand" } });
+        var wear = Models.WearFirstPerson(Agent, Vest.Value, new FirstPersonWearOptions { Bones = VestBones, FollowParent = new[] { "leftHand" } });
         var root = Assert.Single(Worn());
         var skin = root.GetComponentInChildren<SkinnedMeshRenderer>(true);
         Assert.Equal(new[] { 11, 12, 13, 0, 11, 15 }, (int[])skin.sharedMesh.triangles);
         Assert.Equal(9, Vest.Value.Prefab.GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMesh.triangles.Length);
-        Assert.Equal((2, body.First.Root.transform, 11, false), (wear.Hidden, root.transform.parent, root.layer, root.activeSelf));
-        var upper = body.First[11].Find("leftUpperArm");
+        Assert.Equal((2, First.Root.transform, 11, false), (wear.Hidden, root.transform.parent, root.layer, root.activeSelf));
+        var upper = First[11].Find("leftUpperArm");
         Near(Vector3.zero, upper.localPosition);
         Same(Quaternion.identity, upper.localRotation);
-        Assert.Null(body.First[7].Find("spine0"));
+        Assert.Null(First[7].Find("spine0"));
 
         wear.Activate();
         wear.Follow();
-        Assert.True(root.activeSelf && body.First.Torso.forceRenderingOff && body.First.Head.forceRenderingOff);
-        Assert.False(body.First.Arms.forceRenderingOff);
-        body.First.Arms.gameObject.SetActive(false);
+        Assert.True(root.activeSelf && First.Torso.forceRenderingOff && First.Head.forceRenderingOff);
+        Assert.False(First.Arms.forceRenderingOff);
+        First.Arms.gameObject.SetActive(false);
         wear.Follow();
         Assert.False(root.activeSelf);
         wear.SetColor("_Glow", new Color(1f, 0f, 0f, 1f));
         Assert.Equal(new Color(1f, 0f, 0f, 1f), skin.sharedMaterial.GetColor(Shader.PropertyToID("_Glow")));
         Assert.Equal(default, Vest.Value.Prefab.GetComponentInChildren<SkinnedMeshRenderer>(true).sharedMaterial.GetColor(Shader.PropertyToID("_Glow")));
         wear.Deactivate();
-        Assert.False(body.First.Torso.forceRenderingOff || body.First.Head.forceRenderingOff);
+        Assert.False(First.Torso.forceRenderingOff || First.Head.forceRenderingOff);
         wear.Activate();
         wear.Destroy();
-        Assert.True(!wear.Alive && upper == null && !body.First.Torso.forceRenderingOff);
+        Assert.True(!wear.Alive && upper == null && !First.Torso.forceRenderingOff);
         Assert.Empty(Worn());
     }
 
@@ -140,7 +146,6 @@ public class BodiesWornTests
     [InlineData(3)]
     public void AWearThatCannotBeBuiltLeavesNothingBehind(int broken)
     {
-        using var body = new PlayerBody();
         var bones = broken switch
         {
             0 => Array.Empty<WearBone>(),
@@ -148,9 +153,9 @@ public class BodiesWornTests
             2 => VestBones.Skip(1).ToArray(),
             _ => VestBones.Select(b => new WearBone(b.Model, b.Body, b.Body == BodyBone.Hips)).ToArray(),
         };
-        Assert.Null(Models.WearFirstPerson(body.Agent, Vest.Value, new FirstPersonWearOptions { Bones = bones }));
+        Assert.Null(Models.WearFirstPerson(Agent, Vest.Value, new FirstPersonWearOptions { Bones = bones }));
         Assert.Empty(Worn());
-        Assert.Null(body.First[11].Find("leftUpperArm"));
+        Assert.Null(First[11].Find("leftUpperArm"));
     }
 
     static readonly PoseLink[] Links =
@@ -159,11 +164,11 @@ public class BodiesWornTests
         new("leftLowerArm", BodyBone.LeftLowerArm, toward: 4), new("leftHand", BodyBone.LeftHand, from: 3),
     };
 
-    static (TestBody Source, TestBody Puppet, PoseTarget Target) Pair(float forearm = 1f)
+    static (Humanoid Source, Humanoid Puppet, PoseTarget Target) Pair(float forearm = 1f)
     {
-        var puppet = new TestBody("Puppet", null, bones => bones[13].localPosition *= forearm);
+        var puppet = new Humanoid("Puppet", null, bones => bones[13].localPosition *= forearm);
         puppet.Root.transform.SetPositionAndRotation(new Vector3(5f, 0f, 0f), Quaternion.Euler(0f, 90f, 0f));
-        return (new TestBody("PoseSource", null), puppet, Models.ReadPoseTarget(puppet.Root.transform, puppet.Torso, Links, "Caller.Puppet"));
+        return (new Humanoid("PoseSource", null), puppet, Models.ReadPoseTarget(puppet.Root.transform, puppet.Torso, Links, "Caller.Puppet"));
     }
 
     // Job 32: a model read as a pose target follows a humanoid body every frame: each linked bone takes
@@ -229,30 +234,33 @@ public class BodiesWornTests
     [Fact]
     public void ABodyClipPosesThePlayersBodyFromTheCallersRig()
     {
-        using var body = new PlayerBody();
         var rigRoot = new GameObject("Caller.ClipRig");
-        var figure = new TestBody("ClipFigure", rigRoot.transform);
+        var figure = new Humanoid("ClipFigure", rigRoot.transform);
         var rig = Models.BodyClipRig(rigRoot.transform, figure.Root, "hip", "Caller.Rig");
         Assert.Equal((20, figure[11]), (rig.Bones.Count, rig.Bone("leftUpperArm")));
-        var hip = TestBody.Rest(0);
+        var hip = Humanoid.Rest(0);
         var clip = new AnimationClip { name = "Caller.Dance" };
         clip.AddKeys("hip", new[] { 0f, 1f }, new[] { Quaternion.identity, Quaternion.Euler(0f, 90f, 0f) }, new[] { hip, hip + new Vector3(0f, 0.2f, 0f) });
         clip.AddKeys("hip/spine0", new[] { 0f, 1f }, new[] { Quaternion.identity, Quaternion.Euler(20f, 0f, 0f) });
-        var (arms, head) = (body.Third.Arms, body.Third.Head);
+        var (arms, head) = (Third.Arms, Third.Head);
         arms.forceRenderingOff = head.forceRenderingOff = true;
 
-        var bound = Models.BindBodyClip(body.Agent, rig, null);
+        var bound = Models.BindBodyClip(Agent, rig, null);
         Assert.Equal(20, bound.Matched);
         Assert.True(bound.Pose(clip, 0.5f, new Vector3(2f, 0f, 3f), Quaternion.Euler(0f, 180f, 0f)) && bound.Posing);
-        Near(new Vector3(2f, 1.14f, 3f), body.Third[0].position);
-        Same(Quaternion.Euler(0f, 225f, 0f), body.Third[0].rotation);
-        Same(Quaternion.Euler(10f, 0f, 0f), body.Third[7].localRotation);
-        Assert.False(body.LeftArmIk.enabled || body.Agent.SyncIK.enabled);
+        Near(new Vector3(2f, 1.14f, 3f), Third[0].position);
+        Same(Quaternion.Euler(0f, 225f, 0f), Third[0].rotation);
+        Same(Quaternion.Euler(10f, 0f, 0f), Third[7].localRotation);
+        Assert.False(LeftArmIk.enabled || Agent.SyncIK.enabled);
         bound.FirstPerson(true);
         Assert.True(!arms.forceRenderingOff && head.forceRenderingOff);
         bound.Stop();
-        Assert.True(!bound.Posing && body.LeftArmIk.enabled && body.Agent.SyncIK.enabled && arms.forceRenderingOff);
+        Assert.True(!bound.Posing && LeftArmIk.enabled && Agent.SyncIK.enabled && arms.forceRenderingOff);
         Assert.Null(Models.BodyClipRig(rigRoot.transform, figure.Root, "tail", "Caller.NoTail"));
+        arms.forceRenderingOff = head.forceRenderingOff = false;
+        // the game's animator would pose the body again; here it goes back to rest
+        for (int j = 0; j < ClipRig.BodyCount; j++)
+            (Third[j].localPosition, Third[j].localRotation) = (Humanoid.Rest(j) - (j == 0 ? Vector3.zero : Humanoid.Rest(ClipRig.Parent[j])), Quaternion.identity);
         O.Destroy(rigRoot);
     }
 
@@ -262,30 +270,33 @@ public class BodiesWornTests
     [Fact]
     public void TheOwnBodyViewShowsTheBodyAndPutsItBack()
     {
-        using var body = new PlayerBody();
         var camera = new GameObject("Caller.BodyCamera").AddComponent<Camera>();
         camera.cullingMask = ~(1 << 9);
-        var (arms, torso, head, held) = (body.Third.Arms, body.Third.Torso, body.Third.Head, body.First.Torso);
-        var effect = TestBody.Skin(body.Third.Root.transform, "FX_Sparks", new[] { body.Third[0] });
+        var (arms, torso, head, held) = (Third.Arms, Third.Torso, Third.Head, First.Torso);
+        var effect = Humanoid.Skin(Third.Root.transform, "FX_Sparks", new[] { Third[0] });
+        var shadows = (torso.shadowCastingMode, arms.shadowCastingMode);
         arms.gameObject.layer = 9;
         arms.enabled = false;
         head.gameObject.SetActive(false);
-        body.Third.Root.transform.localScale = Vector3.one * 0.5f;
+        Third.Root.transform.localScale = Vector3.one * 0.5f;
         torso.shadowCastingMode = arms.shadowCastingMode = effect.shadowCastingMode = Shadows.Off;
 
-        using (Models.ShowOwnBody(body.Agent, new OwnBodyOptions { Camera = camera, Skip = new[] { "TORSO" } }))
+        using (Models.ShowOwnBody(Agent, new OwnBodyOptions { Camera = camera, Skip = new[] { "TORSO" } }))
         {
             Assert.True(arms.enabled && head.gameObject.activeSelf && held.forceRenderingOff);
             Assert.Equal((0, Shadows.On, Shadows.Off, Shadows.Off), (arms.gameObject.layer, arms.shadowCastingMode, torso.shadowCastingMode, effect.shadowCastingMode));
-            Assert.Equal(Vector3.one, body.Third.Root.transform.localScale);
+            Assert.Equal(Vector3.one, Third.Root.transform.localScale);
         }
         Assert.False(arms.enabled || head.gameObject.activeSelf || held.forceRenderingOff);
         Assert.Equal((9, Shadows.Off), (arms.gameObject.layer, arms.shadowCastingMode));
-        Assert.Equal(Vector3.one * 0.5f, body.Third.Root.transform.localScale);
+        Assert.Equal(Vector3.one * 0.5f, Third.Root.transform.localScale);
         var remote = new GameObject("Caller.Remote").AddComponent<PlayerAgent>();
         Assert.Throws<ArgumentException>(() => Models.ShowOwnBody(remote, null));
         O.Destroy(remote.gameObject);
         O.Destroy(camera.gameObject);
+        O.Destroy(effect.gameObject);
+        (arms.gameObject.layer, arms.enabled, Third.Root.transform.localScale, (torso.shadowCastingMode, arms.shadowCastingMode)) = (0, true, Vector3.one, shadows);
+        head.gameObject.SetActive(true);
     }
 
     // Job 34: a thrown body falls under gravity from its launch, spinning about a world axis, until it

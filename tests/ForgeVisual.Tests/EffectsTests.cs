@@ -87,25 +87,25 @@ public class EffectsTests
     }
 
     [Fact]
-    public void GameEffectsPlayFromTheGamesPoolsAssetsAndResources()
+    public void GameEffectsPlayFromTheLevelsPoolsAssetsAndResources()
     {
         var blood = Fx.Find("Game:FX_3D_Blood_Impact");
         Assert.Same(blood, Fx.Find("Game:FX_3D_Blood_Impact"));
         Assert.Null(Fx.Find("Game:FX_NotInTheGame"));
         var at = new Vector3(2f, 1f, 3f);
-        Assert.Equal(FxResult.Unavailable, Fx.Play(blood, at, Vector3.forward));
         // The level's preloaded pool, under the prefab's own name with its space.
-        var pool = new GameObject("pool").AddComponent<FX_Pool>();
-        pool.m_prefab = new GameObject("FX_3D Blood Impact");
-        FX_Manager.PreloadedPools["FX_3D Blood Impact"] = pool;
         Assert.Equal(FxResult.Played, Fx.Play(blood, at, Vector3.forward));
-        var played = Assert.Single(pool.GetComponentsInChildren<FX_EffectBase_Poolable>(true));
+        var played = Assert.Single(FX_Manager.PreloadedPools["FX_3D Blood Impact"].GetComponentsInChildren<FX_EffectBase_Poolable>(true));
         Assert.Equal(1, played.Plays);
         FxPacks.Near(at, played.transform.position);
-        // No preloaded pool: one made from the effect's asset; a resource effect by its resource name.
-        AssetShardManager.Loaded["Assets/AssetPrefabs/FX_Effects/FX_Tripmine.prefab"] = new GameObject("FX_Tripmine");
-        Assert.Equal(FxResult.Played, Fx.Play(Fx.Find("Game:FX_Tripmine"), at, Vector3.up));
-        Resources.Register("fxc_flyerdeath", new GameObject("fxc_flyerdeath"));
+        // No preloaded pool: one made from the effect's asset, unavailable while the level has none; a
+        // resource effect by its resource name.
+        const string glue = "Assets/AssetPrefabs/FX_Effects/FX_TripmineGlue.prefab";
+        var asset = AssetShardManager.Loaded[glue];
+        AssetShardManager.Loaded.Remove(glue);
+        Assert.Equal(FxResult.Unavailable, Fx.Play(Fx.Find("Game:FX_TripmineGlue"), at, Vector3.up));
+        AssetShardManager.Loaded[glue] = asset;
+        Assert.Equal(FxResult.Played, Fx.Play(Fx.Find("Game:FX_TripmineGlue"), at, Vector3.up));
         Assert.Equal(FxResult.Played, Fx.Play(Fx.Find("Game:fxc_flyerdeath"), at, Vector3.up));
         Assert.Contains(Fx.GameNames, n => n == "Game:Pistol_MuzzleFlash_3RD");
     }
@@ -113,7 +113,6 @@ public class EffectsTests
     [Fact]
     public void TracerDrawsTheGamesTracerToItsEndAndSkipsShortSpans()
     {
-        AssetShardManager.Loaded["Assets/AssetPrefabs/FX_Effects/FX_Tracer.prefab"] = new GameObject("FX_Tracer");
         var from = new Vector3(0f, 1f, 0f);
         var to = new Vector3(0f, 1f, 20f);
         Assert.Equal(FxResult.Played, Fx.Tracer(from, to));
@@ -233,9 +232,6 @@ public class EffectsTests
     [Fact]
     public void AttachParentsTheGamesMuzzleFlashAndRefusesOtherEffects()
     {
-        var prefab = new GameObject("Pistol_MuzzleFlash_3RD");
-        prefab.AddComponent<EX_SpriteMuzzleFlash>();
-        AssetShardManager.Loaded["Assets/AssetPrefabs/Effects/Weapon/MuzzleFlash/Pistol_MuzzleFlash_3RD.prefab"] = prefab;
         var barrel = new GameObject("barrel").transform;
         barrel.position = new Vector3(0f, 1f, 2f);
         var flash = Fx.Attach(Fx.Find("Game:Pistol_MuzzleFlash_3RD"), barrel);

@@ -174,51 +174,31 @@ public class GunsTests
     public void InHandTheModelGoesFirstPersonAndAnOutOfReachLeftGripIsPulledIn()
     {
         using var gun = new TestGun(Player).Wield();
+        // at the hip the game's left grip is about 0.7 m before the first-person body's left shoulder, in its
+        // reach; the model's grip, further forward, is out of it
+        var left = Started.Game.FirstPersonBody[11];
+        gun.Settings.localPosHip = Player.FPItemHolder.transform.InverseTransformPoint(left.position) + new Vector3(0f, 0.03f, 0.4f);
         var notes = new List<string>();
         var mount = GunMount.Create(gun.Holder, TestGun.Model(), new GunMountOptions { Name = "Caller.Held", Viewed = notes.Add });
-        var body = Player.FPItemHolder.FPSArms;
-        var arms = new GameObject("TestShoulders");
-        try
-        {
-            Started.Game.Frame();
-            Assert.Contains(notes, n => n.StartsWith("inHand"));
-            var drawn = mount.Model.Find("Body").GetComponent<MeshRenderer>();
-            Assert.Equal(GunMount.FirstPersonLayer, drawn.gameObject.layer);
-            Assert.True(drawn.sharedMaterials[0].IsKeywordEnabled(PlayerBackpackManager.ENABLE_FPS_RENDERING));
-            Assert.Equal(UnityEngine.Rendering.ShadowCastingMode.Off, drawn.shadowCastingMode);
-            Assert.Same(gun.Holder.m_aLeftHand, Player.SyncIK.m_leftArmSolver.target);
+        Started.Game.Frame();
+        Assert.Contains(notes, n => n.StartsWith("inHand"));
+        var drawn = mount.Model.Find("Body").GetComponent<MeshRenderer>();
+        Assert.Equal(GunMount.FirstPersonLayer, drawn.gameObject.layer);
+        Assert.True(drawn.sharedMaterials[0].IsKeywordEnabled(PlayerBackpackManager.ENABLE_FPS_RENDERING));
+        Assert.Equal(UnityEngine.Rendering.ShadowCastingMode.Off, drawn.shadowCastingMode);
+        Assert.Same(gun.Holder.m_aLeftHand, Player.SyncIK.m_leftArmSolver.target);
+        Assert.True(Vector3.Distance(left.position, gun.Holder.m_aLeftHand.position) > GunMount.Rules.MaxReach + 0.01f);
+        for (int i = 0; i < 4; i++) Started.Game.Frame(0.5f);
+        Near(GunMount.Rules.MaxReach, Vector3.Distance(left.position, gun.Holder.m_aLeftHand.position));
+        Assert.Contains(Started.Errors(), e => e.Contains("visual-grip-pulled-into-reach") && e.Contains("Caller.Held"));
 
-            // shoulders as the first-person body has them: the left one 0.7 m behind the game's left
-            // grip, so the model's grip, further forward, is out of reach
-            Transform Shoulder(string name, Transform near, float back)
-            {
-                var bone = TestGun.Node(arms.transform, name, Vector3.zero);
-                bone.position = near.position - near.forward * back;
-                var ik = arms.AddComponent<RootMotion.FinalIK.LimbIK>();
-                ik.solver.bone1.transform = bone;
-                if (name == "L") body.m_leftHandIK = ik; else body.m_rightHandIK = ik;
-                return bone;
-            }
-            var left = Shoulder("L", gun.Left, 0.7f);
-            Shoulder("R", gun.Right, 0.4f);
-            Assert.True(Vector3.Distance(left.position, gun.Holder.m_aLeftHand.position) > GunMount.Rules.MaxReach + 0.01f);
-            for (int i = 0; i < 4; i++) Started.Game.Frame(0.5f);
-            Near(GunMount.Rules.MaxReach, Vector3.Distance(left.position, gun.Holder.m_aLeftHand.position));
-            Assert.Contains(Started.Errors(), e => e.Contains("visual-grip-pulled-into-reach") && e.Contains("Caller.Held"));
-
-            // out of hand: back on the world layer with the world surfaces
-            gun.Weapon.IsFirstPerson = false;
-            Player.FPItemHolder.SetWieldedItem(null);
-            Started.Game.Frame();
-            Assert.Equal(13, drawn.gameObject.layer);
-            Assert.False(drawn.sharedMaterials[0].IsKeywordEnabled(PlayerBackpackManager.ENABLE_FPS_RENDERING));
-            Assert.Equal(UnityEngine.Rendering.ShadowCastingMode.On, drawn.shadowCastingMode);
-        }
-        finally
-        {
-            body.m_leftHandIK = body.m_rightHandIK = null;
-            UnityEngine.Object.Destroy(arms);
-        }
+        // out of hand: back on the world layer with the world surfaces
+        gun.Weapon.IsFirstPerson = false;
+        Player.FPItemHolder.SetWieldedItem(null);
+        Started.Game.Frame();
+        Assert.Equal(13, drawn.gameObject.layer);
+        Assert.False(drawn.sharedMaterials[0].IsKeywordEnabled(PlayerBackpackManager.ENABLE_FPS_RENDERING));
+        Assert.Equal(UnityEngine.Rendering.ShadowCastingMode.On, drawn.shadowCastingMode);
     }
 
     // The game's own calls reach the mount through ForgeCore's hooks: magazine shown or hidden, parts
@@ -575,27 +555,27 @@ public class GunsTests
 
     static GameObject[] Copies() => UnityEngine.Object.FindObjectsOfType<GameObject>().Where(o => o.name == "ForgeVisual.HeldItem").ToArray();
 
-    // Job 28: a caller mirrors what another player holds: a renderer copy of the wielded gun, placed
-    // from the item by the hands, shadow-only on demand, hidden and destroyed on demand.
+    // Job 28: a caller mirrors what the local player holds: a renderer copy of the wielded gun, placed
+    // from the third-person body's item align by the hands, shadow-only on demand, hidden and destroyed
+    // on demand.
     [Fact]
     public void HeldMirrorShowsACopyOfTheWieldedGun()
     {
-        var agent = Remote(77);
-        using var gun = new TestGun(agent).Wield();
+        using var gun = new TestGun(Player).Wield();
         var before = Copies();
-        var mirror = Models.MirrorHeld(agent, 5, "Caller.Mirror");
+        var mirror = Models.MirrorHeld(Player, 5, "Caller.Mirror");
         mirror.Refresh();
         var root = Assert.Single(Copies().Except(before));
         Assert.Equal(new[] { "Receiver", "MagMesh" }, Enumerable.Range(0, root.transform.childCount).Select(i => root.transform.GetChild(i).name));
         Assert.All(root.GetComponentsInChildren<MeshRenderer>(true), r => Assert.Equal(5, r.gameObject.layer));
         Assert.False(mirror.Shown);
 
-        var bodyHand = TestGun.Node(agent.transform, "BodyHand", gun.Weapon.transform.position);
-        var modelHand = TestGun.Node(agent.transform, "ModelHand", gun.Weapon.transform.position + new Vector3(1f, 0f, 0f));
-        mirror.Place(Quaternion.identity, bodyHand, modelHand, 1f);
+        var align = Player.PlayerSyncModel.ItemAlign;
+        var modelHand = TestGun.Node(align, "ModelHand", new Vector3(1f, 0f, 0f));
+        mirror.Place(Quaternion.identity, align, modelHand, 1f);
         Assert.True(mirror.Shown);
         Assert.True(mirror.TryMuzzle(out var muzzle));
-        Close(gun.Muzzle.position + new Vector3(1f, 0f, 0f), muzzle);
+        Close(modelHand.TransformPoint(gun.Weapon.transform.InverseTransformPoint(gun.Muzzle.position)), muzzle);
         mirror.ShadowOnly(true);
         Assert.All(root.GetComponentsInChildren<MeshRenderer>(true), r => Assert.Equal(UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly, r.shadowCastingMode));
         mirror.Hide();
@@ -603,7 +583,7 @@ public class GunsTests
         Assert.False(mirror.TryMuzzle(out _));
         mirror.Destroy();
         Assert.True(root == null);
-        UnityEngine.Object.Destroy(agent.gameObject);
+        UnityEngine.Object.Destroy(modelHand.gameObject);
     }
 
     // No copy while the gear still spawns; a mount on the gun makes a new copy of the model (not of the

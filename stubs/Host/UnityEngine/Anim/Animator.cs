@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's Animator, Avatar and RuntimeAnimatorController (not the engine):
 // an avatar names the transform of each human bone; the animator finds those bones under itself by
-// name and plays a controller's clip by sampling it on its own GameObject.
+// name.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -20,16 +20,11 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        AnimationClip _playing;
-        float _time;
-
         public Avatar avatar { get; set; }
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
 
         public AnimatorCullingMode cullingMode { get; set; }
-
-        public float speed { get; set; } = 1f;
 
         public bool isHuman => avatar != null && avatar.isHuman;
 
@@ -42,24 +37,6 @@ namespace UnityEngine
             for (var i = 0; i < t.childCount; i++)
                 if (Named(t.GetChild(i), name) is { } found) return found;
             return null;
-        }
-
-        public void Play(string stateName)
-        {
-            _playing = null;
-            _time = 0f;
-            if (runtimeAnimatorController != null)
-                foreach (var clip in runtimeAnimatorController.animationClips)
-                    if (clip.name == stateName) _playing = clip;
-        }
-
-        // The engine's animation step for this animator (the example calls it each frame).
-        public void Update(float deltaTime)
-        {
-            if (!enabled || _playing == null) return;
-            _time += deltaTime * speed;
-            var length = _playing.length;
-            _playing.SampleAnimation(gameObject, length > 0f ? _time % length : 0f);
         }
     }
 }
