@@ -83,7 +83,7 @@ namespace ForgeVisual
                     {
                         copy.SetTexture(EmissiveMap, White());
                         if (copy.HasProperty(EnableEmissive)) copy.SetFloat(EnableEmissive, 1f);
-                        copy.EnableKeyword("ENABLE_EMISSIVE");
+                        copy.EnableKeyword(IsSurface(copy) ? SelfIllumKeyword : EmissiveKeyword);
                     }
                     copies.Add(copy);
                     materials[i] = copy;

@@ -478,6 +478,8 @@ public sealed partial class GunMount
             }
         }
 
+        // The held item's part mount is stepped here, as GunPartMount.TickAll skips first-person weapons.
+        if (item != null) GunPartMount.Of(item.GearPartHolder)?.Step();
         GunMount? held = _held;
         if (held == null || !held.Alive)
         {

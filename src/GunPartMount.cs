@@ -228,7 +228,7 @@ public sealed class GunPartMount
         {
             GunPartMount mount = All[i];
             if (!mount.Alive) { mount.Release(); continue; }
-            // First-person weapons are skipped here; they are stepped elsewhere or not at all.
+            // First-person weapons are skipped here; GunMount steps them before the holder's update.
             if (mount._weapon != null && mount._weapon!.IsFirstPerson) continue;
             mount.Step();
         }

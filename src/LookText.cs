@@ -43,7 +43,7 @@ public static class LookText
             return (T)Read(typeof(T), text, ref at);
         }
         catch (Exception e) when (e is FormatException or IndexOutOfRangeException
-            or ArgumentException)
+            or ArgumentException or OverflowException)
         {
             Plugin.Logger.ErrorOnce("visual-look-text-unreadable",
                 $"ForgeVisual: a {typeof(T).Name} look could not be read back: {e.Message}");

@@ -396,12 +396,12 @@ public sealed class Trail
         }
     }
 
-    /// <summary>Destroy the trail's line, for when every trail is cleared.</summary>
+    /// <summary>Destroy the trail's line and its holder, for when every trail is cleared.</summary>
     internal void Discard()
     {
         if (_line != null && !_line.WasCollected)
         {
-            UnityEngine.Object.Destroy(_line.gameObject);
+            UnityEngine.Object.Destroy(_line.transform.parent.gameObject);
         }
         _line = null;
     }

@@ -77,14 +77,17 @@ public class GlowZonesTests
         var foreign = new Material(new Shader("Test/NoEmission", "_Color"));
         var plain = new Material(Emissive);
         var near = child.AddComponent<MeshRenderer>();
-        near.sharedMaterials = new[] { foreign, plain };
+        // the game's surface shader glows by its self-illumination keyword
+        var surface = new Material(Shader.Find("Cell/CellSurface/Default"));
+        near.sharedMaterials = new[] { foreign, plain, surface };
         var untouched = root.AddComponent<MeshRenderer>();
         untouched.sharedMaterials = new[] { foreign };
         child.SetActive(false);
 
         var handle = Glow.For(root, GlowMode.Whole);
-        Assert.Equal(1, handle.Materials);
+        Assert.Equal(2, handle.Materials);
         var copy = near.sharedMaterials[1];
+        Assert.Equal((true, false), (near.sharedMaterials[2].IsKeywordEnabled("ENABLE_SELF_ILLUM"), near.sharedMaterials[2].IsKeywordEnabled("ENABLE_EMISSIVE")));
         Assert.Same(foreign, near.sharedMaterials[0]);
         Assert.Same(foreign, untouched.sharedMaterials[0]);
         Assert.Equal("ForgeVisual white", copy.GetTexture(Glow.EmissiveMap).name);

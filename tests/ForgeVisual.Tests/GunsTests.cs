@@ -496,6 +496,11 @@ public class GunsTests
         Assert.Same(proxy, gun.Weapon.m_leftHandGripAlign);
         Assert.Same(proxy, Player.SyncIK.m_leftArmSolver.target);
         Assert.Same(gun.Sight, gun.Holder.m_aSightLook);
+        // in first person the grip follows the live left hand too
+        var at = proxy.position;
+        gun.Left.localPosition += new Vector3(0f, 0.02f, 0f);
+        Started.Game.Frame();
+        Close(at + new Vector3(0f, 0.02f, 0f), proxy.position);
 
         mount.Release();
         Assert.Null(GunPartMount.Of(gun.Holder));

@@ -254,6 +254,7 @@ public class ImportedLooksTests
     [InlineData("{RibbonPoints=4")]
     [InlineData("{RibbonPoints=four;}")]
     [InlineData("{RibbonPoints;}")]
+    [InlineData("{RibbonPoints=99999999999;}")]
     [InlineData("{Puffs={};}")]
     public void UnreadableLookTextGivesNullAndIsLogged(string text)
     {

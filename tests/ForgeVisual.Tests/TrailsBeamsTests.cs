@@ -208,12 +208,12 @@ public class TrailsBeamsTests
         var sprite = SpritePool.Emit(SpriteSpawn.Of(SpriteSheet.SoftDot, SpriteFace.Camera, Vector3.one, 5f, 0.2f, 0.2f, Color.white, Color.white));
         var mark = Decals.Shared.Place(SpriteSheet.SoftDot, Vector3.zero, Vector3.up, 0.3f, Color.white, 5f, 1f);
         var trail = Trails.Rent(Vector3.zero, new TrailStyle { RibbonPoints = 3 });
-        var line = trail.Line;
+        var (line, holder) = (trail.Line, trail.Line.transform.parent);
         var beam = Beams.Create(Color.white, null);
         beam.Show(Vector3.zero, Vector3.one);
         Started.Game.ReloadCheckpoint();
         Assert.False(sprite.Alive || mark.Alive || trail.Alive || beam.Alive);
-        Assert.True(line.WasCollected);
+        Assert.True(line.WasCollected && holder.WasCollected);
         Assert.False(beam.Object.activeSelf);
         Frames(1);
     }
