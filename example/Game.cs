@@ -80,7 +80,7 @@ public sealed class Game
         "FX_3D Blood Impact", "FXC_MeshBloodBomb", "FX_TorchCutting", "FX_ElevatorSparks", "FX_LockMelter", "FX_InfectionSpit" };
     static readonly string[] Assets = { "FX_Tracer", "FX_Tripmine", "FX_TripmineGlue" };
     static readonly string[] Flashes = { "AssaultRifle", "Pistol", "Shotgun", "SubMachine", "Sentrygun" };
-    static readonly string[] Loaded = { "fxc_flyerdeath", "fxc_flyerbigdeath", "fx_flyer_teleport", "fx_flyer_big_teleport",
+    static readonly string[] ByResource = { "fxc_flyerdeath", "fxc_flyerbigdeath", "fx_flyer_teleport", "fx_flyer_big_teleport",
         "fxc_fleshbulb_pop", "fxc_fleshbulb_pop_boss" };
 
     private static void LoadEffects()
@@ -105,7 +105,7 @@ public sealed class Game
             flash.AddComponent<EX_SpriteMuzzleFlash>();
             AssetShardManager.Loaded[$"Assets/AssetPrefabs/Effects/Weapon/MuzzleFlash/{flash.name}.prefab"] = flash;
         }
-        foreach (var name in Loaded) Resources.Register(name, Prefab(name));
+        foreach (var name in ByResource) Resources.Register(name, Prefab(name));
     }
 
     // The game's part: the local player with its first-person camera (the world camera, with the
