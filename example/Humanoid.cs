@@ -25,13 +25,16 @@ public sealed class Humanoid
     static readonly float[] Length = { ClipRig.HipHeight, 0.1f, 0.49f, 0.44f, 0.1f, 0.49f, 0.44f, 0.11f, 0.11f, 0.11f,
         0.19235f, 0.18f, 0.33f, 0.29f, 0.19235f, 0.18f, 0.33f, 0.29f, 0.27613f, 0.1f };
 
-    public static Vector3 Rest(int joint)
+    // A bone's rest place from its parent (the hips' from the root).
+    public static Vector3 Offset(int joint)
     {
         int up = ClipRig.Parent[joint];
         if (up < 0) return new Vector3(0f, Length[0], 0f);
         var direction = ClipRig.RestDirection(up, joint);
-        return Rest(up) + new Vector3(direction.X, direction.Y, direction.Z) * Length[joint];
+        return new Vector3(direction.X, direction.Y, direction.Z) * Length[joint];
     }
+
+    public static Vector3 Rest(int joint) => ClipRig.Parent[joint] < 0 ? Offset(joint) : Rest(ClipRig.Parent[joint]) + Offset(joint);
 
     // tweak moves bones before the bind poses are taken.
     public Humanoid(string name, Transform parent, Action<Transform[]> tweak = null)
@@ -45,7 +48,7 @@ public sealed class Humanoid
             int up = ClipRig.Parent[j];
             var bone = Bones[j] = new GameObject(ClipRig.Names[j]).transform;
             bone.SetParent(up < 0 ? Root.transform : Bones[up], false);
-            bone.localPosition = Rest(j) - (up < 0 ? Vector3.zero : Rest(up));
+            bone.localPosition = Offset(j);
             Animator.avatar.human[Enum.Parse<HumanBodyBones>(Human[j])] = ClipRig.Names[j];
         }
         tweak?.Invoke(Bones);

@@ -46,7 +46,7 @@ public class BodiesTests
 
     internal static void Same(Quaternion expected, Quaternion actual) => Assert.InRange(Quaternion.Angle(expected, actual), 0f, 0.5f);
 
-    internal static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 1e-3f, $"{expected} != {actual}");
+    internal static void Near(Vector3 expected, Vector3 actual) => Assert.InRange((expected - actual).magnitude, 0f, 1e-3f);
 
     // The game's turn for a clip turn: mirrored across the body's YZ plane.
     internal static Quaternion Game_(N.Quaternion clip) => new(clip.X, -clip.Y, -clip.Z, clip.W);

@@ -260,7 +260,7 @@ public class BodiesWornTests
         arms.forceRenderingOff = head.forceRenderingOff = false;
         // the game's animator would pose the body again; here it goes back to rest
         for (int j = 0; j < ClipRig.BodyCount; j++)
-            (Third[j].localPosition, Third[j].localRotation) = (Humanoid.Rest(j) - (j == 0 ? Vector3.zero : Humanoid.Rest(ClipRig.Parent[j])), Quaternion.identity);
+            (Third[j].localPosition, Third[j].localRotation) = (Humanoid.Offset(j), Quaternion.identity);
         O.Destroy(rigRoot);
     }
 
