@@ -176,15 +176,15 @@ internal static class OutlineCuts
             var px = m[0] * x + m[1] * y + m[2] * z + m[3];
             var py = m[4] * x + m[5] * y + m[6] * z + m[7];
             var pz = m[8] * x + m[9] * y + m[10] * z + m[11];
-            // Capped at 1, so every point outside the box scores alike. With inverts zero the
-            // score is 1 - d, which rises toward the centre; a nonzero entry flips it.
-            var d = Math.Min(MathF.Sqrt(px * px + py * py + pz * pz), 1f);
+            // 0 for a point inside the box and 1 for one outside it. With inverts zero the score
+            // is 1 - d, which is 1 inside the box; a nonzero entry flips it.
+            var d = Math.Max(Math.Abs(px), Math.Max(Math.Abs(py), Math.Abs(pz))) < 1f ? 0f : 1f;
             // The inverse's rows are the blend box's local axes scaled by the inverse of the half extents, so a
             // point on the edge measures one and the faces are its -1 and 1 planes.
             best = Math.Max(best, inverts[v] != 0 ? d : 1 - d);
         }
-        // Example: at d 0.3 a volume with inverts zero scores 0.7 and removes the point, while a
-        // nonzero one scores 0.3 and does not. With no volumes, best stays 0.
+        // Example: a point at 0.8 toward a face is inside, so a volume with inverts zero scores 1
+        // and removes it, while a nonzero one scores 0 and does not. With no volumes, best stays 0.
         return best > 0.5f;
     }
 }

@@ -98,7 +98,7 @@ namespace ForgeVisual
                 var (slots, none) = Read(reference, document.RootElement, log);
                 return new FxSlots(slots, none, modId);
             }
-            catch (Exception exc) when (exc is JsonException or StrictJsonException or IOException)
+            catch (Exception exc) when (exc is JsonException or StrictJsonException or IOException or InvalidOperationException)
             {
                 log.ErrorOnce("visual-slots-refused", $"ForgeVisual effect slots {file} were refused: {exc.Message}");
                 return Empty;

@@ -209,7 +209,7 @@ namespace ForgeVisual
             target.SetColor(colourId, stored);
             if (target.HasProperty(mapId)) target.SetTexture(mapId, map ?? Texture2D.whiteTexture);
             if (target.HasProperty(EnableEmissive)) target.SetFloat(EnableEmissive, 1f);
-            target.EnableKeyword(standard ? EmissionKeyword : SelfIllumKeyword);
+            target.EnableKeyword(standard ? EmissionKeyword : IsSurface(target) ? SelfIllumKeyword : EmissiveKeyword);
         }
     }
 }

@@ -155,7 +155,8 @@ namespace ForgeVisual
 
         private bool Step(float now)
         {
-            if (!Alive) return false;
+            // A spot whose object is gone leaves the live list.
+            if (!Alive) { Hide(); return false; }
             // Steady spots stay at fraction 0: full size and alpha, never hidden by time.
             float fraction = _steady ? 0 : (now - _start) / _seconds;
             if (fraction >= 1)

@@ -177,9 +177,9 @@ public sealed class GunPartMount
     internal void Refresh()
     {
         ItemEquippable? weapon = _holder.GetComponentInParent<ItemEquippable>();
-        // A new parent weapon means its anchors are read afresh; the holder's anchors already
-        // pointing at the part keep their earlier remembered values.
-        if (weapon != _weapon) Capture(weapon);
+        // A new parent weapon means the old one's anchors and arm IK are handed back first, then
+        // the anchors are read afresh.
+        if (weapon != _weapon) { Restore(); Capture(weapon); }
 
         // If the game reassigns a hand anchor while the part is on, adopt the new value as the one
         // to follow and restore.

@@ -179,12 +179,12 @@ namespace ForgeVisual
 
                             // A null ShadowOnly array means every sub-mesh draws normally.
                             bool shadow = group.ShadowOnly?[sub] ?? false;
+                            // A first-person draw casts no shadow and receives none, unless it
+                            // is shadow-only.
                             if (group.Instanced) Graphics.DrawMeshInstanced(group.Mesh, sub, material, chunk.World, chunk.Count,
-                                null, shadow ? ShadowCastingMode.ShadowsOnly : ShadowCastingMode.Off, false, layer);
+                                null, shadow ? ShadowCastingMode.ShadowsOnly : !firstPerson ? ShadowCastingMode.On : ShadowCastingMode.Off, !firstPerson, layer);
                             else
                             {
-                                // When not instanced, a first-person draw casts no shadow and
-                                // receives none, unless it is shadow-only.
                                 bool visual = !firstPerson;
                                 var casting = shadow ? ShadowCastingMode.ShadowsOnly : visual ? ShadowCastingMode.On : ShadowCastingMode.Off;
                                 for (int k = 0; k < chunk.Count; k++)

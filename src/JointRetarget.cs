@@ -51,10 +51,11 @@ internal static class JointRetarget
                 else if (j is _leftHand or _rightHand)
                     turn[j] = BareHand(j, turn[ClipRig.Parent[j]], restPosition, restRotation);
             }
-            else if (Toward[j].Length != 0) { foreach (int arm in Toward[j]) if (present[arm])
+            else if (Toward[j].Length != 0) { if (ClipRig.Parent[j] >= 0) turn[j] = turn[ClipRig.Parent[j]];
+                foreach (int arm in Toward[j]) if (present[arm])
                     {
                         // Aims at the first present child in Toward order. If none is present,
-                        // turn stays identity, not the parent's.
+                        // it turns as its parent.
                         turn[j] = BodyMath.FromTo(restPosition[arm] - restPosition[j], ClipRig.RestDirection(j, arm));
                         break;
                     }

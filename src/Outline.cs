@@ -624,7 +624,7 @@ namespace ForgeVisual
       if ( !NativeObjects.Gone( _camera ) && !NativeObjects.Gone( _cameraTransform ) )
         return true;
       // Losing the camera also clears the tracked selection.
-      if ( _camera != null )
+      if ( _camera is not null )
       {
         _camera = null;
         _cameraTransform = null;

@@ -365,7 +365,7 @@ namespace ForgeVisual
         public bool ShadowOnly => Invisible == true;
 
         /// <summary>Nothing at all to change — leave the renderer exactly as it is.</summary>
-        public bool Empty => Tint == null && GlowColor == null;
+        public bool Empty => Tint == null && GlowColor == null && Invisible == null && (Slots == null || Slots.Count == 0);
 
         /// <summary>
         /// <paramref name="outer"/> painted over <paramref name="inner"/>: where the outer value

@@ -117,7 +117,7 @@ public sealed class ZoneVolume : IDisposable
     /// <summary>Show or hide the detached visible subtree, skipping unchanged activity.</summary>
     public void SetShown(bool shown)
     {
-        if (_shown == shown) return;
+        if (_shown == shown || Gone()) return;
         _body.SetActive(shown);
         _discObject?.SetActive(shown);
         _shown = shown;

@@ -48,7 +48,7 @@ public class GlowZonesBatchTests
         InstancedMeshBatches.Register(anchor.transform, draws);
         var drawn = DrawnOf(mesh);
         Assert.Equal(new[] { 1023, 1023, 454 }, drawn.Select(draw => draw.Count));
-        Assert.All(drawn, draw => Assert.Equal("DrawMeshInstanced", draw.Kind));
+        Assert.All(drawn, draw => Assert.Equal(("DrawMeshInstanced", ShadowCastingMode.On), (draw.Kind, draw.Shadows)));
         Assert.True(materials[0].enableInstancing);
         Assert.Equal(new Vector3(0f, 1f, 6f), (Vector3)drawn[0].Matrix.GetColumn(3)); // sorted by x, under the anchor
 

@@ -550,6 +550,25 @@ public class GunsTests
         Assert.Same(gun.Sight, gun.Holder.m_aSightLook);
     }
 
+    // A holder moved under another weapon hands the first weapon's anchors and arm IK back.
+    [Fact]
+    public void GunPartMountHandsTheOldWeaponBackWhenItsHolderMoves()
+    {
+        using var gun = new TestGun(Player).Wield();
+        using var other = new TestGun(Player, "OtherRifle");
+        var part = TestGun.Drawn(gun.Holder.transform, "Part", new Vector3(0f, 0.05f, 0.6f), new Vector3(0.04f, 0.04f, 0.2f)).transform;
+        var mount = GunPartMount.Create(gun.Holder, part, PartPoints("""{"muzzle":[0,0,0.2],"leftHand":[0,-0.08,-0.25]}"""), "Caller.Moved");
+        gun.Holder.transform.SetParent(other.Weapon.transform, false);
+        gun.Holder.OnAllPartsSpawned();
+
+        Assert.Same(gun.Muzzle, gun.Weapon.MuzzleAlign);
+        Assert.Same(gun.Left, gun.Weapon.m_leftHandGripAlign);
+        Assert.Same(gun.Left, Player.SyncIK.m_leftArmSolver.target);
+        Assert.Same(gun.Holder.m_aMuzzle, other.Weapon.MuzzleAlign);
+        mount.Release();
+        Assert.Same(other.Muzzle, other.Weapon.MuzzleAlign);
+    }
+
     static PlayerAgent Remote(ulong lookup)
     {
         var agent = new GameObject("RemotePlayer" + lookup).AddComponent<PlayerAgent>();

@@ -328,6 +328,18 @@ public class OutlinesTests : System.IDisposable
         Assert.DoesNotContain(Drawn(), d => d.Renderer == "ol-limbed arm");
     }
 
+    // A cut box removes every point inside it, out to its faces and corners; an inverted one every point outside.
+    [Fact]
+    public void ACutBoxRemovesThePointsInsideItOrOutsideItWhenInverted()
+    {
+        float[] box = [1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1];
+        Assert.True(OutlineCuts.Removes(box, [0f], 1, 0.8f, 0f, 0f));
+        Assert.True(OutlineCuts.Removes(box, [0f], 1, 0.6f, 0.6f, 0.6f));
+        Assert.False(OutlineCuts.Removes(box, [0f], 1, 1.5f, 0f, 0f));
+        Assert.False(OutlineCuts.Removes(box, [1f], 1, 0.8f, 0f, 0f));
+        Assert.True(OutlineCuts.Removes(box, [1f], 1, 0f, 1.5f, 0f));
+    }
+
     [Fact]
     public void LevelEndTakesEveryClaimOff()
     {

@@ -134,6 +134,14 @@ public class SurfacePacksTests
         var copy = SurfaceLook.Paint(source, new SurfaceAppearance(null, [1f, 0f, 0f], 2f));
         Assert.Equal(("Plate (Forge look)", LitMaterial.ShaderName), (copy.name, copy.shader.name));
         Assert.Equal(new Color(2f, 0f, 0f, 1f), copy.GetColor(Glow.EmissiveColor));
+        // Carried onto a shader with only the game's emissive properties, the emissive keyword turns it on.
+        var emissiveOnly = new Material(new Shader("Test/Emissive", "_EmissiveColor", "_EmissiveMap"));
+        Glow.Preserve(source, emissiveOnly);
+        Assert.True(emissiveOnly.IsKeywordEnabled("ENABLE_EMISSIVE") && !emissiveOnly.IsKeywordEnabled("ENABLE_SELF_ILLUM"));
+        // Only an appearance that sets nothing at all, invisibility and slots included, is empty.
+        Assert.True(new SurfaceAppearance(null, null, 0f).Empty);
+        Assert.False(new SurfaceAppearance(null, null, 0f, Invisible: true).Empty);
+        Assert.False(new SurfaceAppearance(null, null, 0f, Slots: [new SurfaceSlot(1, [1f, 0f, 0f], null, 0f, null)]).Empty);
         var plain = new Material(Shader.Find("Sprites/Default"));
         Assert.Equal("model-glow-unsupported", Assert.Throws<InvalidOperationException>(() => SurfaceLook.Paint(plain, new SurfaceAppearance(null, [1f, 0f, 0f], 1f))).Message);
     }
