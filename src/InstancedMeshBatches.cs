@@ -181,15 +181,13 @@ namespace ForgeVisual
                             bool shadow = group.ShadowOnly?[sub] ?? false;
                             // A first-person draw casts no shadow and receives none, unless it
                             // is shadow-only.
+                            bool visual = !firstPerson;
+                            var casting = shadow ? ShadowCastingMode.ShadowsOnly : visual ? ShadowCastingMode.On : ShadowCastingMode.Off;
                             if (group.Instanced) Graphics.DrawMeshInstanced(group.Mesh, sub, material, chunk.World, chunk.Count,
-                                null, shadow ? ShadowCastingMode.ShadowsOnly : !firstPerson ? ShadowCastingMode.On : ShadowCastingMode.Off, !firstPerson, layer);
+                                null, casting, visual, layer);
                             else
-                            {
-                                bool visual = !firstPerson;
-                                var casting = shadow ? ShadowCastingMode.ShadowsOnly : visual ? ShadowCastingMode.On : ShadowCastingMode.Off;
                                 for (int k = 0; k < chunk.Count; k++)
                                     Graphics.DrawMesh(group.Mesh, chunk.World[k], material, layer, null, sub, null, casting, visual);
-                            }
                         }
                     }
                 }
