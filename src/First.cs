@@ -81,7 +81,7 @@ public sealed class GunSockets
     {
         RightHand = Models.Find(model, GunNodes.RightHandSocket),
         LeftHand = Models.Find(model, GunNodes.LeftHandSocket),
-        Muzzle = Models.Find(model, "muzzle"),
+        Muzzle = Models.Find(model, GunNodes.MuzzleSocket),
         Sight = Models.Find(model, GunNodes.SightSocket),
         Magazine = Models.Find(model, GunNodes.MagazineSocket),
     };

@@ -207,8 +207,8 @@ namespace ForgeVisual
         /// </summary>
         private static FirstPersonArms Copy(Player.PlayerAgent agent, Animator source, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<GameObject> parts, string name, Transform camera, int layer, string label)
         {
-            var shown = ArmPaths(source, parts);
-            if (shown.Count == 0) return null;
+            var paths = ArmPaths(source, parts);
+            if (paths.Count == 0) return null;
             // Under a disabled root, so the copy stays inactive while it is stripped.
             var root = new GameObject("ForgeVisual.FirstPersonArms");
             // The root is made inactive before Instantiate, so nothing on the copy wakes up or
@@ -254,8 +254,8 @@ namespace ForgeVisual
             {
                 // Column 3 of each rest matrix holds the bone's position relative to the copy
                 // root, and its rotation is applied on top of the root's.
-                if (bind.TryGetValue(node.Pointer, out var step))
-                    node.SetPositionAndRotation(bone.TransformPoint((Vector3)step.GetColumn(3)), bone.rotation * step.rotation);
+                if (bind.TryGetValue(node.Pointer, out var rest))
+                    node.SetPositionAndRotation(bone.TransformPoint((Vector3)rest.GetColumn(3)), bone.rotation * rest.rotation);
             }
             // The point between the upper arms is moved to the shoulders below the eye.
             var left = animator.GetBoneTransform(HumanBodyBones.LeftUpperArm);
@@ -272,7 +272,7 @@ namespace ForgeVisual
             // without shadows.
             var keep = new HashSet<nint>();
             var meshes = new List<string>();
-            foreach (var path in shown)
+            foreach (var path in paths)
             {
                 var node = (bone.Find(path))?.GetComponent<SkinnedMeshRenderer>();
                 if (node == null) continue;

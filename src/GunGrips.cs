@@ -35,15 +35,15 @@ public sealed class GunGrips
                 // A missing adjust object or a missing side both fall back to the default, not an
                 // error.
                 if (!v.TryGetProperty("adjust", out JsonElement adjust) ||
-                    !adjust.TryGetProperty(side, out JsonElement v2))
+                    !adjust.TryGetProperty(side, out JsonElement sideAdjust))
                 {
                     return default;
                 }
 
-                Vector3 offset = v2.TryGetProperty("offset", out JsonElement o) ? GunHoldRules.Vector(o) : Vector3.Zero;
+                Vector3 offset = sideAdjust.TryGetProperty("offset", out JsonElement o) ? GunHoldRules.Vector(o) : Vector3.Zero;
                 // GetSingle throws on a non-numeric angle; a number too large for float may come
                 // back as infinity, which the check below rejects.
-                float angle = v2.TryGetProperty("angle", out JsonElement a) ? a.GetSingle() : 0f;
+                float angle = sideAdjust.TryGetProperty("angle", out JsonElement a) ? a.GetSingle() : 0f;
                 if (!float.IsFinite(angle))
                 {
                     throw new FormatException(

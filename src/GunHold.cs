@@ -86,8 +86,8 @@ public static class GunHold
         else front = input.NativeRight.X - rightWrist.X - modelGrip.X;
         if (input.NativeSight is Vector3 sight && input.ModelSight is Vector3 modelSightB)
             up = sight.Y - scale * modelSightB.Y;
-        else if (input.NativeMuzzle is Vector3 muz && input.ModelMuzzle is Vector3 mzm)
-            up = muz.Y - scale * mzm.Y;
+        else if (input.NativeMuzzle is Vector3 upMuzzle && input.ModelMuzzle is Vector3 upModelMuzzle)
+            up = upMuzzle.Y - scale * upModelMuzzle.Y;
         else up = input.NativeRight.Y - rightWrist.Y - modelGrip.Y;
         // Z has no muzzle or sight fallback, so the right hand's frame always lands on
         // NativeRight.Z.
@@ -175,13 +175,13 @@ public static class GunHold
         float beyond = offset.LengthSquared() - rules.MaxReach * rules.MaxReach;
         if (beyond <= 0f) return target;
         // along is taken as a unit vector; the quadratic below holds only for that.
-        float along_ = Vector3.Dot(offset, along);
-        float discriminant = along_ * along_ - beyond;
+        float projected = Vector3.Dot(offset, along);
+        float discriminant = projected * projected - beyond;
         // The line never reaches back in: the target is returned as it is.
         if (discriminant <= 0f) return target;
-        // The nearer root of |offset - along*step| = MaxReach; with along_ 1.0 and beyond 0.51,
+        // The nearer root of |offset - along*step| = MaxReach; with projected 1.0 and beyond 0.51,
         // step = 1 - 0.7 = 0.3.
-        float step = along_ - MathF.Sqrt(discriminant);
+        float step = projected - MathF.Sqrt(discriminant);
         // A step that is not positive would push the target forward or leave it in place, so the
         // target is kept.
         return step > 0f ? target - along * step : target;

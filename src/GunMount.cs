@@ -102,7 +102,7 @@ public sealed partial class GunMount
     private const float HandShapeFade = 0.15f;
     /// <summary>
     /// The distance within which a hand target counts as in the same view as the holder. Measurable
-    /// uses it at line 668.
+    /// uses it.
     /// </summary>
     private const float SameViewMetres = 3f;
     private readonly List<(Transform Part, Transform Node, GunFrame NodeRest, GunFrame PartRest)> _followers = new();
@@ -252,8 +252,8 @@ public sealed partial class GunMount
             }
         }
 
-        Transform? retiredRightProxy = null;
-        Transform? retiredLeftProxy = null;
+        Transform? rightProxy = null;
+        Transform? leftProxy = null;
         GunMount? mount = null;
         bool holderOwnsModel = false;
         GameObject shownModel;
@@ -279,7 +279,7 @@ public sealed partial class GunMount
             GunSockets sockets = options.Sockets(modelTransform);
             GunGripEntry? grip = null;
             // An adopted model is looked up by options.Name and an instantiated one by the
-            // prefab's name. Sights at 277 always use the prefab's name.
+            // prefab's name. Sights below always use the prefab's name.
             if (options.Grips != null && options.Grips.TryGet(options.Adopt ? options.Name : prefab.name, out GunGripEntry? predefined))
             {
                 // A grip row must name a hold preset the rules have.
@@ -289,10 +289,10 @@ public sealed partial class GunMount
                 }
 
                 grip = predefined;
-                sockets.Muzzle = PlaceSocket(modelTransform, sockets.Muzzle, "muzzle", predefined.Muzzle, options.Name);
-                sockets.Sight = PlaceSocket(modelTransform, sockets.Sight, "SightLook", predefined.Sight, options.Name);
-                sockets.ShellEject = PlaceSocket(modelTransform, sockets.ShellEject, "ShellEject", predefined.ShellEject, options.Name);
-                sockets.Flashlight = PlaceSocket(modelTransform, sockets.Flashlight, "Flashlight", predefined.Flashlight, options.Name);
+                sockets.Muzzle = PlaceSocket(modelTransform, sockets.Muzzle, GunNodes.MuzzleSocket, predefined.Muzzle, options.Name);
+                sockets.Sight = PlaceSocket(modelTransform, sockets.Sight, GunNodes.SightSocket, predefined.Sight, options.Name);
+                sockets.ShellEject = PlaceSocket(modelTransform, sockets.ShellEject, GunNodes.ShellEjectSocket, predefined.ShellEject, options.Name);
+                sockets.Flashlight = PlaceSocket(modelTransform, sockets.Flashlight, GunNodes.FlashlightSocket, predefined.Flashlight, options.Name);
             }
 
             GameObject? sightPart = null;
@@ -332,9 +332,9 @@ public sealed partial class GunMount
 
             // The proxies are made before the mount. A failure here still reaches the rollback,
             // which destroys whichever one exists.
-            retiredRightProxy = CreateProxy(holder.transform, options.Name + ".RightHandIK");
-            retiredLeftProxy = CreateProxy(holder.transform, options.Name + ".LeftHandIK");
-            mount = new GunMount(holder, options, shownModel, retiredRightProxy, retiredLeftProxy,
+            rightProxy = CreateProxy(holder.transform, options.Name + ".RightHandIK");
+            leftProxy = CreateProxy(holder.transform, options.Name + ".LeftHandIK");
+            mount = new GunMount(holder, options, shownModel, rightProxy, leftProxy,
                 sockets.Muzzle, sockets.Sight, worldLayer, donorGrip, donorLeft)
             {
                 _owner = snapshot.Weapon,
@@ -409,8 +409,8 @@ public sealed partial class GunMount
                 }
             }
 
-            DestroyProxy(retiredRightProxy, failures);
-            DestroyProxy(retiredLeftProxy, failures);
+            DestroyProxy(rightProxy, failures);
+            DestroyProxy(leftProxy, failures);
             Attempt(() => shownModel.SetActive(false), failures);
             // An adopted model is the caller's own object. It is only switched off, never
             // unparented or destroyed.
@@ -653,7 +653,7 @@ public sealed partial class GunMount
         }
 
         _magazineVisible = visible;
-        // As at line 488: with no game magazine node the magazine stays shown.
+        // As in Refresh: with no game magazine node the magazine stays shown.
         _magazineObject.SetActive(visible || _donorMagazine == null);
     }
 
@@ -837,9 +837,9 @@ public sealed partial class GunMount
             return;
         }
 
-        float hand = Vector3.Distance(bone.position, target.position);
+        float distance = Vector3.Distance(bone.position, target.position);
         // Only a hand Reach rates as out is adjusted or reported.
-        if (GunHold.Reach(hand, rules) != GunReach.Out)
+        if (GunHold.Reach(distance, rules) != GunReach.Out)
         {
             return;
         }
@@ -863,7 +863,7 @@ public sealed partial class GunMount
                 _hold = _hold with { Left = _leftTargetRest };
                 Follow();
                 Plugin.Logger.ErrorOnce("visual-grip-pulled-into-reach",
-                    $"the gun model {_options.Name} puts the left hand {Log.Num(hand * 100)} cm from the shoulder at the hip; " +
+                    $"the gun model {_options.Name} puts the left hand {Log.Num(distance * 100)} cm from the shoulder at the hip; " +
                     $"the mount pulls it back {Log.Num(pulled.magnitude * 100)} cm along the gun to the arm's {Log.Num(rules.MaxReach * 100)} cm (move the model's right grip back if the hand no longer meets it).");
                 return;
             }
@@ -872,8 +872,8 @@ public sealed partial class GunMount
         // With a hand 0.78 m from the shoulder and MaxReach 0.70 m, the log asks for the grip to
         // come back 8 cm or more.
         Plugin.Logger.ErrorOnce("visual-grip-out-of-reach",
-            $"the gun model {_options.Name} puts the {(pull ? "left" : "right")} hand {Log.Num(hand * 100)} cm from the shoulder at the hip; " +
-            $"the arm reaches {Log.Num(rules.MaxReach * 100)} cm. Its {(pull ? "left" : "right")} grip point has to come back by {Log.Num((hand - rules.MaxReach) * 100)} cm or more (the hand stays where the arm ends).");
+            $"the gun model {_options.Name} puts the {(pull ? "left" : "right")} hand {Log.Num(distance * 100)} cm from the shoulder at the hip; " +
+            $"the arm reaches {Log.Num(rules.MaxReach * 100)} cm. Its {(pull ? "left" : "right")} grip point has to come back by {Log.Num((distance - rules.MaxReach) * 100)} cm or more (the hand stays where the arm ends).");
     }
 
     /// <summary>
@@ -974,9 +974,8 @@ public sealed partial class GunMount
 
     /// <summary>
     /// Moves every cached renderer to one view and the shadows along with it.
-    ///
-    /// \param firstPerson The worn copies show while the hand camera draws the gun.
     /// </summary>
+    /// <param name="firstPerson">The worn copies show while the hand camera draws the gun.</param>
     private void ApplySurfaces(bool firstPerson)
     {
         _surfaces ??= ReadSurfaces();
@@ -1287,7 +1286,7 @@ public sealed partial class GunMount
     /// <summary>
     /// Scales and places the model so that its grips, muzzle and sight meet the game gun's nodes.
     /// </summary>
-    private static GunHoldResult Seat(Transform look, Transform native, GunNodes nodes, GunSockets sockets,
+    private static GunHoldResult Seat(Transform model, Transform native, GunNodes nodes, GunSockets sockets,
         GunGripEntry? grip, GunMountOptions options, GunHoldRules rules)
     {
         // The model's local scale first cancels the holder's world scale. With a lossy scale of 2
@@ -1295,10 +1294,10 @@ public sealed partial class GunMount
         Vector3 nativeScale = native.lossyScale;
         Vector3 inverse = new(Models.SafeInverse(nativeScale.x), Models.SafeInverse(nativeScale.y),
             Models.SafeInverse(nativeScale.z));
-        look.localScale = inverse;
-        look.localPosition = Vector3.zero;
+        model.localScale = inverse;
+        model.localPosition = Vector3.zero;
         Quaternion nativeRotation = Quaternion.Inverse(native.rotation);
-        bool measured = Models.NativeBounds(look, null, out Bounds bounds);
+        bool measured = Models.NativeBounds(model, null, out Bounds bounds);
         // Bounds the caller drew are added to the measured mesh bounds, or stand alone when there
         // is no mesh.
         if (options.DrawnBounds is Bounds drawn)
@@ -1330,9 +1329,9 @@ public sealed partial class GunMount
         System.Numerics.Quaternion rightRotation = Rotation(nodes.RightHand!, nativeRotation);
         System.Numerics.Vector3 leftAt = Point(nodes.LeftHand!, native);
         System.Numerics.Quaternion leftRotation = Rotation(nodes.LeftHand!, nativeRotation);
-        GunGrip rightGrip = Grip(sockets.RightHand, look, native, nativeRotation);
+        GunGrip rightGrip = Grip(sockets.RightHand, model, native, nativeRotation);
         GunGrip leftGrip = sockets.LeftHand != null
-            ? Grip(sockets.LeftHand, look, native, nativeRotation)
+            ? Grip(sockets.LeftHand, model, native, nativeRotation)
             : GunHold.LeftGrip(rightGrip, rightAt, rightRotation, leftAt, leftRotation, rules);
         GunHoldResult result = GunHold.Solve(new GunHoldInput
         {
@@ -1353,8 +1352,8 @@ public sealed partial class GunMount
 
         // The solved scale multiplies the holder-cancelling scale, so 1 keeps the model's built
         // size.
-        look.localScale = inverse * result.Scale;
-        look.localPosition = new Vector3(result.Origin.X, result.Origin.Y, result.Origin.Z);
+        model.localScale = inverse * result.Scale;
+        model.localPosition = new Vector3(result.Origin.X, result.Origin.Y, result.Origin.Z);
         if (!GunHold.LengthInRange(result.ShownLength, rules))
         {
             Plugin.Logger.ErrorOnce("visual-gun-size-out-of-range",
@@ -1387,14 +1386,14 @@ public sealed partial class GunMount
     /// <summary>
     /// A model grip socket in the game gun's space; its rotation only when it is turned from the model's own.
     /// </summary>
-    private static GunGrip Grip(Transform? socket, Transform look, Transform native, Quaternion nativeRotation)
+    private static GunGrip Grip(Transform? socket, Transform model, Transform native, Quaternion nativeRotation)
     {
         if (socket == null)
         {
             return new GunGrip(System.Numerics.Vector3.Zero, null);
         }
 
-        Quaternion turn = Quaternion.Inverse(look.rotation) * socket.rotation;
+        Quaternion turn = Quaternion.Inverse(model.rotation) * socket.rotation;
         System.Numerics.Vector3 position = Point(socket, native);
         // A socket turned less than 0.5 degrees from the model counts as unturned, and its
         // rotation is passed as null.
@@ -1630,8 +1629,7 @@ public sealed partial class GunMount
     internal static GunFrame Frame(Transform holder, Transform part)
     {
         Vector3 p = holder.InverseTransformPoint(part.position);
-        // Rotations are kept relative to the holder, the counterpart of ApplyFrame at lines
-        // 1374-1375.
+        // Rotations are kept relative to the holder, the counterpart of ApplyFrame.
         Quaternion r = Quaternion.Inverse(holder.rotation) * part.rotation;
         return new GunFrame(new System.Numerics.Vector3(p.x, p.y, p.z), new System.Numerics.Quaternion(r.x, r.y, r.z, r.w));
     }

@@ -107,8 +107,8 @@ public sealed class GunPartMount
             (nodes.Muzzle == null && points.Muzzle != null))
             throw new InvalidDataException($"The game gun has no node for the points of {name} (it is not assembled yet).");
 
-        Transform? muzzle = GunMount.PlaceSocket(model, null, "muzzle", points.Muzzle, name);
-        Transform? sight = GunMount.PlaceSocket(model, null, "SightLook", points.Sight, name);
+        Transform? muzzle = GunMount.PlaceSocket(model, null, GunNodes.MuzzleSocket, points.Muzzle, name);
+        Transform? sight = GunMount.PlaceSocket(model, null, GunNodes.SightSocket, points.Sight, name);
         // Nodes.Muzzle is non-null here: a muzzle socket exists only when points.Muzzle is set,
         // and the check above throws if the gun then lacks a muzzle node.
         if (muzzle != null) muzzle.rotation = nodes.Muzzle!.rotation;
@@ -212,11 +212,11 @@ public sealed class GunPartMount
         // The donor nodes are set only when the part has a left hand point, so a part without one
         // never moves a proxy.
         if (_leftProxy == null || _donorGrip == null || _donorLeft == null) return;
-        GunFrame wep = GunMount.Frame(_holderTransform, _donorGrip!);
+        GunFrame grip = GunMount.Frame(_holderTransform, _donorGrip!);
         GunFrame left = GunMount.Frame(_holderTransform, _donorLeft!);
         // The proxy moves by how the live grip and left hand nodes have moved from their rests,
         // starting from the target rest.
-        GunFrame pose = GunPose.FollowHand(_gripRest, wep, _leftRest, left, _targetRest);
+        GunFrame pose = GunPose.FollowHand(_gripRest, grip, _leftRest, left, _targetRest);
         GunMount.ApplyFrame(_holderTransform, _leftProxy, pose);
     }
 

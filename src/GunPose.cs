@@ -48,12 +48,12 @@ internal static class GunPose
         // correction below.
         GunFrame hand = Follow(restGrip, currentGrip, restHand);
         GunFrame anchor = Follow(restGrip, currentGrip, target);
-        Quaternion handTheGrip = Quaternion.Normalize(
+        Quaternion rotation = Quaternion.Normalize(
             currentHand.Rotation * Quaternion.Inverse(hand.Rotation) * anchor.Rotation);
         // The shift is added as it stands, not turned about the hand, so the target moves the same
         // distance as the hand.
-        Vector3 handed = anchor.Position + currentHand.Position - hand.Position;
-        return new GunFrame(handed, handTheGrip);
+        Vector3 position = anchor.Position + currentHand.Position - hand.Position;
+        return new GunFrame(position, rotation);
     }
 
     private static void Validate(in GunFrame frame)

@@ -44,15 +44,15 @@ public sealed class GunSights
         // When a sight name repeats, the later entry replaces the earlier one.
         foreach (var entry in root.GetProperty("sights").EnumerateObject())
         {
-            float amplify = entry.Value.GetProperty("magnification").GetSingle();
+            float magnification = entry.Value.GetProperty("magnification").GetSingle();
             // NaN fails the first test but is still caught by IsFinite, as are both infinities.
-            if (amplify < 1f || !float.IsFinite(amplify))
+            if (magnification < 1f || !float.IsFinite(magnification))
             {
                 throw new FormatException($"sight {entry.Name} magnifies under 1.");
             }
 
             kinds[entry.Name] = new SightKind(
-                entry.Name, GunHoldRules.Vector(entry.Value.GetProperty("look")), amplify);
+                entry.Name, GunHoldRules.Vector(entry.Value.GetProperty("look")), magnification);
         }
 
         return kinds;
@@ -75,19 +75,19 @@ public sealed class GunSights
         var sights = new GunSights();
         foreach (var entry in root.GetProperty("models").EnumerateObject())
         {
-            string names = entry.Value.GetProperty("sight").GetString() ?? "";
+            string sight = entry.Value.GetProperty("sight").GetString() ?? "";
             // The lookup uses the comparer of the kinds dictionary passed in. Kinds from
             // ParseKinds compare ordinally.
-            if (!kinds.ContainsKey(names))
+            if (!kinds.ContainsKey(sight))
             {
-                throw new FormatException($"gun-sights model {entry.Name} names the sight {names}, which ForgeVisual does not ship.");
+                throw new FormatException($"gun-sights model {entry.Name} names the sight {sight}, which ForgeVisual does not ship.");
             }
 
             // A model with no replace array gets an empty list, so callers never see null.
             var replace = new List<string>();
-            if (entry.Value.TryGetProperty("replace", out var names2))
+            if (entry.Value.TryGetProperty("replace", out var parts))
             {
-                foreach (var each in names2.EnumerateArray())
+                foreach (var each in parts.EnumerateArray())
                 {
                     // A JSON null in the array fails the file rather than leaving a gap in the
                     // list.
@@ -96,7 +96,7 @@ public sealed class GunSights
             }
 
             // When a model name repeats, the last entry wins.
-            sights._models[entry.Name] = new GunSightFit(names, GunHoldRules.Vector(entry.Value.GetProperty("at")), replace);
+            sights._models[entry.Name] = new GunSightFit(sight, GunHoldRules.Vector(entry.Value.GetProperty("at")), replace);
         }
 
         return sights;

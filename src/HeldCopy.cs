@@ -88,16 +88,16 @@ internal sealed class HeldCopy
         root.SetActive(false);
         // Materials go through the lit variant.
         var mpb = new MaterialPropertyBlock();
-        foreach ((Renderer renderer, SkinnedMeshRenderer? skinned, Mesh? filter) in parts)
+        foreach ((Renderer renderer, SkinnedMeshRenderer? skinned, Mesh? sharedMesh) in parts)
         {
-            Mesh? mesh = filter;
+            Mesh? mesh = sharedMesh;
             // Baked meshes are tracked so Destroy can free them; shared meshes from mesh filters
             // are never destroyed.
             if (skinned != null) { mesh = new(); skinned!.BakeMesh(mesh); baked.Add(mesh); }
 
             // Place the node from the item-from-part matrix's basis columns.
             Matrix4x4 itemFromPart = worldToItem * renderer.transform.localToWorldMatrix;
-            GameObject node = new(((UnityEngine.Object)renderer.gameObject).name) { layer = layer };
+            GameObject node = new(renderer.gameObject.name) { layer = layer };
             Transform transform = node.transform;
             transform.SetParent(root.transform, false);
             // Column 3 of the item-from-part matrix is the part's translation in item space.
@@ -131,7 +131,7 @@ internal sealed class HeldCopy
         Transform? muzzle = item!.MuzzleAlign;
         Vector3 muzzlePoint = muzzle != null && !muzzle.WasCollected
             ? source.InverseTransformPoint(muzzle!.position) : Vector3.forward * 0.5f;
-        return new(((UnityEngine.Object)item!).GetInstanceID(), mount, root, renderers.ToArray(), baked.ToArray(), muzzlePoint,
+        return new(item!.GetInstanceID(), mount, root, renderers.ToArray(), baked.ToArray(), muzzlePoint,
             thirdPerson ? source.lossyScale.x : 1f);
         }
         catch (Exception error)
@@ -185,6 +185,6 @@ internal sealed class HeldCopy
     {
         if (_root != null && !_root.WasCollected) UnityEngine.Object.Destroy(_root);
         for (int i = 0; i < _baked.Length; i++)
-            if (_baked[i] != null && !((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)_baked[i]).WasCollected) UnityEngine.Object.Destroy(_baked[i]);
+            if (_baked[i] != null && !_baked[i].WasCollected) UnityEngine.Object.Destroy(_baked[i]);
     }
 }

@@ -13,7 +13,7 @@ internal sealed class IkPause
 {
 	internal static readonly IkPause None = new([], [], null);
 
-	private const int Joints = 50;
+	private const int Joints = ClipRig.Joints;
 
 	private readonly Behaviour[] _solvers;
 
@@ -122,10 +122,10 @@ internal sealed class IkPause
 			_were[i] = false;
 			if (solver == null || solver.WasCollected || !solver.enabled) continue;
 			// The soft-IK layer is only switched off for a two-handed hold.
-			bool another = _sync != null && solver.Pointer == _sync.Pointer;
+			bool isSync = _sync != null && solver.Pointer == _sync.Pointer;
 			// The soft-IK component is matched by pointer and judged by two-handedness alone, not
 			// by the joints it moves.
-			if (another ? !twoHanded : !Touches(_moves[i], covered)) continue;
+			if (isSync ? !twoHanded : !Touches(_moves[i], covered)) continue;
 			_were[i] = true;
 			solver.enabled = false;
 		}

@@ -49,7 +49,7 @@ internal static class Sights
         sight.transform.localRotation = Quaternion.Inverse(front);
         if (sockets.Sight == null)
         {
-            Transform look = new GameObject("SightLook").transform;
+            Transform look = new GameObject(GunNodes.SightSocket).transform;
             look.SetParent(root, false);
             sockets.Sight = look;
         }
