@@ -33,18 +33,18 @@ internal static class BodyConvert
             var mesh = skin == null ? null : skin.sharedMesh;
             if (mesh == null)
                 continue;
-            var skin_bones = skin.bones;
+            var skinBones = skin.bones;
             var binds = mesh.bindposes;
             // A mesh whose bind poses do not pair one to one with its bones is skipped whole
             // rather than half-read.
-            if (skin_bones == null || binds == null || binds.Length != skin_bones.Length)
+            if (skinBones == null || binds == null || binds.Length != skinBones.Length)
                 continue;
             // The bind's mesh-to-world matrix is taken relative to the frame, so each pose below
             // is the bone's rest matrix in the frame's space, not in world space.
             var worldFromMesh = toFrame * skin.transform.localToWorldMatrix;
-            for (var i = 0; i < skin_bones.Length; i++)
-                if (skin_bones[i] != null && !pose.ContainsKey(skin_bones[i].Pointer))
-                    pose[skin_bones[i].Pointer] = worldFromMesh * binds[i].inverse;
+            for (var i = 0; i < skinBones.Length; i++)
+                if (skinBones[i] != null && !pose.ContainsKey(skinBones[i].Pointer))
+                    pose[skinBones[i].Pointer] = worldFromMesh * binds[i].inverse;
         }
         return pose;
     }
@@ -225,29 +225,29 @@ public sealed class FirstPersonWear
             // Scale is read from the x axis only, so the rig is assumed uniformly scaled.
             rest[i] = new RestPose(BodyConvert.N((Vector3)m.GetColumn(3)), BodyConvert.N(m.rotation), m.lossyScale.x);
         }
-        var on_rest = new RestPose?[n];
+        var onRest = new RestPose?[n];
         var bindRest = BodyConvert.BindRest(body, body.transform);
-        var tracking = "";
+        var unbound = "";
         for (int i = 0; i < n; i++)
         {
             if (on[i] == null)
                 continue;
             if (!bindRest.TryGetValue(on[i].Pointer, out var matrix))
             {
-                tracking += (tracking.Length > 0 ? ", " : "") + bones[i].Body;
+                unbound += (unbound.Length > 0 ? ", " : "") + bones[i].Body;
                 // Nulling the entry drops the bone from the worn set, so the cut leaves out its
                 // vertices too.
                 on[i] = null; // worn parts ride a skinned skeleton, or they are not one
                 continue;
             }
             // The game's rest scale is fixed at 1; its real scale enters later through LocalScale.
-            on_rest[i] = new RestPose(BodyConvert.N((Vector3)matrix.GetColumn(3)), BodyConvert.N(matrix.rotation), 1f);
+            onRest[i] = new RestPose(BodyConvert.N((Vector3)matrix.GetColumn(3)), BodyConvert.N(matrix.rotation), 1f);
         }
-        if (tracking.Length > 0)
-            Error(label, "the game's first-person body has no bind pose for " + tracking + "; those parts are left out", false);
+        if (unbound.Length > 0)
+            Error(label, "the game's first-person body has no bind pose for " + unbound + "; those parts are left out", false);
 
         // A non-null result is the reason the solve failed, and it is fatal.
-        var solve = WearSolver.Solve(bones, parentIndex, rest, on_rest, out var rotations, out var localScales);
+        var solve = WearSolver.Solve(bones, parentIndex, rest, onRest, out var rotations, out var localScales);
         if (solve != null)
         {
             Error(label, solve);
@@ -274,13 +274,13 @@ public sealed class FirstPersonWear
 
         // Where it belongs to draw: the arms' layer, beside them under the body's model root.
         var arms = new List<GameObject>();
-        Renderer? arm_render = null;
+        Renderer? armRenderer = null;
         if (body.m_gfxArms != null)
             foreach (var arm in body.m_gfxArms)
                 if (arm != null)
                 {
                     arms.Add(arm);
-                    arm_render ??= arm.GetComponentInChildren<Renderer>(true);
+                    armRenderer ??= arm.GetComponentInChildren<Renderer>(true);
                 }
         // The frame falls back from the arms' parent to the model root, then to the body itself,
         // so the model always has a parent on the body.
@@ -290,10 +290,10 @@ public sealed class FirstPersonWear
         // Passing false keeps the root's local placement, which is zero from Make, so the root
         // sits at the frame's origin.
         root.transform.SetParent(frame, false);
-        Models.SetLayer(root.transform, arm_render != null ? arm_render.gameObject.layer : body.gameObject.layer);
+        Models.SetLayer(root.transform, armRenderer != null ? armRenderer.gameObject.layer : body.gameObject.layer);
         Player.PlayerBackpackManager.SetFPSRendering(root, true);
 
-        var ratio = body.transform.lossyScale.x;
+        var bodyScale = body.transform.lossyScale.x;
         var order = new List<Transform>();
         var onOrder = new List<Transform>();
         // Every worn bone is reparented first, and local values are set only in the next loop, so
@@ -309,7 +309,7 @@ public sealed class FirstPersonWear
                 // The local scale takes the body's scale, the rig's rest scale and the target
                 // bone's world scale, so the worn size matches the game's bone whatever scale sits
                 // above it.
-                model[i].localScale = Vector3.one * WearSolver.LocalScale(localScales[i], ratio, rest[i].Scale, on[i].lossyScale.x);
+                model[i].localScale = Vector3.one * WearSolver.LocalScale(localScales[i], bodyScale, rest[i].Scale, on[i].lossyScale.x);
                 order.Add(model[i]);
                 onOrder.Add(on[i]);
             }
@@ -538,13 +538,13 @@ public sealed class FirstPersonWear
             var bone = skin[k];
             if (bone == null)
                 continue;
-            var worn_on = bone;
+            var wornOn = bone;
             // A listed name, matched by ordinal comparison, makes the bone count as its parent
             // when deciding what is covered.
             if (chained != null && bone.parent != null && chained.Contains(bone.name))
-                worn_on = bone.parent;
+                wornOn = bone.parent;
             for (int i = 0; i < model.Length; i++)
-                if (worn[i] && model[i].Pointer == worn_on.Pointer)
+                if (worn[i] && model[i].Pointer == wornOn.Pointer)
                 {
                     coveredBone[k] = true;
                     break;

@@ -152,7 +152,7 @@ public sealed class BodyClip
     /// <summary>
     /// Fifty weights of 1, handed to the IK hold while posing.
     /// </summary>
-    private static readonly float[] Whole = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(1f, 50));
+    private static readonly float[] Whole = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Repeat(1f, ClipRig.Count));
 
     /// <summary>
     /// Sample a clip at a time and draw it onto the player. The root carries the world transform, so a

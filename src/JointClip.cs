@@ -80,13 +80,11 @@ public sealed class JointClip
     /// </summary>
     public float SeatOnFloor()
     {
-        const float hipHeight = ClipRig.HipHeight;
-
         var world = new Quaternion[ClipRig.BodyCount];
         var point = new Vector3[ClipRig.BodyCount];
         // Lowest points are compared against the rest pose's foot height, not against zero, since
         // bone points are taken at joints rather than at the soles.
-        float rest = hipHeight - ClipRig.LegHeight; //the feet's height above the floor in the rest pose
+        float rest = ClipRig.HipHeight - ClipRig.LegHeight; //the feet's height above the floor in the rest pose
 
         var lowest = new float[Frames];
         float clip = float.MaxValue;
@@ -260,13 +258,11 @@ public sealed class JointClip
         if (!first.TryGetProperty("joints", out var jsonJoints))
             throw new FormatException("frame 0 has no joints");
 
-        var joint = jsonJoints;
-
         //How many of the 30 finger joints the first frame lays down.
         int fingers = 0;
         // Counts only the finger names; the body's names are checked frame by frame below.
         for (int j = ClipRig.BodyCount; j < ClipRig.Count; j++)
-            if (joint.TryGetProperty(ClipRig.Names[j], out _))
+            if (jsonJoints.TryGetProperty(ClipRig.Names[j], out _))
                 fingers++;
 
         //All 30 or none.
@@ -280,14 +276,14 @@ public sealed class JointClip
         int t = 0;
         foreach (var frame in jsonFrames.EnumerateArray())
         {
-            if (!frame.TryGetProperty("joints", out var joints0))
+            if (!frame.TryGetProperty("joints", out var frameJoints))
                 throw new FormatException($"frame {t} has no joints");
 
             // Later frames must hold every joint the first frame settled on; any extra names they
             // hold are ignored.
             for (int j = 0; j < joints; j++)
             {
-                if (!joints0.TryGetProperty(ClipRig.Names[j], out var section))
+                if (!frameJoints.TryGetProperty(ClipRig.Names[j], out var section))
                     throw new FormatException($"frame {t} lacks the joint {ClipRig.Names[j]}");
 
                 // GetProperty and GetSingle throw their own exceptions, not FormatException, when

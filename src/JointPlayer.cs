@@ -108,7 +108,7 @@ public sealed class JointPlayer
         {
             // The first 20 joints follow the Humanoid bone order. Past those, the fallback path is
             // the canonical joint name with its first letter capitalised.
-            var path = i < 20 ? Humanoid[i].ToString()
+            var path = i < ClipRig.BodyCount ? Humanoid[i].ToString()
                               : char.ToUpperInvariant(ClipRig.Names[i][0]) + ClipRig.Names[i].Substring(1);
             // Humanoid where it has the bone, the rig's own hierarchy where it does not
             bone[i] = animator.GetBoneTransform(Humanoid[i]) ?? Models.Find(root, path);
@@ -157,7 +157,7 @@ public sealed class JointPlayer
         var rest = BodyConvert.BindRest(root, root);
         missing = "";
         var mapped = new bool[ClipRig.Joints];
-        var align = new System.Numerics.Vector3[ClipRig.Joints];
+        var restPosition = new System.Numerics.Vector3[ClipRig.Joints];
         var restRot = new System.Numerics.Quaternion[ClipRig.Joints];
         for (var i = 0; i < ClipRig.Joints; i++)
         {
@@ -172,7 +172,7 @@ public sealed class JointPlayer
                 continue;
             }
             mapped[i] = true;
-            align[i] = BodyConvert.N((Vector3)m.GetColumn(3));
+            restPosition[i] = BodyConvert.N((Vector3)m.GetColumn(3));
             restRot[i] = BodyConvert.N(m.rotation);
         }
         if (missing.Length > 0)
@@ -183,12 +183,12 @@ public sealed class JointPlayer
         }
         // The hip rest position is read before any turn-around, so it stays in the root frame that
         // Capture and Pose measure against.
-        var i0 = BodyConvert.U(align[0]);
+        var restHip = BodyConvert.U(restPosition[0]);
 
         // A skeleton authored to face away from the clip frame is turned around for the fit.
-        if (RigMap.FacesBackwards(mapped, align))
+        if (RigMap.FacesBackwards(mapped, restPosition))
         {
-            RigMap.TurnAround(mapped, align, restRot);
+            RigMap.TurnAround(mapped, restPosition, restRot);
         }
 
         // Each joint's bone must be its own, and under its parent's bone - checked, not assumed.
@@ -201,7 +201,7 @@ public sealed class JointPlayer
             var p = ClipRig.Parent[i] >= 0 ? bone[ClipRig.Parent[i]] : null;
             if (p != null && !bone[i].IsChildOf(p)) warn += " " + ClipRig.Names[i] + " is not under " + ClipRig.Names[ClipRig.Parent[i]] + ".";
         }
-        warn += RigMap.Check(mapped, align, shape);
+        warn += RigMap.Check(mapped, restPosition, shape);
         refusal = SkeletonMismatch;
         if (warn.Length > 0)
         {
@@ -212,7 +212,7 @@ public sealed class JointPlayer
         RigMap.DropBrokenFingers(mapped, bone);
 
         // The retarget.
-        var restIn = JointRetarget.Aligned(mapped, align, restRot);
+        var restIn = JointRetarget.Aligned(mapped, restPosition, restRot);
         var target = new Quaternion[ClipRig.Joints];
         for (var i = 0; i < ClipRig.Joints; i++) target[i] = BodyConvert.U(restIn[i]);
         // The legs, measured - the hip height above the feet
@@ -220,8 +220,8 @@ public sealed class JointPlayer
         var contacts = 0;
         // Joints 3 and 6 are the feet. Their average height is the floor that the leg height is
         // measured from.
-        foreach (var c in new[] { 3, 6 }) if (mapped[c]) { floor += align[c].Y; contacts++; }
-        var legHeight = contacts > 0 ? i0.y - floor / contacts : 0f;
+        foreach (var c in new[] { 3, 6 }) if (mapped[c]) { floor += restPosition[c].Y; contacts++; }
+        var legHeight = contacts > 0 ? restHip.y - floor / contacts : 0f;
         // The negated comparison also refuses a NaN height.
         if (shape == RigShape.Body && !(legHeight > 0.1f))
         {
@@ -230,7 +230,7 @@ public sealed class JointPlayer
             return null;
         }
         refusal = null;
-        return new JointPlayer(root, target, bone, i0, legHeight, ik);
+        return new JointPlayer(root, target, bone, restHip, legHeight, ik);
     }
 
     /// <summary>Plays a clip on the masked joints from this frame.</summary>
@@ -368,11 +368,11 @@ public sealed class JointPlayer
         // The frame count is at least 2 and includes both ends. For example, a 1 s clip at 1/30 s
         // gives 31 frames, and the last sample is clamped to the clip length.
         var frames = Math.Max(2, Mathf.CeilToInt(clip.length / rate) + 1);
-        var joints = 20;
-        var ls = new Quaternion[ClipRig.Joints];
+        var joints = ClipRig.BodyCount;
+        var lr = new Quaternion[ClipRig.Joints];
         var lp = new Vector3[ClipRig.Joints];
         for (var i = 0; i < ClipRig.Joints; i++)
-            if (_bone[i] is { } b) { ls[i] = b.localRotation; lp[i] = b.localPosition; }
+            if (_bone[i] is { } b) { lr[i] = b.localRotation; lp[i] = b.localPosition; }
         var rp = _root.localPosition;
         var rr = _root.localRotation;
         var turns = new System.Numerics.Quaternion[frames * joints];
@@ -405,7 +405,7 @@ public sealed class JointPlayer
         // SampleAnimation moved the real bones and the root, so the pose read before sampling is
         // put back. Otherwise the body would keep the clip's last frame.
         for (var i = 0; i < ClipRig.Joints; i++)
-            if (_bone[i] is { } b) { b.localRotation = ls[i]; b.localPosition = lp[i]; }
+            if (_bone[i] is { } b) { b.localRotation = lr[i]; b.localPosition = lp[i]; }
         _root.localPosition = rp;
         _root.localRotation = rr;
         return JointClip.FromTurns(rate, joints, turns, offsets);
@@ -526,12 +526,12 @@ public sealed class JointPlayer
     // space left by the ones posed before it
     void PoseAll(float now)
     {
-        var track = 0;
+        var posed = 0;
         // Tracks are posed in ascending start order: each pass of the loop picks the playing track
         // with the lowest Order above _lastOrder. StopSlot inside the loop lowers _playing, so the
         // loop bound shrinks along with it. The cursor moves past the stopped track, so it is
         // never picked twice in one frame.
-        while (track < _playing)
+        while (posed < _playing)
         {
             Track first = null; var fi = -1;
             for (var i = 0; i < MaxTracks; i++)
@@ -555,7 +555,7 @@ public sealed class JointPlayer
             // carries 0.4 of its weight, and the lower of this and the fade-in envelope wins.
             if (first.FadeOut > 0f) envelope = MathF.Min(envelope, Mathf.Clamp01((first.Ending - now) / first.FadeOut));
             Pose(first, time, envelope);
-            track++;
+            posed++;
         }
         // The cursor is reset after the frame, so the next PoseAll starts again from the earliest
         // track. Order starts at 1, so 0 lies below every track.
@@ -577,9 +577,9 @@ public sealed class JointPlayer
         var full = track.Mask[0] > 0f;
         for (var i = 0; i < joints; i++)
         {
-            var l = track.Mask[i] * track.Weight * envelope;
+            var weight = track.Mask[i] * track.Weight * envelope;
             var bone = _bone[i];
-            if (l <= 0f || bone == null || bone.WasCollected) continue;
+            if (weight <= 0f || bone == null || bone.WasCollected) continue;
             Quaternion q;
             if (full) q = _clipWorld[i];
             else
@@ -594,7 +594,7 @@ public sealed class JointPlayer
             }
             // A track covering the bone fully overwrites it, and a partial one blends from
             // whatever earlier tracks or the game left. This is why the order of posing matters.
-            bone.rotation = l >= 1f ? q : Quaternion.Slerp(bone.rotation, q, l);
+            bone.rotation = weight >= 1f ? q : Quaternion.Slerp(bone.rotation, q, weight);
             // the hips also carry the clip's shift, scaled to this body's legs
             if (i == 0)
             {
@@ -602,7 +602,7 @@ public sealed class JointPlayer
                 // leg height. Legs twice the canonical height lift the hips twice as far.
                 var pos = _restHip + new Vector3(shift.X, shift.Y, shift.Z) * (_legHeight / ClipRig.LegHeight);
                 var target = _root.TransformPoint(pos);
-                bone.position = l >= 1f ? target : Vector3.Lerp(bone.position, target, l);
+                bone.position = weight >= 1f ? target : Vector3.Lerp(bone.position, target, weight);
             }
         }
     }

@@ -52,11 +52,11 @@ internal static class JointRetarget
                     turn[j] = BareHand(j, turn[ClipRig.Parent[j]], restPosition, restRotation);
             }
             else if (Toward[j].Length != 0) { if (ClipRig.Parent[j] >= 0) turn[j] = turn[ClipRig.Parent[j]];
-                foreach (int arm in Toward[j]) if (present[arm])
+                foreach (int child in Toward[j]) if (present[child])
                     {
                         // Aims at the first present child in Toward order. If none is present,
                         // it turns as its parent.
-                        turn[j] = BodyMath.FromTo(restPosition[arm] - restPosition[j], ClipRig.RestDirection(j, arm));
+                        turn[j] = BodyMath.FromTo(restPosition[child] - restPosition[j], ClipRig.RestDirection(j, child));
                         break;
                     }
             }
@@ -104,10 +104,10 @@ internal static class JointRetarget
         /// </summary>
         private static (int Knuckle, int Gather, int Heel) Palm(int hand, bool[] present)
     {
-        int g = hand == _leftHand ? _leftFingers : _rightFingers;
+        int finger = hand == _leftHand ? _leftFingers : _rightFingers;
         // Offsets from the hand's first finger joint: index 3, middle 6, pinky 12. For the left
         // hand these are 23, 26 and 32.
-        int gather = g + _gather, knuckle = g + _knuckle, heel = g + _heel;
+        int gather = finger + _gather, knuckle = finger + _knuckle, heel = finger + _heel;
 
         if (!present[gather] || !present[knuckle] || !present[heel]) return (-1, -1, -1);
         return (knuckle, gather, heel);

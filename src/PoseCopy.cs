@@ -198,8 +198,8 @@ public sealed class PoseCopy
             PoseTarget.Error(label, wrongReach);
             return null;
         }
-        var skin = animator.transform;
-        var rest = BodyConvert.BindRest(animator, skin);
+        var body = animator.transform;
+        var rest = BodyConvert.BindRest(animator, body);
         var sourceBones = new Transform[links.Count];
         var restPose = new Matrix4x4[links.Count];
         var hints = new System.Numerics.Vector3?[links.Count];
@@ -235,7 +235,7 @@ public sealed class PoseCopy
                 hints[link] = BodyConvert.N(place.GetColumn(3));
             }
         }
-        return Create(skin, animator, target, sourceBones, restPose, hints, reach, label);
+        return Create(body, animator, target, sourceBones, restPose, hints, reach, label);
     }
 
     internal static PoseCopy? Bind(Transform body, IReadOnlyList<Transform> bones, IReadOnlyList<Matrix4x4> rest,
@@ -330,20 +330,20 @@ public sealed class PoseCopy
     /// <summary>Places the target's limbs toward the source's pose.</summary>
     public bool Apply()
     {
-        var end = _target.Root;
+        var root = _target.Root;
         // The animator is checked only when one was given; the second Bind overload allows none.
         if ((_animator is not null && _animator.WasCollected) || _body == null || _body.WasCollected ||
-            end == null || end.WasCollected)
+            root == null || root.WasCollected)
         {
             return false;
         }
         // Turns directions in the body's world frame into the target root's world frame.
-        var turn = end.rotation * Quaternion.Inverse(_body.rotation);
+        var turn = root.rotation * Quaternion.Inverse(_body.rotation);
         Turn = turn;
         var bones = _target.Bones;
         // Only the root link is positioned: the source root in the body's local space is mapped to
         // the target and placed under the target root.
-        bones[0].position = end.TransformPoint(BodyConvert.U(PoseSolver.Root(_target.RootRest,
+        bones[0].position = root.TransformPoint(BodyConvert.U(PoseSolver.Root(_target.RootRest,
             BodyConvert.N(_body.InverseTransformPoint(_source[0].position)), _rootRest, _ratio)));
         for (var link = 0; link < bones.Length; link++)
         {
@@ -374,16 +374,16 @@ public sealed class PoseCopy
         var point = bones[r.Anchor].position +
             turn * (_source[r.End].position - _source[r.Anchor].position) * Scale;
         // The source's own bend, turned with the body.
-        var spare = turn * (_source[r.Lower].position - _source[r.Upper].position);
+        var bend = turn * (_source[r.Lower].position - _source[r.Upper].position);
         var upperAt = upper.position;
         var lowerAt = lowerBone.position;
         var endAt = end.position;
         var knee = PoseSolver.Elbow(BodyConvert.N(upperAt), BodyConvert.N(point), (lowerAt - upperAt).magnitude,
-            (endAt - lowerAt).magnitude, BodyConvert.N(spare), out var hint);
+            (endAt - lowerAt).magnitude, BodyConvert.N(bend), out var endGoal);
         upper.rotation = Quaternion.FromToRotation(lowerAt - upperAt, BodyConvert.U(knee) - upperAt) * upper.rotation;
         // Rotating the upper bone moved the lower one, so its position is read again.
         lowerAt = lowerBone.position;
-        lowerBone.rotation = Quaternion.FromToRotation(end.position - lowerAt, BodyConvert.U(hint) - lowerAt) *
+        lowerBone.rotation = Quaternion.FromToRotation(end.position - lowerAt, BodyConvert.U(endGoal) - lowerAt) *
             lowerBone.rotation;
         end.rotation = spin;
     }

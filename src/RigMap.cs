@@ -12,7 +12,7 @@ public sealed class RigMap
     /// <summary>
     /// One path per joint, at the joint's index in ClipRig.Names.
     /// </summary>
-    private readonly string?[] _paths = new string?[50];
+    private readonly string?[] _paths = new string?[ClipRig.Count];
 
     public RigMap Bone(string joint, string path)
     {
@@ -51,15 +51,15 @@ public sealed class RigMap
         // Each problem is appended with a leading space, and an empty result means none was found.
         string mistakes = "";
         // Joints resting on the same point do not span a direction, and a correction needs two directions to turn between.
-        for (int joint = 0; joint < 50; joint++)
-            foreach (int join in JointRetarget.Toward[joint])
-                if (present[joint] && present[join])
+        for (int joint = 0; joint < ClipRig.Count; joint++)
+            foreach (int child in JointRetarget.Toward[joint])
+                if (present[joint] && present[child])
                 {
                     // The scan stops at the first neighbour present with the joint, whether or not
                     // the pair is too close. Each joint is therefore measured against one
                     // neighbour only.
-                    if (!((rest[join] - rest[joint]).Length() < ShortestBone)) break;
-                    mistakes += " " + ClipRig.Names[joint] + " and " + ClipRig.Names[join] + " rest on one point.";
+                    if (!((rest[child] - rest[joint]).Length() < ShortestBone)) break;
+                    mistakes += " " + ClipRig.Names[joint] + " and " + ClipRig.Names[child] + " rest on one point.";
                     break;
                 }
 
