@@ -59,7 +59,7 @@ public static class Bundles
     {
         // The built-in pack passes builtIn: true so the name checker admits the reserved "Forge"
         // pack that other mods are refused.
-        var (id, pack) = ("EvtaNix.ForgeVisual", "Forge");
+        var (id, pack) = (Plugin.Id, VisualNames.Forge);
         var why = Refuse(id, pack, builtIn: true);
         if (why != null) return Fail(id, pack, why);
         var bundle = Assets.LoadBytes(id, key, bytes);
@@ -70,8 +70,8 @@ public static class Bundles
     static string Refuse(string modId, string pack, bool builtIn = false)
     {
         if (string.IsNullOrEmpty(modId)) return "no mod ID was given";
-        var spoken = VisualNames.CheckPack(pack, builtIn);
-        if (spoken != null) return spoken;
+        var why = VisualNames.CheckPack(pack, builtIn);
+        if (why != null) return why;
         // The first mod to register a name keeps it; a later one is refused and told who holds it.
         return Packs.TryGetValue(pack, out var held) ? "pack " + pack + " is already registered by " + held.ModId : null;
     }
@@ -104,7 +104,7 @@ public static class Bundles
     {
         // ErrorOnce under one key means only the first failed registration per mod ID is logged;
         // an empty ID logs under ForgeVisual's own.
-        Log.For(string.IsNullOrEmpty(modId) ? "EvtaNix.ForgeVisual" : modId).ErrorOnce("visual-pack-not-registered", "ForgeVisual pack " + pack + " was not registered: " + why + ".");
+        Log.For(string.IsNullOrEmpty(modId) ? Plugin.Id : modId).ErrorOnce("visual-pack-not-registered", "ForgeVisual pack " + pack + " was not registered: " + why + ".");
         return null;
     }
 
@@ -218,7 +218,7 @@ public sealed class BundleHandle
         if (_prepareFailed) return false;
         // Without the shader nothing is marked failed, so the next call tries again once a level
         // is built.
-        if (Shader.Find("Cell/Player/CustomGearShader") == null)
+        if (Shader.Find(LitMaterial.ShaderName) == null)
         {
             Log.For(ModId).ErrorOnce("visual-pack-games-gear-shader-not-loaded",
                 "ForgeVisual pack " + Pack + ": the game's gear shader is not loaded yet; its models show once a level has been built.");

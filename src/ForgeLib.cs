@@ -18,10 +18,10 @@ namespace ForgeVisual
         /// <summary>The share of the screen a part of this size covers at this distance, at most all of it.</summary>
         internal static float Coverage(float size, float distance, float tanHalfFov)
         {
-            float depth = 2f * Math.Max(distance, MinDistance) * Math.Max(tanHalfFov, 0.01f);
+            float height = 2f * Math.Max(distance, MinDistance) * Math.Max(tanHalfFov, 0.01f);
             // Part area over screen area at that distance: the view height is twice distance times
             // tan(half fov), width that times 16:9.
-            float coverage = size * size / (depth * depth * Aspect);
+            float coverage = size * size / (height * height * Aspect);
             return coverage > 1f ? 1f : coverage;
         }
 
@@ -39,8 +39,8 @@ namespace ForgeVisual
                 return 1f;
             // A part goes from hidden to full over FadeBand above the shed share, e.g. shed 0.5,
             // cut 0.575 gives 0.5.
-            float velocity = (cut - shed) / FadeBand;
-            return velocity <= 0f ? 0f : velocity >= 1f ? 1f : velocity;
+            float fade = (cut - shed) / FadeBand;
+            return fade <= 0f ? 0f : fade >= 1f ? 1f : fade;
         }
     }
 

@@ -226,7 +226,7 @@ public static class Fx
         // The tracer handle is looked up once and cached; a failed lookup leaves it null, so the
         // lookup is tried again on the next call.
         if (_tracer is null)
-            _tracer = Find(VisualNames.Join("Game", "FX_Tracer"));
+            _tracer = Find(VisualNames.Join(VisualNames.Game, "FX_Tracer"));
         return _tracer is null ? FxResult.Unavailable : Line(_tracer, from, to);
     }
 
@@ -345,14 +345,14 @@ public static class Fx
         float floor = ForgeCore.Level.FloorBelow(point, height, ref hit) ? hit.point.y : point.y - height;
         // The copy is lifted so its lowest corner sits on the floor, but never below the point it
         // was asked for.
-        float ceiling = Mathf.Max(point.y, floor + bottom);
+        float seated = Mathf.Max(point.y, floor + bottom);
         // The upward ray reaches as far as the copy's top would be once it is seated; no hit there
         // means the room is unbounded.
-        float under = Physics.Raycast(point, Vector3.up, out RaycastHit above, ceiling - point.y + high, Scene.WorldMask, QueryTriggerInteraction.Ignore)
+        float under = Physics.Raycast(point, Vector3.up, out RaycastHit above, seated - point.y + high, Scene.WorldMask, QueryTriggerInteraction.Ignore)
             ? above.point.y : float.PositiveInfinity;
         float room = under - floor;
         if (room >= height)
-            return new Vector3(point.x, Mathf.Min(ceiling, under - high), point.z);
+            return new Vector3(point.x, Mathf.Min(seated, under - high), point.z);
         // With 1.2 m of room for a 2 m copy, fit is 0.6; the 0.05 floor keeps a very low gap from
         // shrinking the copy to nothing.
         fit = Mathf.Max(0.05f, room / height);
@@ -588,10 +588,10 @@ public static class Fx
             return;
         }
         _culling = true;
-        int budget = 24;
+        int budget = FxCulling.PerFrame;
         // No more than 32 prefabs are visited in a tick, and the pass ends early once the budget
         // of 24 is spent.
-        int steps = Math.Min(Prefabs.Count, 32);
+        int steps = Math.Min(Prefabs.Count, FxCulling.PrefabVisits);
         for (int n = 0; n < steps && budget > 0; n++)
         {
             // The cursor wraps around, and this also covers the prefab list having shrunk since

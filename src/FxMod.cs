@@ -192,9 +192,8 @@ namespace ForgeVisual
             // The slot is kept for the delay plus the light's life, so a delayed flash holds its
             // slot until it ends.
             if (Take(now, now + delay + spec.Life) < 0) return;
-            var spot = position;
             var coloured = Coloured(spec, colour, reach);
-            PointLights.Flash(spot, in coloured, now, 1f, delay);
+            PointLights.Flash(position, in coloured, now, 1f, delay);
         }
 
         /// <summary>

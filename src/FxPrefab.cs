@@ -94,7 +94,7 @@ internal sealed class FxPrefab
         Place(copy, position, rotation, scale, colour, stretch, head);
         // Set after Place, which sets _radius. With a reach unit of 2, a scale.x of 5 gives a
         // radius of 10, so the copy is always drawn unless AlwaysDraw says otherwise.
-        _always[copy] = Options.Line || (Options.AlwaysDraw ?? _radius[copy] >= 10f);
+        _always[copy] = Options.Line || (Options.AlwaysDraw ?? _radius[copy] >= FxCulling.LargeReach);
         var gameObject = _objects[copy];
         var system = _systems[copy];
         gameObject.SetActive(true);
@@ -162,15 +162,15 @@ internal sealed class FxPrefab
         Widen(_lines[copy], _lineWidths[copy], scale.x);
     }
 
-    private static void Widen(TrailRenderer[] trails, float[] authored, float width)
+    private static void Widen(TrailRenderer[] trails, float[] authored, float scale)
     {
         // A trail keeps its own authored width, scaled with the effect.
-        for (var i = 0; i < trails.Length; i++) trails[i].widthMultiplier = authored[i] * width;
+        for (var i = 0; i < trails.Length; i++) trails[i].widthMultiplier = authored[i] * scale;
     }
 
-    private static void Widen(LineRenderer[] lines, float[] authored, float width)
+    private static void Widen(LineRenderer[] lines, float[] authored, float scale)
     {
-        for (var i = 0; i < lines.Length; i++) lines[i].widthMultiplier = authored[i] * width;
+        for (var i = 0; i < lines.Length; i++) lines[i].widthMultiplier = authored[i] * scale;
     }
 
     private bool Ready(int copy)

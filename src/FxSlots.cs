@@ -52,7 +52,7 @@ namespace ForgeVisual
             // Deliberate gaps answer with a handle that draws nothing, told apart from unknown
             // slots which answer null.
             if (_none.Contains(slot)) return FxHandle.Nothing;
-            if (_reported.Add(slot)) Log.For(_modId.Length == 0 ? "EvtaNix.ForgeVisual" : _modId).Error("visual-slot-missing",
+            if (_reported.Add(slot)) Log.For(_modId.Length == 0 ? Plugin.Id : _modId).Error("visual-slot-missing",
                 $"effect slot {slot} is not in the loaded slot table: the moment draws nothing.");
             return null;
         }
@@ -134,9 +134,9 @@ namespace ForgeVisual
                 if (!slot.Value.TryGetProperty("Item", out _) && slot.Value.TryGetProperty("Light", out var standLight))
                 {
                     var (spec, delay) = Light(standLight, path + "Light.", held: false);
-                    var held = new FxHandle(VisualNames.Join(bundle.Pack, slot.Name), spec, delay);
-                    result[slot.Name] = held;
-                    Fx.RegisterLight(held, bundle.ModId);
+                    var lightOnly = new FxHandle(VisualNames.Join(bundle.Pack, slot.Name), spec, delay);
+                    result[slot.Name] = lightOnly;
+                    Fx.RegisterLight(lightOnly, bundle.ModId);
                     continue;
                 }
                 // Item is checked only here, after the light-only case has been handled.

@@ -9,7 +9,7 @@ namespace ForgeVisual;
 internal sealed record GameEffect(
     string Item, GameSource Source, string Native, string? AssetPath, bool Line)
 {
-    internal string Name => VisualNames.Join("Game", Item);
+    internal string Name => VisualNames.Join(VisualNames.Game, Item);
 }
 
 /// Every effect Forge can play from the game, indexed by name.
@@ -84,7 +84,7 @@ internal static class GameCatalog
     private static Dictionary<string, GameEffect> Index()
     {
         // Every item must be a valid single name segment and every name unique.
-        var ByName = new Dictionary<string, GameEffect>(StringComparer.Ordinal);
+        var byName = new Dictionary<string, GameEffect>(StringComparer.Ordinal);
         foreach (var effect in All)
         {
             var reason = VisualNames.CheckItem(effect.Item);
@@ -92,11 +92,11 @@ internal static class GameCatalog
                 throw new InvalidOperationException(
                     $"Game catalog entry {effect.Native}: {reason}");
             // Names are compared ordinally, so two entries differing only in case are both kept.
-            if (!ByName.TryAdd(effect.Name, effect))
+            if (!byName.TryAdd(effect.Name, effect))
                 throw new InvalidOperationException(
                     $"Game catalog lists {effect.Name} twice.");
         }
-        return ByName;
+        return byName;
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ public static class HeavyBlast
 
     internal static void Load()
     {
-        _slots = FxSlots.Load("EvtaNix.ForgeVisual", "ForgeShared", "forge-visual-fx.bundle", "fx-slots.forge");
+        _slots = FxSlots.Load(Plugin.Id, "ForgeShared", "forge-visual-fx.bundle", "fx-slots.forge");
         // Stays null when the bundle has no blast slot, and Play then does nothing.
         _handle = _slots.Find(Slot);
     }

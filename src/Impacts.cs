@@ -32,15 +32,15 @@ public static class Impacts
 		if (look == null) return;
 		// A zero or near-zero normal falls back to up for the light and decal, and to no direction
 		// for the effect and model.
-		bool up = normal.sqrMagnitude > 1e-8f;
-		Vector3 outward = up ? normal.normalized : Vector3.up;
+		bool hasNormal = normal.sqrMagnitude > 1e-8f;
+		Vector3 outward = hasNormal ? normal.normalized : Vector3.up;
 		// FxSize defaults to NaN, so an unset size stays NaN at any scale; scale multiplies
 		// effect, model and decal sizes but not the light.
-		if (look.Fx != null) Fx.Play(look.Fx, point, up ? outward : Vector3.zero, look.FxSize * scale, Color.white);
+		if (look.Fx != null) Fx.Play(look.Fx, point, hasNormal ? outward : Vector3.zero, look.FxSize * scale, Color.white);
 		if (look.Model != null)
 		{
 			var copy = Pool.Take(look.Model);
-			copy.Place(point, up ? Quaternion.LookRotation(outward) : Quaternion.identity, look.ModelScale * scale);
+			copy.Place(point, hasNormal ? Quaternion.LookRotation(outward) : Quaternion.identity, look.ModelScale * scale);
 			copy.Start();
 		}
 		// strength only reaches the light flash.

@@ -89,14 +89,14 @@ namespace ForgeVisual
                 throw new ArgumentNullException(nameof(bundle));
             }
             
-            if (!bundle.TryModel(item, out ModelHandle card))
+            if (!bundle.TryModel(item, out ModelHandle model))
             {
                 Log.For(bundle.ModId).ErrorOnce("visual-particle-pool-not-registered-bundle", $"ForgeVisual particle pool {bundle.Pack}:{item} not registered: the bundle has no prefab {item}.");
                 return null;
             }
             
             // The pool is registered under the model's name, which may differ from item.
-            return Register(bundle.ModId, card.Name, card.Prefab);
+            return Register(bundle.ModId, model.Name, model.Prefab);
         }
         
         /// <summary>The pool registered under a name, or null until its mod registers it.</summary>

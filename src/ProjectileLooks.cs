@@ -93,7 +93,7 @@ public static class ProjectileLooks
                         continue;
                     }
                     // Destroy would only remove it at frame end, after the clone is already active.
-                    UnityEngine.Object.DestroyImmediate((UnityEngine.Object)component);
+                    UnityEngine.Object.DestroyImmediate(component);
                     changed = true;
                 }
                 if (!changed)
@@ -126,7 +126,7 @@ public static class ProjectileLooks
         {
             if (visual != null)
             {
-                UnityEngine.Object.Destroy((UnityEngine.Object)visual);
+                UnityEngine.Object.Destroy(visual);
             }
             throw;
         }
@@ -137,7 +137,7 @@ public static class ProjectileLooks
             {
                 // Runs on both paths; after success the copy has left the root, so it is not
                 // destroyed with it.
-                UnityEngine.Object.Destroy((UnityEngine.Object)staging);
+                UnityEngine.Object.Destroy(staging);
             }
         }
     }

@@ -135,7 +135,7 @@ internal static class Shaders
         const int size = 64;
         Texture2D texture = new(size, size, TextureFormat.RGBA32, false)
         {
-            name = VisualNames.Join("Forge", "soft-dot"),
+            name = VisualNames.Join(VisualNames.Forge, ForgeCatalog.SoftDot),
             wrapMode = TextureWrapMode.Clamp,
             hideFlags = HideFlags.HideAndDontSave,
         };
@@ -164,7 +164,7 @@ internal static class Shaders
         const int height = 64;
         Texture2D texture = new(4, height, TextureFormat.RGBA32, false)
         {
-            name = VisualNames.Join("Forge", "soft-line"),
+            name = VisualNames.Join(VisualNames.Forge, ForgeCatalog.SoftLine),
             wrapMode = TextureWrapMode.Clamp,
             hideFlags = HideFlags.HideAndDontSave,
         };
@@ -200,14 +200,14 @@ internal static class Shaders
         _tried = true;
         try
         {
-            AssetBundle bundle = Assets.LoadBytes("EvtaNix.ForgeVisual", "forgevisual-shaders", ShaderBundle.Read());
+            AssetBundle bundle = Assets.LoadBytes(Plugin.Id, "forgevisual-shaders", ShaderBundle.Read());
             if (bundle == null)
             {
                 return false;
             }
-            _particle = Assets.Get<Shader>("EvtaNix.ForgeVisual", bundle, "Assets/ForgeVisualParticle.shader");
-            _marker = Assets.Get<Shader>("EvtaNix.ForgeVisual", bundle, "Assets/ForgeVisualMarker.shader");
-            _outline = Assets.Get<Shader>("EvtaNix.ForgeVisual", bundle, "Assets/ForgeVisualOutline.shader");
+            _particle = Assets.Get<Shader>(Plugin.Id, bundle, ShaderBundle.ParticleAsset);
+            _marker = Assets.Get<Shader>(Plugin.Id, bundle, ShaderBundle.MarkerAsset);
+            _outline = Assets.Get<Shader>(Plugin.Id, bundle, ShaderBundle.OutlineAsset);
             // All three are cleared together so no caller gets a partial set.
             if (_particle == null || _marker == null || _outline == null)
             {
@@ -264,8 +264,8 @@ internal static class ShaderWarm
         if (GameStateManager.CurrentStateName is eGameStateName.InLevel or eGameStateName.ExpeditionSuccess)
         {
             _done = true;
-            ForgeCore.LandingWork.Add("EvtaNix.ForgeVisual", "decal-marks", Decals.Prepare);
-            ForgeCore.LandingWork.Add("EvtaNix.ForgeVisual", "shaders", Draw);
+            ForgeCore.LandingWork.Add(Plugin.Id, "decal-marks", Decals.Prepare);
+            ForgeCore.LandingWork.Add(Plugin.Id, "shaders", Draw);
         }
     }
 
