@@ -1,10 +1,6 @@
 using System;
 using Il2CppInterop.Runtime;
 using ForgeCore;
-using Il2Component = UnityEngine.Component;
-using Il2GameObject = UnityEngine.GameObject;
-using Il2Light = UnityEngine.Light;
-using Il2Transform = UnityEngine.Transform;
 using UnityEngine;
 using Player;
 

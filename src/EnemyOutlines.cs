@@ -368,21 +368,21 @@ public sealed class EnemyOutlineTracker
     /// <summary>
     /// Fixed at 128, EnemyOutlineStyle.MaxEnemiesLimit, which Select's clamp never exceeds.
     /// </summary>
-    private int[] _selSlot = new int[128];
-    private int[] _selGen = new int[128];
-    private EnemyAlert[] _selState = new EnemyAlert[128];
+    private int[] _selSlot = new int[EnemyOutlineStyle.MaxEnemiesLimit];
+    private int[] _selGen = new int[EnemyOutlineStyle.MaxEnemiesLimit];
+    private EnemyAlert[] _selState = new EnemyAlert[EnemyOutlineStyle.MaxEnemiesLimit];
     /// <summary>
     /// Scratch for the distance sort, overwritten by every Select.
     /// </summary>
-    private readonly int[] _newSlot = new int[128];
-    private readonly float[] _newDist = new float[128];
+    private readonly int[] _newSlot = new int[EnemyOutlineStyle.MaxEnemiesLimit];
+    private readonly float[] _newDist = new float[EnemyOutlineStyle.MaxEnemiesLimit];
     /// <summary>
     /// Holds the candidate set. Once it differs it is swapped with the selection, and the old
     /// selection becomes the next call's scratch.
     /// </summary>
-    private int[] _nextSlot = new int[128];
-    private int[] _nextGen = new int[128];
-    private EnemyAlert[] _nextState = new EnemyAlert[128];
+    private int[] _nextSlot = new int[EnemyOutlineStyle.MaxEnemiesLimit];
+    private int[] _nextGen = new int[EnemyOutlineStyle.MaxEnemiesLimit];
+    private EnemyAlert[] _nextState = new EnemyAlert[EnemyOutlineStyle.MaxEnemiesLimit];
 
     private int _high;
     private int _cursor;
@@ -457,7 +457,7 @@ public sealed class EnemyOutlineTracker
         // Problem.
         int max = Math.Clamp(style.MaxEnemies, 1, EnemyOutlineStyle.MaxEnemiesLimit);
         float rangeSq = style.Range * style.Range;
-        float behind = 3f * 3f;
+        float nearSq = 3f * 3f;
         int selected = 0;
 
         for (int slot = 0; slot < _high; slot++)
@@ -471,7 +471,7 @@ public sealed class EnemyOutlineTracker
             if (distSq > rangeSq) continue;
             // A direction, not an angle: an enemy closer than 3 metres is drawn wherever the camera is pointing,
             // and one past it only when it is not behind the camera.
-            if (distSq > behind && dx * fx + dy * fy + dz * fz < OutlineRules.ViewCosine * MathF.Sqrt(distSq))
+            if (distSq > nearSq && dx * fx + dy * fy + dz * fz < OutlineRules.ViewCosine * MathF.Sqrt(distSq))
                 continue;
 
             // Keeps the max nearest, sorted by distance. When full, a candidate no closer than the

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppRendering = Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<UnityEngine.Material>;
 
 namespace ForgeVisual
 {
@@ -62,7 +61,7 @@ namespace ForgeVisual
                 if (renderer == null || renderer.WasCollected) continue;
                 // The array is edited in place and then assigned back; Unity only applies shared
                 // materials on assignment.
-                Il2CppRendering materials = renderer.sharedMaterials;
+                Il2CppReferenceArray<Material> materials = renderer.sharedMaterials;
                 var original = new Material[materials.Length];
                 bool changed = false;
                 for (int i = 0; i < materials.Length; i++)
@@ -109,12 +108,11 @@ namespace ForgeVisual
         {
             // Cached texture is reused until Unity destroys it.
             if (_white != null && !_white.WasCollected) return _white;
-            var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false)
+            _white = new Texture2D(2, 2, TextureFormat.RGBA32, false)
             {
                 name = "ForgeVisual white",
                 hideFlags = HideFlags.HideAndDontSave,
             };
-            _white = texture;
             for (int y = 0; y < 2; y++)
                 for (int x = 0; x < 2; x++) _white.SetPixel(x, y, Color.white);
             // Made non-readable after upload, which frees the CPU copy; no further SetPixel is
@@ -160,7 +158,7 @@ namespace ForgeVisual
             {
                 material.SetColor(EmissionColor, emission);
                 if (material.HasProperty(EmissionMap)) material.SetTexture(EmissionMap, map ?? Texture2D.whiteTexture);
-                material.EnableKeyword("_EMISSION");
+                material.EnableKeyword(EmissionKeyword);
                 any = true;
             }
             if (material.HasProperty(EmissiveColor))
@@ -184,12 +182,12 @@ namespace ForgeVisual
             Texture? map;
             // Emission counts only when its keyword is on; otherwise the stored colour is inert
             // and nothing is carried over.
-            if (source.HasProperty(EmissionColor) && source.IsKeywordEnabled("_EMISSION"))
+            if (source.HasProperty(EmissionColor) && source.IsKeywordEnabled(EmissionKeyword))
             {
                 emission = source.GetColor(EmissionColor);
                 map = source.HasProperty(EmissionMap) ? source.GetTexture(EmissionMap) : null;
             }
-            else if (source.HasProperty(EmissiveColor) && (source.IsKeywordEnabled("ENABLE_EMISSIVE") || source.IsKeywordEnabled(SelfIllumKeyword))
+            else if (source.HasProperty(EmissiveColor) && (source.IsKeywordEnabled(EmissiveKeyword) || source.IsKeywordEnabled(SelfIllumKeyword))
                 && !(source.HasProperty(EnableEmissive) && source.GetFloat(EnableEmissive) == 0f))
             {
                 emission = source.GetColor(EmissiveColor);

@@ -55,8 +55,8 @@ namespace ForgeVisual
                 // Materials and ShadowOnly are arrays, so they match only when the same array
                 // instances are passed.
                 var key = (draw.Mesh.Pointer, draw.Materials, draw.ShadowOnly);
-                if (!pooled.TryGetValue(key, out List<Matrix4x4> pose)) pooled[key] = pose = new();
-                pose.Add(draw.Local);
+                if (!pooled.TryGetValue(key, out List<Matrix4x4> locals)) pooled[key] = locals = new();
+                locals.Add(draw.Local);
             }
 
             foreach (InstancedDraw draw in draws)
@@ -128,7 +128,7 @@ namespace ForgeVisual
                         // The owning item, if any, is looked up among the anchor's parents.
                         item = group.Item = group.Anchor.GetComponentInParent<ItemEquippable>();
                         group.OnFirstPersonItem = item != null && item.IsFirstPerson;
-                        if (item != null) ReportView(group, group.OnFirstPersonItem && group.Layer == null ? 12 : layer);
+                        if (item != null) ReportView(group, group.OnFirstPersonItem && group.Layer == null ? GunMount.FirstPersonLayer : layer);
                     }
                     else if (item != null)
                     {
@@ -138,15 +138,15 @@ namespace ForgeVisual
                             group.OnFirstPersonItem = first;
                             // The reported layer matches the one used below: 12 when a
                             // first-person item has no fixed layer.
-                            ReportView(group, first && group.Layer == null ? 12 : layer);
+                            ReportView(group, first && group.Layer == null ? GunMount.FirstPersonLayer : layer);
                         }
                     }
 
                     // A first-person item is drawn on the first-person layer unless the group has a fixed layer.
-                    if (group.OnFirstPersonItem && group.Layer == null) layer = 12;
+                    if (group.OnFirstPersonItem && group.Layer == null) layer = GunMount.FirstPersonLayer;
                     // A group with a fixed layer of 12 also counts as first-person, even without
                     // an owning item.
-                    bool firstPerson = group.OnFirstPersonItem || layer == 12;
+                    bool firstPerson = group.OnFirstPersonItem || layer == GunMount.FirstPersonLayer;
                     // First-person materials are converted once and cached on the group.
                     var materials = !firstPerson ? group.Materials : group.FirstPerson ??= Array.ConvertAll(group.Materials, LitMaterial.FirstPerson);
                     // SubMeshes is the smaller of the mesh's sub-mesh count and the materials

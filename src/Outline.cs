@@ -213,7 +213,7 @@ namespace ForgeVisual
         return;
       // Set before patching, so the hooks are never installed twice.
       _patched = true;
-      ForgeCore.Patches.Lazy( "EvtaNix.ForgeVisual", harmony =>
+      ForgeCore.Patches.Lazy( Plugin.Id, harmony =>
       {
         harmony.CreateClassProcessor( typeof( OutlineOverFramePatch ) ).Patch();
       } ).Ensure();
@@ -300,7 +300,7 @@ namespace ForgeVisual
       var now = Time.time;
       // For six seconds after claiming, the body is gathered again every quarter second. After
       // that it is gathered again only while it has no renderers.
-      _claimed[ slot ] = new Body { Pointer = pointer, Root = target, Agent = agent, Transform = target.transform, WakeUntil = now + 6f, NextScan = now + 0.25f };
+      _claimed[ slot ] = new Body { Pointer = pointer, Root = target, Agent = agent, Transform = target.transform, WakeUntil = now + OutlineRules.WakeSeconds, NextScan = now + OutlineRules.WakeScanSeconds };
       Collect( ref _claimed[ slot ] );
       _looks[ slot ] = new ClaimLook { Color = color, XRay = xRay };
       _dirty = true;
@@ -546,8 +546,8 @@ namespace ForgeVisual
       for ( var slot = 0; slot < Claims.Capacity; slot++ )
         if ( Claims.Live( slot ) )
           Watch( ref _claimed[ slot ] );
-      for ( var slot = 0; slot < Tracker.SelectedCount; slot++ )
-        Watch( ref _tracked[ Tracker.SelectedSlot( slot ) ] );
+      for ( var position = 0; position < Tracker.SelectedCount; position++ )
+        Watch( ref _tracked[ Tracker.SelectedSlot( position ) ] );
     }
 
     static void Watch( ref Body body )
@@ -576,7 +576,7 @@ namespace ForgeVisual
         // Past the wake window, a body is gathered again only while it has no renderers.
         if ( now >= body.WakeUntil && body.Renderers.Length > 0 )
           continue;
-        body.NextScan = now + 0.25f;
+        body.NextScan = now + OutlineRules.WakeScanSeconds;
         Collect( ref body );
         budget++;
         _dirty = true;
@@ -671,14 +671,14 @@ namespace ForgeVisual
         case eGameStateName.Init:
         case eGameStateName.InLevel:
           _warmTried = true;
-          ForgeCore.LandingWork.Add( "EvtaNix.ForgeVisual", "outline-build", () =>
+          ForgeCore.LandingWork.Add( Plugin.Id, "outline-build", () =>
           {
             if ( _failed || ( _material == null && !Prepare() ) )
               return;
             // Sized to the screen, because the camera may not be known yet.
             Mask( Screen.width, Screen.height );
           } );
-          ForgeCore.LandingWork.Add( "EvtaNix.ForgeVisual", "outline-draw", () =>
+          ForgeCore.LandingWork.Add( Plugin.Id, "outline-draw", () =>
           {
             if ( !_failed && _material != null && !NativeObjects.Gone( _mask ) )
               DrawOnce();
@@ -718,8 +718,7 @@ namespace ForgeVisual
           throw new InvalidOperationException( "an engine call is missing (" + missing + ")" );
         var shader = Shaders.Outline
           ?? throw new InvalidOperationException( "the outline shader is not loaded" );
-        var material = new Material( shader ) { hideFlags = HideFlags.HideAndDontSave };
-        _material = material;
+        _material = new Material( shader ) { hideFlags = HideFlags.HideAndDontSave };
         _buffer = new CommandBuffer { name = "ForgeVisual outline" };
         // The callback is combined with any already on onPreRender so other listeners keep
         // running. The casts are needed to turn the managed method into the IL2CPP delegate type.
@@ -756,20 +755,20 @@ namespace ForgeVisual
       // Only colour is cleared; the depth is left as it is.
       buffer.ClearRenderTarget( false, true, Color.clear );
       // Without a style the width is 1.6, scaled to the screen height.
-      var width = OutlineRules.PixelWidth( style?.Width ?? 1.6f, _screenHeight );
+      var width = OutlineRules.PixelWidth( style?.Width ?? OutlineRules.DefaultWidth, _screenHeight );
       _lineWidth = width;
       if ( Claims.Count > 0 )
       {
         // Claims fill the Range and FadeDistance slots the style fills further down: a range of
         // 1e6 and the smallest fade.
-        buffer.SetGlobalVector( ParamsId, new Vector4( width, 1e6f, 0.001f, 0 ) );
+        buffer.SetGlobalVector( ParamsId, new Vector4( width, OutlineRules.Unlimited, 0.001f, 0 ) );
         for ( var slot = 0; slot < Claims.Capacity; slot++ )
           if ( Claims.Live( slot ) && Claims.Winner( Claims.Key( slot ) ) == slot )
             // A claim below the style's priority yields to the enemy outline when that tracks the same body.
             if ( style == null || Claims.Priority( slot ) >= style.Priority || !AutomaticHolds( _claimed[ slot ].Pointer ) )
             {
-              var color = _looks[ slot ];
-              Draw( buffer, ref _claimed[ slot ], color.Color, color.XRay ? PassFillXRay : PassFill );
+              var look = _looks[ slot ];
+              Draw( buffer, ref _claimed[ slot ], look.Color, look.XRay ? PassFillXRay : PassFill );
             }
       }
       if ( style != null && Tracker.SelectedCount > 0 )

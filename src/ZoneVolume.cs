@@ -214,9 +214,9 @@ public sealed class ZoneVolume : IDisposable
         // The flag is set before loading, so a failed attempt makes every later zone throw at once
         // instead of loading again.
         _shaderTried = true; // one outcome for every zone in this process
-        AssetBundle bundle = Assets.LoadBytes("EvtaNix.ForgeVisual", "forgevisual-zone-shader", ZoneShaderBytes.Read())
+        AssetBundle bundle = Assets.LoadBytes(Plugin.Id, "forgevisual-zone-shader", ZoneShaderBytes.Read())
             ?? throw new InvalidOperationException("ForgeVisual's zone shader bundle cannot be loaded.");
-        Shader shader = Assets.Get<Shader>("EvtaNix.ForgeVisual", bundle, "Assets/TriggerZone.shader")
+        Shader shader = Assets.Get<Shader>(Plugin.Id, bundle, "Assets/TriggerZone.shader")
             ?? throw new InvalidOperationException("ForgeVisual's zone shader asset is missing.");
         // A shader the device cannot run is rejected, and because the flag stays set it is never
         // tried again.
