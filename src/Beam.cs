@@ -194,11 +194,11 @@ public sealed class Beam
         Block.SetFloat(RevealId, 0f);
         Block.SetColor(ColorId, Colour);
         Block.SetColor(HotId, Hot);
-        Block.SetVector(StateId, new((float)age, 0f, 0f, Style.CoreOpacity * Opacity * CoreLevel));
+        Block.SetVector(StateId, new(age, 0f, 0f, Style.CoreOpacity * Opacity * CoreLevel));
         Block.SetVector(ShapeId, new(length, 0f, Style.CoreSharpness, column));
         _core.SetPropertyBlock(Block);
 
-        Block.SetVector(StateId, new((float)age, 0f, 0f, Style.GlowOpacity * Opacity * GlowLevel));
+        Block.SetVector(StateId, new(age, 0f, 0f, Style.GlowOpacity * Opacity * GlowLevel));
         Block.SetVector(ShapeId, new(length, 0f, Style.GlowSharpness, column));
         _glow.SetPropertyBlock(Block);
 
@@ -226,7 +226,7 @@ public sealed class Beam
             }
         }
         t.localScale = UnityEngine.Vector3.one * (Style.FlareSize * FlareScale);
-        Block.SetVector(StateId, new((float)age, 0f, 0f, Style.FlareOpacity * Opacity * FlareLevel));
+        Block.SetVector(StateId, new(age, 0f, 0f, Style.FlareOpacity * Opacity * FlareLevel));
         // The flare passes 2 in the shape vector's second slot and a zero length.
         Block.SetVector(ShapeId, new(0f, 2f, 0f, 0f));
         _flare.SetPropertyBlock(Block);

@@ -242,7 +242,7 @@ internal sealed class GroundLay
             // Climb one sample at a time.
             float py = baseY;
             float projected = 1f;
-            float under = 0f;
+            float climbed = 0f;
             bool open = true;
 
             _height[o] = baseY;
@@ -288,22 +288,22 @@ internal sealed class GroundLay
 
                 float next = py;
 
-                bool under2 = Physics.Raycast(centre + along * far + UnityEngine.Vector3.up * (py + 0.9f),
-                                              UnityEngine.Vector3.down, out RaycastHit step, 2.2f, mask,
-                                              QueryTriggerInteraction.Ignore);
+                bool hasFloor = Physics.Raycast(centre + along * far + UnityEngine.Vector3.up * (py + 0.9f),
+                                                UnityEngine.Vector3.down, out RaycastHit step, 2.2f, mask,
+                                                QueryTriggerInteraction.Ignore);
 
-                if (under2)
+                if (hasFloor)
                 {
                     next = step.point.y - centre.y;
 
                     // A hit far above the current level is looked through
                     // for a surface further down.
-                    if (next > py + Walkable
+                    if (next > py + 0.5f
                         && Physics.Raycast(step.point + UnityEngine.Vector3.down * 0.05f, UnityEngine.Vector3.down,
-                                           out RaycastHit under3, next - py + 1.3f, mask,
+                                           out RaycastHit lower, next - py + 1.3f, mask,
                                            QueryTriggerInteraction.Ignore))
                     {
-                        next = under3.point.y - centre.y;
+                        next = lower.point.y - centre.y;
                     }
                 }
 
@@ -312,7 +312,7 @@ internal sealed class GroundLay
                     float rise = next - py;
 
                     // Small changes are followed smoothly; only a real step gets a face edge.
-                    if (under2 && Math.Abs(rise) > RiserMin)
+                    if (hasFloor && Math.Abs(rise) > RiserMin)
                     {
                         // Stop two centimetres short of the step's face.
                         float end = -1f;
@@ -341,14 +341,14 @@ internal sealed class GroundLay
                             _edge[e] = Mathf.Clamp(end, near, far);
                             // Running height change from the start; decides the side light of
                             // later samples.
-                            under += rise;
+                            climbed += rise;
                         }
                     }
 
                     // Once closed, a spoke keeps the light it had at the wall.
-                    projected = !under2 ? VoidLight : Math.Abs(under) > RiserMin ? SideLight : 1f;
+                    projected = !hasFloor ? VoidLight : Math.Abs(climbed) > RiserMin ? SideLight : 1f;
                 }
-                else if (!under2 || Math.Abs(next - py) > HiddenFollow)
+                else if (!hasFloor || Math.Abs(next - py) > HiddenFollow)
                 {
                     // Behind a wall the disc keeps its level unless there is
                     // a surface close beneath it.
@@ -635,7 +635,7 @@ internal sealed class GroundLay
 
                 if (aq > a0 || bq > b0)
                 {
-                    t = Zip(t, a0, aq, b0, bq, 0.5f);
+                    t = Zip(t, a0, aq, b0, bq, Steep);
                 }
 
                 Triangles[t++] = aq;
@@ -666,7 +666,7 @@ internal sealed class GroundLay
 
                 if (aq > a0 || bLast > b0)
                 {
-                    t = Zip(t, a0, aq, b0, bLast, 0.5f);
+                    t = Zip(t, a0, aq, b0, bLast, Steep);
                 }
 
                 Triangles[t++] = aq;
@@ -676,11 +676,11 @@ internal sealed class GroundLay
                 Triangles[t++] = aq + 1;
                 Triangles[t++] = join;
 
-                t = Zip(t, aq + 1, aLast, join, join, 0.5f);
+                t = Zip(t, aq + 1, aLast, join, join, Steep);
                 continue;
             }
 
-            t = Zip(t, a0, aLast, b0, bLast, 0.5f);
+            t = Zip(t, a0, aLast, b0, bLast, Steep);
         }
 
         // Nothing is left behind between rebuilds at a different size.

@@ -81,7 +81,7 @@ public sealed class GroundMarker
     public static GroundMarker PlaceStrip(Vector3 centre, UnityEngine.Vector3 forward, float halfWidth,
                                           float halfLength, Color colour, GroundMarkerStyle style,
                                           bool chevrons = false)
-        => Lay(centre, halfWidth, Math.Max(RelaySeconds, halfLength), forward, chevrons, colour, style, float.NaN);
+        => Lay(centre, halfWidth, Math.Max(0.05f, halfLength), forward, chevrons, colour, style, float.NaN);
 
     private static GroundMarker Lay(Vector3 centre, float radius, float halfLength, UnityEngine.Vector3 forward,
                                     bool chevrons, Color colour, GroundMarkerStyle style, float reach)
@@ -93,7 +93,7 @@ public sealed class GroundMarker
         }
 
         var marker = Rent(material);
-        radius = Math.Max(RelaySeconds, radius);
+        radius = Math.Max(0.05f, radius);
 
         marker._halfLength = halfLength;
         marker._forward = forward;

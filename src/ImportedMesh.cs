@@ -168,5 +168,5 @@ public sealed class ImportedMesh
     }
 
     private static ImportedModelFailure Bad(string detail) =>
-        new("imported-model-mesh-invalid", detail);
+        new(ImportedModelCodes.Mesh, detail);
 }

@@ -403,7 +403,7 @@ public sealed class ImportedModelDescriptor
     }
 
     private static ImportedModelFailure Refuse(string detail) =>
-        new("imported-model-descriptor-invalid", detail);
+        new(ImportedModelCodes.Descriptor, detail);
 
     private static bool Unit(float value) => value >= 0f && value <= 1f;
     private static bool Unit(float[] values)

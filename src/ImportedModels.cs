@@ -35,16 +35,16 @@ public sealed class ImportedModels(long budgetBytes = 0, bool keep = false) : ID
 		// A budget of 0 skips this check. The check runs before any decoding, so an over-budget
 		// model costs no work. It is not remembered, so it can succeed once room frees up.
 		if (BudgetBytes != 0 && ResidentBytes + descriptor.EstimatedBytes > BudgetBytes) {
-			return Refuse(descriptor, new("imported-model-over-budget", descriptor.EstimatedBytes + " bytes on top of " + ResidentBytes + " pass the budget of " + BudgetBytes), false);
+			return Refuse(descriptor, new(ImportedModelCodes.OverBudget, descriptor.EstimatedBytes + " bytes on top of " + ResidentBytes + " pass the budget of " + BudgetBytes), false);
 		}
 		if (textures.Count != descriptor.Textures.Count)
-			return Refuse(descriptor, new("imported-model-texture-count", "the descriptor lists " + descriptor.Textures.Count + " textures, " + textures.Count + " came"), true);
+			return Refuse(descriptor, new(ImportedModelCodes.TextureCount, "the descriptor lists " + descriptor.Textures.Count + " textures, " + textures.Count + " came"), true);
 		ImportedMesh? data = ImportedMesh.Read(mesh, descriptor, out ImportedModelFailure failure);
 		if (data is null) return Refuse(descriptor, failure, true);
 		// The gear shader is only found after a level has loaded. A miss here is not remembered,
 		// so a later call can still build the model.
-		if (Shader.Find("Cell/Player/CustomGearShader") == null)
-			return Refuse(descriptor, new("imported-model-shader-unavailable", "the game's gear shader is not loaded yet; models show once a level has been built"), false);
+		if (Shader.Find(LitMaterial.ShaderName) == null)
+			return Refuse(descriptor, new(ImportedModelCodes.ShaderUnavailable, "the game's gear shader is not loaded yet; models show once a level has been built"), false);
 		// Everything created below is destroyed again if the model turns out not to be worth keeping.
 		List<UnityEngine.Object> owned = [];
 		try {
@@ -67,7 +67,7 @@ public sealed class ImportedModels(long budgetBytes = 0, bool keep = false) : ID
 		} catch (Exception error) {
 			foreach (UnityEngine.Object o in owned)
 				if (o != null && !o.WasCollected) UnityEngine.Object.Destroy(o);
-			return Refuse(descriptor, new("imported-model-build-failed", error.Message), true);
+			return Refuse(descriptor, new(ImportedModelCodes.Build, error.Message), true);
 		}
 	}
 
@@ -98,30 +98,30 @@ public sealed class ImportedModels(long budgetBytes = 0, bool keep = false) : ID
 		mesh.RecalculateBounds();
 		if (d.HasNormalMap) mesh.RecalculateTangents();
 		// Bind poses are the inverses of the bones' rest matrices.
-		Matrix4x4[]? inverses = null;
+		Matrix4x4[]? rest = null;
 		if (d.Bones is not null) {
-			inverses = new Matrix4x4[d.Bones.Count];
-			var bindposes = new Matrix4x4[inverses.Length];
-			for (int b = 0; b < inverses.Length; b++) {
+			rest = new Matrix4x4[d.Bones.Count];
+			var bindposes = new Matrix4x4[rest.Length];
+			for (int b = 0; b < rest.Length; b++) {
 				float[] m = d.Bones[b].Rest;
 				// Rest holds the bone's rest matrix as 16 floats, filled column by column: m[0..3]
 				// becomes the first column. Its inverse is what goes into bindposes, while the
 				// uninverted matrix is what travels with the model.
-				inverses[b] = new(new(m[0], m[1], m[2], m[3]), new(m[4], m[5], m[6], m[7]), new(m[8], m[9], m[10], m[11]), new(m[12], m[13], m[14], m[15]));
-				bindposes[b] = inverses[b].inverse;
+				rest[b] = new(new(m[0], m[1], m[2], m[3]), new(m[4], m[5], m[6], m[7]), new(m[8], m[9], m[10], m[11]), new(m[12], m[13], m[14], m[15]));
+				bindposes[b] = rest[b].inverse;
 			}
 			mesh.boneWeights = new(Weights(data));
 			mesh.bindposes = new(bindposes);
 		}
 		// Static geometry gives up its CPU copy once uploaded; skinned geometry keeps it readable.
-		mesh.UploadMeshData(markNoLongerReadable: inverses is null);
+		mesh.UploadMeshData(markNoLongerReadable: rest is null);
 		var materials = new Material[d.Materials.Count];
 		for (int m = 0; m < materials.Length; m++) {
 			ImportedMaterial spec = d.Materials[m];
 			if (spec.Glass) {
 				// Glass parts take the game's glass shader, tinted by the base colour.
 				Material? glass = LitMaterial.Glass("Forge imported " + spec.Name, new(spec.BaseColor[0], spec.BaseColor[1], spec.BaseColor[2], spec.BaseColor[3]));
-				if (glass == null) { failure = new("imported-model-shader-unavailable", spec.Name + ": the game's glass shader is not loaded yet"); return null; }
+				if (glass == null) { failure = new(ImportedModelCodes.ShaderUnavailable, spec.Name + ": the game's glass shader is not loaded yet"); return null; }
 				owned.Add(glass);
 				materials[m] = glass;
 				continue;
@@ -151,7 +151,7 @@ public sealed class ImportedModels(long budgetBytes = 0, bool keep = false) : ID
 			}
 			Material? lit = LitMaterial.Create("Forge imported " + spec.Name, baseColor, surface, spec.Cutout, spec.Cutoff, out string? fault);
 			if (lit == null) {
-				failure = new(spec.Cutout ? "imported-model-cutout-unsupported" : "imported-model-shader-unavailable", spec.Name + ": " + fault);
+				failure = new(spec.Cutout ? ImportedModelCodes.CutoutUnsupported : ImportedModelCodes.ShaderUnavailable, spec.Name + ": " + fault);
 				return null;
 			}
 			owned.Add(lit);
@@ -176,7 +176,7 @@ public sealed class ImportedModels(long budgetBytes = 0, bool keep = false) : ID
 		// Materials are built per material entry, then picked per submesh. Two submeshes that name
 		// the same entry share one Material object.
 		for (int s = 0; s < d.Submeshes.Count; s++) sharedMaterials[s] = materials[d.Submeshes[s].Material];
-		return new(d, mesh, sharedMaterials, owned, inverses);
+		return new(d, mesh, sharedMaterials, owned, rest);
 	}
 
 	private static BoneWeight[] Weights(ImportedMesh data) {
@@ -224,13 +224,13 @@ public sealed class ImportedModels(long budgetBytes = 0, bool keep = false) : ID
 	}
 
 	/// Decodes one of the model's textures, or says why it could not.
-	private Texture2D? Decode(ImportedMaterial spec, int index, bool linear, out ImportedModelFailure fault, ImportedModelDescriptor d, IReadOnlyList<byte[]> pngs) {
-		fault = default;
+	private Texture2D? Decode(ImportedMaterial spec, int index, bool linear, out ImportedModelFailure failure, ImportedModelDescriptor d, IReadOnlyList<byte[]> pngs) {
+		failure = default;
 		ImportedTexture declared = d.Textures[index];
 		// Textures are looked up by hash, so models with the same image can share one decoded
 		// texture.
-		if (_images.TryGet(declared.Sha256, pngs[index], declared.Width, declared.Height, out Texture2D? texture, out string? using_, out Exception? problem, linear)) return texture;
-		fault = new("imported-model-texture-decode-failed", spec.Name + ": texture " + index + " (" + using_ + (problem is null ? "" : ", " + problem.Message) + ")");
+		if (_images.TryGet(declared.Sha256, pngs[index], declared.Width, declared.Height, out Texture2D? texture, out string? code, out Exception? problem, linear)) return texture;
+		failure = new(ImportedModelCodes.TextureDecode, spec.Name + ": texture " + index + " (" + code + (problem is null ? "" : ", " + problem.Message) + ")");
 		return null;
 	}
 

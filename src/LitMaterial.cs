@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes;
 using UnityEngine;
-using UsedShader = UnityEngine.Shader;
 
 namespace ForgeVisual;
 
@@ -18,13 +17,13 @@ public static class LitMaterial
 
     public const float EmissionPerUnit = 0.01f;
 
-    private static readonly int MainTex = UsedShader.PropertyToID("_MainTex");
-    private static readonly int MetallicMap = UsedShader.PropertyToID("_MetallicGlossMap");
-    private static readonly int ShadingType = UsedShader.PropertyToID("_ShadingType");
-    private static readonly int IsGear = UsedShader.PropertyToID("_IsCustomGearMaterial");
-    private static readonly int Cutoff = UsedShader.PropertyToID("_Cutoff");
-    private static readonly int BumpMap = UsedShader.PropertyToID("_BumpMap");
-    private static readonly int SupportsFps = UsedShader.PropertyToID("_SupportsFPSRendering");
+    private static readonly int MainTex = Shader.PropertyToID("_MainTex");
+    private static readonly int MetallicMap = Shader.PropertyToID("_MetallicGlossMap");
+    private static readonly int ShadingType = Shader.PropertyToID("_ShadingType");
+    private static readonly int IsGear = Shader.PropertyToID("_IsCustomGearMaterial");
+    private static readonly int Cutoff = Shader.PropertyToID("_Cutoff");
+    private static readonly int BumpMap = Shader.PropertyToID("_BumpMap");
+    private static readonly int SupportsFps = Shader.PropertyToID("_SupportsFPSRendering");
 
     /// <summary>
     /// Keyed by the source material's native pointer. Each entry keeps the source so a sweep can
@@ -38,7 +37,7 @@ public static class LitMaterial
         bool cutout, float cutoff, out string why)
     {
         why = null;
-        var usedShader = UsedShader.Find(ShaderName);
+        var usedShader = Shader.Find(ShaderName);
         // A null result means "not yet" rather than "never", and why says which case it was.
         if (usedShader == null) { why = "the game's gear shader is not loaded yet"; return null; }
 
@@ -66,7 +65,7 @@ public static class LitMaterial
     /// <summary>GTFO's own glass shader: vertex colour is the tint.</summary>
     public static Material Glass(string name, Color tint)
     {
-        var usedShader = UsedShader.Find(GlassShaderName);
+        var usedShader = Shader.Find(GlassShaderName);
         if (usedShader == null) return null;
 
         var material = new Material(usedShader) { name = name, color = tint };

@@ -65,12 +65,12 @@ internal static class FieldPoints
         // A radius too wide for the budget spreads the points rather than counting past it.
         float pitch = Math.Max(spacing, (float)Math.Sqrt(Math.PI * radius * radius / (0.866 * cap)));
         int rows = (int)(radius / (pitch * 0.866f)) + 1;
-        int slopes = (int)(radius / pitch) + 1;
+        int columns = (int)(radius / pitch) + 1;
         var pool = new List<(float d2, float x, float y)>();
         for (int row = -rows; row <= rows; row++)
-            for (int slope = -slopes - 1; slope <= slopes + 1; slope++)
+            for (int column = -columns - 1; column <= columns + 1; column++)
             {
-                float x = (slope + (row & 1) * 0.5f) * pitch, y = row * pitch * 0.866f;
+                float x = (column + (row & 1) * 0.5f) * pitch, y = row * pitch * 0.866f;
                 float d2 = x * x + y * y;
                 if (d2 <= radius * radius) pool.Add((d2, x, y));
             }

@@ -415,7 +415,7 @@ public static class SpritePool
         }
         // Rings step after the pool, so their coverage goes into the same shed level.
         for (var g = 0; g < _ringCount; g++) _rings[g].Tick(now);
-        _shed = Overdraw.Shed(_covTotal, _covShed, 5f);
+        _shed = Overdraw.Shed(_covTotal, _covShed, Overdraw.ScreenBudget);
     }
 
     internal static void Ended(SpriteParticle p)
@@ -509,10 +509,10 @@ public static class SpritePool
                 var travel = speed > 1e-3f ? p.Vel * (-1 / speed) : Vector3.up;
                 var length = System.Math.Max(size * p.Aspect + speed * p.Stretch, 0.01f);
                 var toward = p.Pos - eye;
-                var out3 = toward.sqrMagnitude > 1e-4f ? toward : Vector3.forward;
+                var look = toward.sqrMagnitude > 1e-4f ? toward : Vector3.forward;
                 // Shifted half a length back along the trail so that the head sits at the
                 // position.
-                p.T.SetPositionAndRotation(p.Pos + travel * (length * 0.5f), Quaternion.LookRotation(out3, travel));
+                p.T.SetPositionAndRotation(p.Pos + travel * (length * 0.5f), Quaternion.LookRotation(look, travel));
                 p.T.localScale = new Vector3(size, length, 1);
                 break;
             }

@@ -44,8 +44,8 @@ public sealed class SpriteSheet
     /// Made on first read, so nothing is built before a sprite needs it; later reads return the
     /// same sheet.
     /// </summary>
-    public static SpriteSheet SoftDot => _softDot ??= BuiltIn("soft-dot", Shaders.SoftDot);
-    public static SpriteSheet SoftLine => _softLine ??= BuiltIn("soft-line", Shaders.SoftLine);
+    public static SpriteSheet SoftDot => _softDot ??= BuiltIn(ForgeCatalog.SoftDot, Shaders.SoftDot);
+    public static SpriteSheet SoftLine => _softLine ??= BuiltIn(ForgeCatalog.SoftLine, Shaders.SoftLine);
 
     /// <summary>
     /// A mod's sheet, registered under <paramref name="name"/>. <paramref name="frames"/> of 0 uses every cell of the grid.
@@ -56,7 +56,7 @@ public sealed class SpriteSheet
         int columns, int rows, FxBlend blend, bool sheddable = false, int frames = 0)
     {
         // An empty mod id logs under the plug-in's own name.
-        var log = Log.For(string.IsNullOrEmpty(modId) ? "EvtaNix.ForgeVisual" : modId);
+        var log = Log.For(string.IsNullOrEmpty(modId) ? Plugin.Id : modId);
         if (texture == null)
         {
             log.ErrorOnce("visual-sprite-sheet-not-registered-no-texture", "ForgeVisual sprite sheet " + name + " not registered: no texture.");
@@ -99,12 +99,12 @@ public sealed class SpriteSheet
     {
         // The built-in names resolve here and are never added to the table, so a mod cannot
         // register over them.
-        if (name == VisualNames.Join("Forge", "soft-dot")) return SoftDot;
-        if (name == VisualNames.Join("Forge", "soft-line")) return SoftLine;
+        if (name == VisualNames.Join(VisualNames.Forge, ForgeCatalog.SoftDot)) return SoftDot;
+        if (name == VisualNames.Join(VisualNames.Forge, ForgeCatalog.SoftLine)) return SoftLine;
         if (All.TryGet(name, out var sheet)) return sheet;
         // Reported only on the first miss for this name; every miss still returns null.
         if (Missing.First("sprite sheet", name))
-            Plugin.Logger.ErrorOnce("visual-has-no-sprite-sheet-sprite-sheet", "ForgeVisual has no sprite sheet " + name + ": " + Missing.Why(name, p => p == "Forge" || SheetPack(p), "sprite sheet") + ".");
+            Plugin.Logger.ErrorOnce("visual-has-no-sprite-sheet-sprite-sheet", "ForgeVisual has no sprite sheet " + name + ": " + Missing.Why(name, p => p == VisualNames.Forge || SheetPack(p), "sprite sheet") + ".");
         return null;
     }
 
@@ -123,7 +123,7 @@ public sealed class SpriteSheet
     /// Built-ins have no kept texture, only a maker, and are a single additive cell.
     /// </summary>
     private static SpriteSheet BuiltIn(string item, System.Func<Texture2D> make) =>
-        new(VisualNames.Join("Forge", item), null, make, 1, 1, 1, FxBlend.Additive, false);
+        new(VisualNames.Join(VisualNames.Forge, item), null, make, 1, 1, 1, FxBlend.Additive, false);
 
     /// <summary>
     /// Each blend builds its material once and then reuses it.

@@ -6,14 +6,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Il2Color = UnityEngine.Color;
-using Il2Component = UnityEngine.Component;
-using Il2GameObject = UnityEngine.GameObject;
-using Il2Mesh = UnityEngine.Mesh;
-using Il2Shader = UnityEngine.Shader;
-using Il2Transform = UnityEngine.Transform;
-using Il2Material = UnityEngine.Material;
-using Il2Renderer = UnityEngine.Renderer;
 using UnityEngine;
 
 namespace ForgeVisual;
@@ -106,12 +98,12 @@ public static class SurfaceLook
             for (int sub = 0; sub < hiddenSubMesh.Length; sub++) if (hiddenSubMesh[sub]) key.Append('s').Append(sub);
         return key.ToString();
     }
-    public static Il2Material Paint(Il2Material source, SurfaceAppearance look)
+    public static Material Paint(Material source, SurfaceAppearance look)
     {
-        Il2Material material;
+        Material material;
         if (look.Tint == null)
         {
-            material = new Il2Material(source);
+            material = new Material(source);
             material.name = source.name + " (Forge look)";
         }
         else
@@ -124,7 +116,7 @@ public static class SurfaceLook
             {
                 // Surface materials take the glow brightness scaled by 0.02, so brightness 50 is
                 // written as 1. Other shaders take it unscaled.
-                Glow.Write(material, Glow.Srgb(look.GlowColor, look.GlowBrightness * (Glow.IsSurface(material) ? 0.02f : 1f), 1f), null);
+                Glow.Write(material, Glow.Srgb(look.GlowColor, look.GlowBrightness * (Glow.IsSurface(material) ? Glow.SurfaceEmissionPerBrightness : 1f), 1f), null);
             }
             return material;
         }
@@ -134,32 +126,32 @@ public static class SurfaceLook
             throw;
         }
     }
-    public static void SetShadowOnly(Il2Renderer renderer, bool shadowOnly)
+    public static void SetShadowOnly(Renderer renderer, bool shadowOnly)
     {
         renderer.shadowCastingMode = shadowOnly ? UnityEngine.Rendering.ShadowCastingMode.ShadowsOnly : UnityEngine.Rendering.ShadowCastingMode.On;
     }
 
     // What the material already shows, in sRGB.
-    public static bool ReadTint(Il2Material material, out float[] srgb, out float alpha)
+    public static bool ReadTint(Material material, out float[] srgb, out float alpha)
     {
         srgb = Array.Empty<float>();
         alpha = 1f;
         if (material == null || !material.HasProperty(ColorId)) return false;
-        Il2Color linear = material.GetColor(ColorId);
+        Color linear = material.GetColor(ColorId);
         // The property holds linear values, and this converts them back to the sRGB the tints are
         // given in. Alpha is not converted.
         srgb = new[] { Glow.LinearToSrgb(linear.r), Glow.LinearToSrgb(linear.g), Glow.LinearToSrgb(linear.b) };
         alpha = linear.a;
         return true;
     }
-    private static Il2Material Recolour(Il2Material source, float[] tint)
+    private static Material Recolour(Material source, float[] tint)
     {
         // The shader lookup is cached once found. A miss is retried on the next call, because null
         // is stored back.
-        Shader model = _surfaceShader != null ? _surfaceShader : Shader.Find("Cell/CellSurface/Default");
-        _surfaceShader = model;
-        if (model == null) throw new InvalidOperationException("model-surface-shader-unavailable");
-        Il2Material material = new Il2Material(model);
+        Shader shader = _surfaceShader != null ? _surfaceShader : Shader.Find(Glow.SurfaceShader);
+        _surfaceShader = shader;
+        if (shader == null) throw new InvalidOperationException("model-surface-shader-unavailable");
+        Material material = new Material(shader);
         material.name = source.name + " (Forge look)";
         try
         {
@@ -178,7 +170,7 @@ public static class SurfaceLook
             throw;
         }
     }
-    private static void CopyTexture(Il2Material source, Il2Material target, int property)
+    private static void CopyTexture(Material source, Material target, int property)
     {
         if (!source.HasProperty(property) || !target.HasProperty(property)) return;
         UnityEngine.Texture texture = source.GetTexture(property);
@@ -186,7 +178,7 @@ public static class SurfaceLook
     }
     // A mesh whose submeshes each draw one group's triangles of one source submesh, with the
     // source submesh and the group of each, in the order they were written.
-    public static SurfaceSplit SplitByBones(Il2Mesh mesh, int[] groupOfBone, int groupCount, int fallbackGroup, bool[] hiddenGroup, bool[] hiddenSubMesh, string name, out string reason)
+    public static SurfaceSplit SplitByBones(Mesh mesh, int[] groupOfBone, int groupCount, int fallbackGroup, bool[] hiddenGroup, bool[] hiddenSubMesh, string name, out string reason)
     {
         reason = string.Empty;
         if (!mesh.isReadable)
@@ -231,8 +223,8 @@ public static class SurfaceLook
             }
             vertexGroup = VertexGroups(primary, groupOfBone, fallbackGroup);
         }
-        var groups = new List<int>();
-        var groupSources = new List<int>();
+        var originSubMeshes = new List<int>();
+        var splitGroups = new List<int>();
         var groupTriangles = new List<int[]>();
         for (int sub = 0; sub < subMeshes; sub++)
         {
@@ -261,10 +253,10 @@ public static class SurfaceLook
             {
                 if (split[group].Length == 0) continue;
                 if (hiddenGroup != null && group < hiddenGroup.Length && hiddenGroup[group]) continue;
-                // groups collects the source submesh and groupSources collects the group, and they
+                // originSubMeshes collects the source submesh and splitGroups collects the group, and they
                 // are passed to SurfaceSplit in that order.
-                groups.Add(sub);
-                groupSources.Add(group);
+                originSubMeshes.Add(sub);
+                splitGroups.Add(group);
                 groupTriangles.Add(split[group]);
             }
         }
@@ -275,7 +267,7 @@ public static class SurfaceLook
         }
         // The result is a copy, so the shared source mesh is left untouched and PutBack can put it
         // back.
-        Il2Mesh result = UnityEngine.Object.Instantiate(mesh);
+        Mesh result = UnityEngine.Object.Instantiate(mesh);
         result.subMeshCount = groupTriangles.Count;
         for (int i = 0; i < groupTriangles.Count; i++)
         {
@@ -284,16 +276,16 @@ public static class SurfaceLook
         // The copy takes the source bounds rather than bounds shrunk to the kept triangles, so
         // culling matches the unsplit body.
         result.bounds = mesh.bounds;
-        return new SurfaceSplit(mesh, result, groups.ToArray(), groupSources.ToArray());
+        return new SurfaceSplit(mesh, result, originSubMeshes.ToArray(), splitGroups.ToArray());
     }
 
     // A copy of the mesh that keeps the slots not left out, drawn with their materials in
     // order, and a shadow-only twin that draws the slots left out.
-    public static SurfaceSplit LeaveOutSlots(Il2Renderer renderer, Il2Material[] materials, bool[] hiddenSlot, out string reason)
+    public static SurfaceSplit LeaveOutSlots(Renderer renderer, Material[] materials, bool[] hiddenSlot, out string reason)
     {
         var skinned = renderer.TryCast<UnityEngine.SkinnedMeshRenderer>();
         var meshFilter = skinned == null ? renderer.GetComponent<UnityEngine.MeshFilter>() : null;
-        Il2Mesh mesh = skinned != null ? skinned.sharedMesh : meshFilter != null ? meshFilter.sharedMesh : null;
+        Mesh mesh = skinned != null ? skinned.sharedMesh : meshFilter != null ? meshFilter.sharedMesh : null;
         if (mesh == null)
         {
             reason = "no mesh";
@@ -322,7 +314,7 @@ public static class SurfaceLook
         }
         drawn.Shadow = shadow;
         drawn.ShadowObject = ShadowTwin(renderer, shadow, materials);
-        Il2Material[] rendered = new Il2Material[drawn.OriginSubMesh.Length];
+        Material[] rendered = new Material[drawn.OriginSubMesh.Length];
         for (int slot = 0; slot < rendered.Length; slot++) rendered[slot] = materials[drawn.OriginSubMesh[slot]];
         if (skinned != null)
         {
@@ -338,15 +330,15 @@ public static class SurfaceLook
         return drawn;
     }
 
-    public static Il2GameObject ShadowTwin(Il2Renderer renderer, SurfaceSplit split, Il2Material[] materials)
+    public static GameObject ShadowTwin(Renderer renderer, SurfaceSplit split, Material[] materials)
     {
-        Il2GameObject twin = new Il2GameObject(renderer.name + " (Forge shadow)") { layer = renderer.gameObject.layer };
+        GameObject twin = new GameObject(renderer.name + " (Forge shadow)") { layer = renderer.gameObject.layer };
         // The twin is parented with local identity, so it follows the renderer. A skinned twin
         // reuses the source bones so it deforms the same way.
         twin.transform.SetParent(renderer.transform, false);
-        Il2Material[] rendered = new Il2Material[split.OriginSubMesh.Length];
+        Material[] rendered = new Material[split.OriginSubMesh.Length];
         for (int slot = 0; slot < rendered.Length; slot++) rendered[slot] = materials[split.OriginSubMesh[slot]];
-        Il2Renderer twinRenderer;
+        Renderer twinRenderer;
         var source = renderer.TryCast<UnityEngine.SkinnedMeshRenderer>();
         if (source != null)
         {
@@ -366,7 +358,7 @@ public static class SurfaceLook
         SetShadowOnly(twinRenderer, true);
         return twin;
     }
-    public static void PutBack(Il2Renderer renderer, SurfaceSplit split)
+    public static void PutBack(Renderer renderer, SurfaceSplit split)
     {
         if (split.ShadowObject != null)
         {
@@ -385,7 +377,7 @@ public static class SurfaceLook
         if (meshFilter != null && meshFilter.sharedMesh == split.Result) meshFilter.sharedMesh = split.Source;
     }
 
-    public static void SetDrawn(Il2Renderer renderer, bool drawn)
+    public static void SetDrawn(Renderer renderer, bool drawn)
     {
         renderer.forceRenderingOff = !drawn;
     }
