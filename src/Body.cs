@@ -223,7 +223,7 @@ public sealed class FirstPersonWear
             }
             var m = restFrame * binds[skinned].inverse;
             // Scale is read from the x axis only, so the rig is assumed uniformly scaled.
-            rest[i] = new RestPose(BodyConvert.N((Vector3)m.GetColumn(3)), BodyConvert.N(m.rotation), m.lossyScale.x);
+            rest[i] = new RestPose(BodyConvert.N(m.GetColumn(3)), BodyConvert.N(m.rotation), m.lossyScale.x);
         }
         var onRest = new RestPose?[n];
         var bindRest = BodyConvert.BindRest(body, body.transform);
@@ -241,7 +241,7 @@ public sealed class FirstPersonWear
                 continue;
             }
             // The game's rest scale is fixed at 1; its real scale enters later through LocalScale.
-            onRest[i] = new RestPose(BodyConvert.N((Vector3)matrix.GetColumn(3)), BodyConvert.N(matrix.rotation), 1f);
+            onRest[i] = new RestPose(BodyConvert.N(matrix.GetColumn(3)), BodyConvert.N(matrix.rotation), 1f);
         }
         if (unbound.Length > 0)
             Error(label, "the game's first-person body has no bind pose for " + unbound + "; those parts are left out", false);

@@ -255,7 +255,7 @@ namespace ForgeVisual
                 // Column 3 of each rest matrix holds the bone's position relative to the copy
                 // root, and its rotation is applied on top of the root's.
                 if (bind.TryGetValue(node.Pointer, out var rest))
-                    node.SetPositionAndRotation(bone.TransformPoint((Vector3)rest.GetColumn(3)), bone.rotation * rest.rotation);
+                    node.SetPositionAndRotation(bone.TransformPoint(rest.GetColumn(3)), bone.rotation * rest.rotation);
             }
             // The point between the upper arms is moved to the shoulders below the eye.
             var left = animator.GetBoneTransform(HumanBodyBones.LeftUpperArm);

@@ -172,7 +172,7 @@ public sealed class JointPlayer
                 continue;
             }
             mapped[i] = true;
-            restPosition[i] = BodyConvert.N((Vector3)m.GetColumn(3));
+            restPosition[i] = BodyConvert.N(m.GetColumn(3));
             restRot[i] = BodyConvert.N(m.rotation);
         }
         if (missing.Length > 0)
