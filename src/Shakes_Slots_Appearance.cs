@@ -53,7 +53,7 @@ namespace ForgeVisual
 
             // A slot is free, or the least of the live ones goes — at its smallest, so losing it
             // costs the sum as little as it can.
-            int oldest = 0;
+            int replaced = 0;
             // Starting at MaxValue means the first slot always wins the comparison, so a slot is
             // always chosen; an empty or spent slot reads zero and wins over any shake still
             // running, the lowest index among equals.
@@ -61,14 +61,14 @@ namespace ForgeVisual
             for (int i = 0; i < _amplitude.Length; i++)
             {
                 float left = Share(i, now);
-                if (left < least) { least = left; oldest = i; }
+                if (left < least) { least = left; replaced = i; }
             }
 
             // The replaced shake's remaining share simply vanishes from the sum; the new one is
             // not topped up to make up for it.
-            _start[oldest] = now;
-            _seconds[oldest] = seconds;
-            _amplitude[oldest] = born;
+            _start[replaced] = now;
+            _seconds[replaced] = seconds;
+            _amplitude[replaced] = born;
             return born;
         }
 
@@ -312,7 +312,7 @@ namespace ForgeVisual
             for (int i = 0; i < used.Length; i++)
                 if (!used[i]) return i;
 
-            int oldest = -1;
+            int chosen = -1;
             float soonest = float.MaxValue;
             for (int i = 0; i < used.Length; i++)
             {
@@ -321,9 +321,9 @@ namespace ForgeVisual
                 // A light already past its end has a negative time left and is chosen before any
                 // still running.
                 float left = ends[i] - now;
-                if (left < soonest) { soonest = left; oldest = i; }
+                if (left < soonest) { soonest = left; chosen = i; }
             }
-            return oldest;
+            return chosen;
         }
 
         /// <summary>
