@@ -11,7 +11,7 @@ using O = UnityEngine.Object;
 
 namespace ForgeVisual.Tests;
 
-// Joint clips on bodies (job 29): the test is the caller mod and drives the local player's body,
+// Joint clips on bodies: the test is the caller mod and drives the local player's body,
 // an enemy's, an animator's and a transform tree's.
 public class BodiesTests
 {
@@ -51,7 +51,7 @@ public class BodiesTests
     // The game's turn for a clip turn: mirrored across the body's YZ plane.
     internal static Quaternion Game_(N.Quaternion clip) => new(clip.X, -clip.Y, -clip.Z, clip.W);
 
-    // Job 29: a clip parsed from the caller's JSON plays on the local player's body in LateUpdate: the
+    // A clip parsed from the caller's JSON plays on the local player's body in LateUpdate: the
     // body turns as the clip does (mirrored onto the game's axes), the hips take its lift, the game's
     // IK over the covered joints pauses; Stop puts bones and IK back.
     [Fact]

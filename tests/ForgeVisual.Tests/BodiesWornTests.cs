@@ -10,13 +10,13 @@ using Shadows = UnityEngine.Rendering.ShadowCastingMode;
 
 namespace ForgeVisual.Tests;
 
-// First-person arms and wear, pose copies, body clips and the own body view, thrown motion (jobs 30
-// to 34): the test is the caller mod, the local player given its bodies.
+// First-person arms and wear, pose copies, body clips and the own body view, thrown motion:
+// the test is the caller mod, the local player given its bodies.
 public class BodiesWornTests
 {
     static Example.Game Game => Started.Game;
 
-    // Job 30: the third-person arms are copied under the first-person camera, shoulders below the eye,
+    // The third-person arms are copied under the first-person camera, shoulders below the eye,
     // hidden until a clip plays; then shown, posed (held items hidden), fitted to the item camera's
     // field of view; Stop, or the clip's end, hides them.
     [Fact]
@@ -101,7 +101,7 @@ public class BodiesWornTests
     static GameObject[] Worn() => Resources.FindObjectsOfTypeAll(Il2CppInterop.Runtime.Il2CppType.Of<GameObject>())
         .Where(o => o.name == "ForgeVisual.Wear." + Vest.Value.Name).Select(o => (GameObject)o).ToArray();
 
-    // Job 31: a look worn on the first-person body: its worn bones ride the game's, its mesh cut to the
+    // A look worn on the first-person body: its worn bones ride the game's, its mesh cut to the
     // triangles on worn bones (a bone following its parent counts as the parent); while active it
     // hides head and torso and draws when the arms do; SetColor tints its own materials; Destroy
     // takes everything off the game's skeleton.
@@ -171,7 +171,7 @@ public class BodiesWornTests
         return (new Humanoid("PoseSource", null), puppet, Models.ReadPoseTarget(puppet.Root.transform, puppet.Torso, Links, "Caller.Puppet"));
     }
 
-    // Job 32: a model read as a pose target follows a humanoid body every frame: each linked bone takes
+    // A model read as a pose target follows a humanoid body every frame: each linked bone takes
     // the body bone's turn carried into the model's frame, the hips its offset; the body animates off
     // screen meanwhile; Release stops the following and puts the culling back.
     [Fact]
@@ -227,7 +227,7 @@ public class BodiesWornTests
         O.Destroy(puppet.Root);
     }
 
-    // Job 33: the caller's rig (a root and an animated figure) is bound to the player's body by bone
+    // The caller's rig (a root and an animated figure) is bound to the player's body by bone
     // names; each Pose samples the game clip on the rig where asked and lays it on the player (hips in
     // the world, the rest by local turn), the game's IK paused; in first person the own body shows,
     // head kept; Stop hands everything back.
@@ -299,7 +299,7 @@ public class BodiesWornTests
         head.gameObject.SetActive(true);
     }
 
-    // Job 34: a thrown body falls under gravity from its launch, spinning about a world axis, until it
+    // A thrown body falls under gravity from its launch, spinning about a world axis, until it
     // is back on the ground; an arc rises by its apex above the line at its middle.
     [Fact]
     public void AThrownBodyFliesAndLands()

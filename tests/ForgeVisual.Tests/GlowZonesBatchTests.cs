@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ForgeVisual.Tests;
 
-// Jobs 17-18: instanced mesh batches a caller draws each frame, ambient light leases.
+// Instanced mesh batches a caller draws each frame, ambient light leases.
 public class GlowZonesBatchTests
 {
     private static readonly Color Red = new(1f, 0f, 0f, 1f);

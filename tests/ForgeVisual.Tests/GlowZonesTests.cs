@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ForgeVisual.Tests;
 
-// Jobs 14-16: glow on renderers and glow spots, ground markers, zone volumes.
+// Glow on renderers and glow spots, ground markers, zone volumes.
 public class GlowZonesTests
 {
     private static readonly Shader Emissive = new("Test/Emissive", "_EmissiveColor", "_EmissiveMap", "_EnableEmissive");

@@ -115,7 +115,7 @@ public class GunsTests
 
     static void Close(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 1e-4f, $"{expected} != {actual}");
 
-    // Job 26: a caller mounts its model on a gun held in third person and releases it again.
+    // A caller mounts its model on a gun held in third person and releases it again.
     [Fact]
     public void GunMountSeatsTheModelPointsTheGameAtItAndReleasePutsBack()
     {
@@ -476,7 +476,7 @@ public class GunsTests
     static GunPartPoint PartPoints(string row) =>
         GunPartPoints.Parse("{\"format\":\"forge-gun-part-points\",\"schemaVersion\":1,\"models\":{\"Part\":" + row + "}}").Models["Part"];
 
-    // Job 27: a caller fits a part (a suppressor with a fore grip) on the gun: the game's muzzle and
+    // A caller fits a part (a suppressor with a fore grip) on the gun: the game's muzzle and
     // left hand follow the part's points, the arm IK goes onto the part's grip; release hands back.
     [Fact]
     public void GunPartMountPointsMuzzleAndLeftHandAtThePart()
@@ -579,7 +579,7 @@ public class GunsTests
 
     static GameObject[] Copies() => UnityEngine.Object.FindObjectsOfType<GameObject>().Where(o => o.name == "ForgeVisual.HeldItem").ToArray();
 
-    // Job 28: a caller mirrors what the local player holds: a renderer copy of the wielded gun, placed
+    // A caller mirrors what the local player holds: a renderer copy of the wielded gun, placed
     // from the third-person body's item align by the hands, shadow-only on demand, hidden and destroyed
     // on demand.
     [Fact]

@@ -12,7 +12,7 @@ public class ProjectileHoming : MonoBehaviour
 {
 }
 
-// Jobs 23 (world text, sign board, world backdrop, image board), 24 (projectile looks) and 25 (look text).
+// World text, sign board, world backdrop, image board; projectile looks; look text.
 public class ImportedLooksTests
 {
     static readonly Color Red = new(1f, 0f, 0f, 1f), Blue = new(0f, 0f, 1f, 1f);

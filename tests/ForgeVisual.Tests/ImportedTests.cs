@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ForgeVisual.Tests;
 
-// Job 20: imported models (descriptor, FMSH mesh, PNG textures, spawn rigid or skinned) and ImageTextures.
+// Imported models (descriptor, FMSH mesh, PNG textures, spawn rigid or skinned) and ImageTextures.
 public class ImportedTests
 {
     internal const string MeshHash = "aaaaaaaa00000000000000000000000000000000000000000000000000000000";

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ForgeVisual.Tests;
 
-// Asset packs and models (jobs 3 and 4): the test is the caller mod; its packs are stand-in bundles
+// Asset packs and models: the test is the caller mod; its packs are stand-in bundles
 // written here as JSON.
 public class PacksTests
 {

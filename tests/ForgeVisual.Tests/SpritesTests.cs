@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ForgeVisual.Tests;
 
-// Jobs 10 and 11: sprites, sprite sheets, decals; particle pools and channels.
+// Sprites, sprite sheets, decals; particle pools and channels.
 public class SpritesTests
 {
     public SpritesTests() => _ = Started.Game;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ForgeVisual.Tests;
 
-// Lit and surface looks (job 21) and skin rebind (job 22), on meshes and rigs the test builds as a
+// Lit and surface looks and skin rebind, on meshes and rigs the test builds as a
 // caller mod would.
 public class SurfacePacksTests
 {

@@ -8,7 +8,7 @@ using static ForgeVisual.Tests.SpritesTests;
 
 namespace ForgeVisual.Tests;
 
-// Jobs 12 and 13: trails; beams.
+// Trails; beams.
 public class TrailsBeamsTests
 {
     public TrailsBeamsTests() => _ = Started.Game;
