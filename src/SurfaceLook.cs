@@ -253,8 +253,8 @@ public static class SurfaceLook
             {
                 if (split[group].Length == 0) continue;
                 if (hiddenGroup != null && group < hiddenGroup.Length && hiddenGroup[group]) continue;
-                // originSubMeshes collects the source submesh and splitGroups collects the group, and they
-                // are passed to SurfaceSplit in that order.
+                // originSubMeshes collects the source submesh and splitGroups collects the group,
+                // and they are passed to SurfaceSplit in that order.
                 originSubMeshes.Add(sub);
                 splitGroups.Add(group);
                 groupTriangles.Add(split[group]);
